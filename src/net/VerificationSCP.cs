@@ -1,0 +1,22 @@
+namespace RenbeBex.net
+{
+    using RenbeBex.data;
+
+
+	
+    class VerificationSCP : DcmServiceBase
+	{
+		public VerificationSCP()
+		{
+		}
+
+		protected override void DoCEcho(
+			ActiveAssociation assoc,
+			Dimse rq,
+			Command rspCmd)
+		{
+			// Every C-ECHO is answered with Success; the request is not inspected.
+			rspCmd.PutUS(Tags.Status, Status.Success);
+		}
+	}
+}
