@@ -5,7 +5,6 @@ using System.IO;
 using System.Configuration;
 using System.Diagnostics;
 
-using Qualaro.Ndt.Logging;
 using RenbeBex.data;
 
 namespace RenbeBex.util
