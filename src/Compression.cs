@@ -128,7 +128,7 @@ namespace RenbeBex
                     // For stored depths above 8 bits, the image is encoded with dcmcjpeg and then
                     // decoded again before scaling. The pixel data is rewritten in place in
                     // destImage.
-                    if (ds.GetInteger(LansaNix.LI_BITS_STORED) > 8)
+                    if (ds.GetInteger(Tags.BitsStored) > 8)
                     {      
                         cmd = ("+eb" + " +q 100 " + "\"" + destImage + "\"" + " " + "\"" + destImage + "\"");
                         Utils.ExeCommand(DCMCJPEG, cmd);
@@ -162,7 +162,7 @@ namespace RenbeBex
                 }
                 //Check WL attributes
                 ds = FFormat.LoadHeader(sourceImage);
-                bitsAlloc = ds.GetInteger(LansaNix.LI_BITS_ALLOCATED);
+                bitsAlloc = ds.GetInteger(Tags.BitsAllocated);
 
                 // The window/level step runs only for images with more than 8 bits allocated. An
                 // 8-bit image keeps its decompressed pixels.
@@ -180,7 +180,7 @@ namespace RenbeBex
                         else if (windowLevel.SortOfWL == LansaNix.LI_PREDEFINED_WL.LI_ORIGINAL_WL)
                         {
                             //check for some values
-                            if (ds.Contains(LansaNix.LI_WINDOW_CENTER) && ds.Contains(LansaNix.LI_WINDOW_WIDTH))
+                            if (ds.Contains(Tags.WindowCenter) && ds.Contains(Tags.WindowWidth))
                             {
                                 cmd = "+Wi 1";
                             }
@@ -198,7 +198,7 @@ namespace RenbeBex
                         }
                         else if (windowLevel.SortOfWL == LansaNix.LI_PREDEFINED_WL.LI_AUTOMATIC_WL)
                         {
-                            if (ds.Contains(LansaNix.LI_WINDOW_CENTER) && ds.Contains(LansaNix.LI_WINDOW_WIDTH))
+                            if (ds.Contains(Tags.WindowCenter) && ds.Contains(Tags.WindowWidth))
                             {
                                 cmd = "+Wi 1";
                             }
@@ -370,8 +370,8 @@ namespace RenbeBex
                 Dataset ds = FFormat.LoadHeader(sourceImage);
                 if (Compression.CheckImageIntoInstance(ds)) // If de Imagen
                 {
-                    int rows = ds.GetInteger(LansaNix.LI_ROWS);
-                    int columns = ds.GetInteger(LansaNix.LI_COLUMNS);
+                    int rows = ds.GetInteger(Tags.Rows);
+                    int columns = ds.GetInteger(Tags.Columns);
 
                     //COMPRESION FN8 a archivo temporal
                     Compression.FN8(sourceImage, tempFile, new LansaNix.LI_NEW_SIZE(), windowLevel, frameIndex);
@@ -645,7 +645,7 @@ namespace RenbeBex
         public static bool CheckImageIntoInstance(Dataset ds)
         {
             bool success = false;
-            if (ds.Contains(LansaNix.LI_ROWS) && ds.Contains(LansaNix.LI_COLUMNS))
+            if (ds.Contains(Tags.Rows) && ds.Contains(Tags.Columns))
             {
                 success = true;
             }
@@ -749,7 +749,7 @@ namespace RenbeBex
 
             // The result is decided only when the header parse stopped at Pixel Data. Otherwise
             // UNCOMPRESS is returned.
-            if (parser.ReadTag == LansaNix.LI_PIXEL_DATA)
+            if (parser.ReadTag == Tags.PixelData)
             {
 
                 imageCompression = checkImageDataStructure(obj);
@@ -922,13 +922,13 @@ namespace RenbeBex
 
             // These attributes describe the pixel data as 8-bit YBR_PARTIAL_420 with three
             // samples, replacing the values of the source image.
-            changes.PutUS(LansaNix.LI_SAMPLES_PER_PIXEL, 3);
-            changes.PutUS(LansaNix.LI_BITS_ALLOCATED, 8);
-            changes.PutUS(LansaNix.LI_BITS_STORED, 8);
-            changes.PutUS(LansaNix.LI_HIGH_BIT, 7);
-            changes.PutCS(LansaNix.LI_PHOTOMETRIC_INTERPRETATION, "YBR_PARTIAL_420");
-            changes.PutUS(LansaNix.LI_PLANAR_CONFIGURATION, 0);
-            changes.PutUS(LansaNix.LI_PIXEL_REPRESENTATION, 0);
+            changes.PutUS(Tags.SamplesPerPixel, 3);
+            changes.PutUS(Tags.BitsAllocated, 8);
+            changes.PutUS(Tags.BitsStored, 8);
+            changes.PutUS(Tags.HighBit, 7);
+            changes.PutCS(Tags.PhotometricInterpretation, "YBR_PARTIAL_420");
+            changes.PutUS(Tags.PlanarConfiguration, 0);
+            changes.PutUS(Tags.PixelRepresentation, 0);
             changes.PutUS(CINE_RATE, 25);
 
             //Modify Derivation Description
@@ -949,15 +949,15 @@ namespace RenbeBex
             }
             else if (pointed == POINTED_MINIMAL_PLUS_INTERVOP)
             {
-                if (nativeDs.GetString(LansaNix.LI_FRAME_TIME_VECTOR) == null)
+                if (nativeDs.GetString(Tags.FrameTimeVector) == null)
                 {
                     // The vector gets one 40 ms entry per frame, using Number of Frames. A frame
                     // count of zero makes the element at index 0 fail to exist.
-                    float[] vector_empty = new float[(nativeDs.GetInteger(LansaNix.LI_NUM_FRAMES))];
+                    float[] vector_empty = new float[(nativeDs.GetInteger(Tags.NumberOfFrames))];
                     vector_empty[0] = 40;
                     for (int i = 1; i < vector_empty.Length; i++)
                         vector_empty[i] = 40;
-                    changes.PutDS(LansaNix.LI_FRAME_TIME_VECTOR, vector_empty);
+                    changes.PutDS(Tags.FrameTimeVector, vector_empty);
                 }
 
             }
@@ -1041,20 +1041,20 @@ namespace RenbeBex
 
                // The output is always written with the MPEG-2 transfer syntax, encapsulated. Group
                // lengths are handled as the decode parameters of that syntax specify.
-               listenTS = LansaNix.LI_TS_MPEG2;
+               listenTS = UIDs.MPEG2;
                DcmEncodeParam eparam = new DcmEncodeParam(DcmDecodeParam.ValueOf(listenTS).ByteOrder, DcmDecodeParam.ValueOf(listenTS).ExplicitVR, DcmDecodeParam.ValueOf(listenTS).Deflated, DcmDecodeParam.ValueOf(listenTS).Encapsulated, DcmDecodeParam.ValueOf(listenTS).SkipGroupLen, false, false);
                // The transfer syntax in the meta header must match the encoding of the MPEG pixel
                // data. When the input has no meta header, one is built from the SOP class and
                // instance UIDs.
                if (MDS.FileMetaInfo != null)
-                   MDS.FileMetaInfo.PutUI(LansaNix.LI_TRANSFER_SYNTAX_UID, LansaNix.LI_TS_MPEG2);
+                   MDS.FileMetaInfo.PutUI(Tags.TransferSyntaxUID, UIDs.MPEG2);
                else
-                   MDS.FileMetaInfo = DcmObjectFactory.Instance.NewFileMetaInfo(MDS.GetString(LansaNix.LI_SOP_CLASS_UID), MDS.GetString(LansaNix.LI_SOP_INSTANCE_UID), LansaNix.LI_TS_MPEG2);
+                   MDS.FileMetaInfo = DcmObjectFactory.Instance.NewFileMetaInfo(MDS.GetString(Tags.SOPClassUID), MDS.GetString(Tags.SOPInstanceUID), UIDs.MPEG2);
 
                MDS.WriteFile(outputSteam, eparam);
 
                // PixelData
-               if (parser.ReadTag == LansaNix.LI_PIXEL_DATA)
+               if (parser.ReadTag == Tags.PixelData)
                {
                    mpegInput = new BufferedStream(fisPIN);
                    uint sequenceTag = 0xFFFFFFFFu;
@@ -1063,9 +1063,9 @@ namespace RenbeBex
                    MDS.WriteHeader(outputSteam, eparam, parser.ReadTag, VR_OB, (int)sequenceTag);
                    // The item length is the full MPEG file size. It is cast to int, so this
                    // assumes files below 2 GiB.
-                   MDS.WriteHeader(outputSteam, eparam, LansaNix.LI_ITEM,0, (int)mpegInput.Length);
+                   MDS.WriteHeader(outputSteam, eparam, Tags.Item,0, (int)mpegInput.Length);
                    Copy(mpegInput, outputSteam, (int)(mpegInput.Length));
-                   MDS.WriteHeader(outputSteam, eparam, LansaNix.LI_SEQUENCE_DELIMITATION_ITEM, 0, 0);
+                   MDS.WriteHeader(outputSteam, eparam, Tags.SeqDelimitationItem, 0, 0);
                    MDS.Clear();
 
                }
@@ -1143,7 +1143,7 @@ namespace RenbeBex
                compre = true;
                extendWD = ".jpg";
            }
-           else if ((transferSyntax == UIDs.JPEGLossless) || (transferSyntax == UIDs.JPEGLLSLossless) || (transferSyntax == UIDs.RLELossless) || (transferSyntax == LansaNix.LI_TS_MPEG2) || (transferSyntax == UIDs.ExplicitVRBigEndian))
+           else if ((transferSyntax == UIDs.JPEGLossless) || (transferSyntax == UIDs.JPEGLLSLossless) || (transferSyntax == UIDs.RLELossless) || (transferSyntax == UIDs.MPEG2) || (transferSyntax == UIDs.ExplicitVRBigEndian))
            {
                compre = true;
                throw new Exception("Embedded data unsupported: " + UIDs.GetName(transferSyntax));
@@ -1154,7 +1154,7 @@ namespace RenbeBex
            // Samples per Pixel: ".pgm" for one sample, ".ppm" otherwise.
            extendWD = ".pgm";
 
-           if (!(dataSet.GetInteger(LansaNix.LI_SAMPLES_PER_PIXEL) == 1))
+           if (!(dataSet.GetInteger(Tags.SamplesPerPixel) == 1))
                extendWD = ".ppm";
 
            FileStream fos = new FileStream(newFilename + "." + aux + extendWD, FileMode.Create, FileAccess.Write);
@@ -1173,7 +1173,7 @@ namespace RenbeBex
                parser.ParseHeader();
                // Each item after the offset table is one compressed fragment, copied as is. The
                // loop ends at the first tag that is not an item, such as the sequence delimiter.
-               while (parser.ReadTag == LansaNix.LI_ITEM)
+               while (parser.ReadTag == Tags.Item)
                {
                    Copy(parser.InputStream, outs, parser.ReadLength);
                    // Once the current output file reaches 50000 bytes, later fragments go to the
@@ -1194,11 +1194,11 @@ namespace RenbeBex
            }
            else
            {
-               int rows = dataSet.GetInteger(LansaNix.LI_ROWS);
-               int columns = dataSet.GetInteger(LansaNix.LI_COLUMNS);
-               int samples = dataSet.GetInteger(LansaNix.LI_SAMPLES_PER_PIXEL);
-               int bits = dataSet.GetInteger(LansaNix.LI_BITS_ALLOCATED);
-               int frames = dataSet.GetInteger(LansaNix.LI_NUM_FRAMES);
+               int rows = dataSet.GetInteger(Tags.Rows);
+               int columns = dataSet.GetInteger(Tags.Columns);
+               int samples = dataSet.GetInteger(Tags.SamplesPerPixel);
+               int bits = dataSet.GetInteger(Tags.BitsAllocated);
+               int frames = dataSet.GetInteger(Tags.NumberOfFrames);
                // Bytes in one uncompressed frame. Example: 512 rows x 512 columns x 16 bits x 1
                // sample / 8 = 524288 bytes. Frames are read back to back from the pixel data with
                // this length, so a wrong value shifts every later frame.
@@ -1207,10 +1207,10 @@ namespace RenbeBex
                bool rescaleInt = false;
                bool modalityIntr = false;
 
-               if (dataSet.Contains(LansaNix.LI_RESCALE_INTERCEPT))
+               if (dataSet.Contains(Tags.RescaleIntercept))
                    rescaleInt = true;
                else
-                   if (dataSet.Contains(LansaNix.LI_MODALITY_LUT_SEQUENCE))
+                   if (dataSet.Contains(Tags.ModalityLUTSequence))
                        modalityIntr = true;
 
 

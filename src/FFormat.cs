@@ -7,12 +7,9 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using RenbeBex.data;
-using RenbeBex.io;
 using RenbeBex.scu;
-using RAIM.Common;
 using System.Drawing;
 
-using primygui_log;
 
 namespace RenbeBex
 {

@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using RenbeBex;
+
+namespace LansaNix.Tests
+{
+    /// <summary>
+    /// Test files made and read by dcmtk's tools, in a fresh folder per test class.
+    /// </summary>
+    public static class Dcm
+    {
+        static Dcm()
+        {
+            Logator.InitializeQualaroLog(Path.GetTempPath(), "lansanix-tests", "tests.log", true);
+        }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "lansanix-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Runs a dcmtk tool (or any program) and returns its standard output; fails on a non-zero exit.
+        /// </summary>
+        public static string Run(string program, string arguments)
+        {
+            var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                string errors = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new InvalidOperationException(program + " " + arguments + ": " + output + errors);
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// A DICOM file from dcmdump-style lines, written by dump2dcm with the given options.
+        /// </summary>
+        public static string Make(string folder, string name, string dump, string options = "+te")
+        {
+            string dumpFile = Path.Combine(folder, name + ".txt");
+            File.WriteAllText(dumpFile, dump);
+            string file = Path.Combine(folder, name);
+            Run("dump2dcm", options + " \"" + dumpFile + "\" \"" + file + "\"");
+            return file;
+        }
+
+        public static string Dump(string file)
+        {
+            return Run("dcmdump", "-M +L \"" + file + "\"");
+        }
+
+        public const string Image16 =
+            "(0008,0016) UI =SecondaryCaptureImageStorage\n" +
+            "(0008,0018) UI [1.2.3.4.5]\n" +
+            "(0008,1140) SQ (Sequence with undefined length #=1)\n" +
+            "(fffe,e000) na (Item with undefined length #=2)\n" +
+            "(0008,1150) UI [1.2.3]\n" +
+            "(0008,1155) UI [1.2.3.4]\n" +
+            "(fffe,e00d) na (ItemDelimitationItem)\n" +
+            "(fffe,e0dd) na (SequenceDelimitationItem)\n" +
+            "(0010,0010) PN [Doe^John]\n" +
+            "(0028,0002) US 1\n" +
+            "(0028,0004) CS [MONOCHROME2]\n" +
+            "(0028,0010) US 2\n" +
+            "(0028,0011) US 2\n" +
+            "(0028,0100) US 16\n" +
+            "(0028,0101) US 16\n" +
+            "(0028,0102) US 15\n" +
+            "(0028,0103) US 0\n" +
+            "(7fe0,0010) OW 0001\\0002\\0003\\0004\n" +
+            "(7fe1,0010) LO [TRAILING]\n";
+    }
+}
