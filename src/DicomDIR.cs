@@ -79,12 +79,12 @@ namespace RenbeBex
 
                 //e.2) S'escriu l'arxiu i es calculen les longituds
                 FileStream file_stream = new FileInfo(dicomDirFile).OpenWrite();
-                DcmEncodeParam encodeParam = new DcmEncodeParam(ByteOrder.LITTLE_ENDIAN, true, true, false, true, false, false);
+                DcmEncodeParam encodeParam = new DcmEncodeParam(ByteOrder.LITTLE_ENDIAN, true, false, false, true, false, false);
                 dicomdirDataset.WriteFile(file_stream, encodeParam);
                 file_stream.Close();
                 dicomdirDataset = DicomDIR.UpdateOffsets(dicomDirFile);
                 file_stream = new FileInfo(dicomDirFile).OpenWrite();
-                encodeParam = new DcmEncodeParam(ByteOrder.LITTLE_ENDIAN, true, true, false, true, false, false);
+                encodeParam = new DcmEncodeParam(ByteOrder.LITTLE_ENDIAN, true, false, false, true, false, false);
                 dicomdirDataset.WriteFile(file_stream, encodeParam);
                 file_stream.Close();
 
@@ -375,7 +375,7 @@ namespace RenbeBex
                                         for (int k = 0; k < lvlSeries.Length; k++)  // the img files
                                         {
                                             Dataset sequenceItem = null;
-                                            int Idx = datasetList.IndexOfKey(lvlSeries[k].ToString());
+                                            int Idx = datasetList.IndexOfKey(lvlSeries[k].Name);
                                             Dataset original_dataset = (Dataset)datasetList.GetByIndex(Idx);
 
                                             if (i == 0 && j == 0 && k == 0)
