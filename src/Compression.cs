@@ -1345,6 +1345,11 @@ namespace RenbeBex
            {
                fs = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.None);
            }
+           catch (FileNotFoundException)
+           {
+               // A file that does not exist is not being used.
+               return false;
+           }
            catch (IOException iOException)
            {
                Logator.Debug("Error de I/0",iOException);

@@ -46,7 +46,8 @@ namespace LansaNix.Tests
             string dumpFile = Path.Combine(folder, name + ".txt");
             File.WriteAllText(dumpFile, dump);
             string file = Path.Combine(folder, name);
-            Run("dump2dcm", options + " \"" + dumpFile + "\" \"" + file + "\"");
+            string errors = Run("dump2dcm", options + " +l 4000000 \"" + dumpFile + "\" \"" + file + "\"");
+            if (!File.Exists(file)) throw new InvalidOperationException("dump2dcm: " + errors);
             return file;
         }
 
