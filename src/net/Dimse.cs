@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using RenbeBex.data;
 using RenbeBex.dict;
-using RenbeBex.common;
 
 namespace RenbeBex.net {
 	/// <summary>

@@ -1,6 +1,7 @@
 namespace RenbeBex.net
 {
     using RenbeBex.data;
+    using RenbeBex.dict;
 
 
 	

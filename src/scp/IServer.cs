@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Xml;
 using System.Xml.Serialization;
-using QUALAROCommon.Configuration;
 
 namespace RenbeBex.scp
 {

@@ -2,6 +2,7 @@ using System;
 
 using RenbeBex.net;
 using RenbeBex.data;
+using RenbeBex.dict;
 
 namespace RenbeBex.scp 
 {	

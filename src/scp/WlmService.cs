@@ -2,7 +2,6 @@ using RenbeBex.net;
 using RenbeBex.dict;
 using RenbeBex.util;
 using RenbeBex.data;
-using RenbeBex.dutil;
 using System;
 using System.Text;
 
@@ -45,7 +44,7 @@ namespace RenbeBex.scp {
 			DateTime endTime = DateTime.Now;
 			TimeSpan differenceTime = endTime - startTime;
 			Logator.Info( string.Format( "queryLocal.Find call took {0}",differenceTime.ToString()));
-			// C-FIND results go out through QrMultiDimseRsp, while C-MOVE uses WlmMultiDimseRsp.
+			// C-FIND and C-MOVE results both go out through QrMultiDimseRsp.
 			MultiDimseRsp rsp = new QrMultiDimseRsp( find );
 
             return rsp;
@@ -64,7 +63,7 @@ namespace RenbeBex.scp {
 			DateTime endTime = DateTime.Now;
 			TimeSpan differenceTime = endTime - startTime;
 			Logator.Info( string.Format( "queryLocal.Move call took {0}",differenceTime.ToString()));
-			MultiDimseRsp rsp = new WlmMultiDimseRsp( move );
+			MultiDimseRsp rsp = new QrMultiDimseRsp( move );
 
             return rsp;
         }

@@ -61,7 +61,7 @@ namespace RenbeBex.scu
                 if (itr.MoveNext())
                 {
                     // 0xFF00 marks a pending response carrying one element's dataset.
-                    cmd.PutUS(Tag.STATUS, 0xFF00);
+                    cmd.PutUS(Tags.Status, 0xFF00);
                     dimse = (Dimse)itr.Current;
                     Logator.Info("Pending");
                     status = new DimseCStatus(cmd, dimse.Dataset);
@@ -70,7 +70,7 @@ namespace RenbeBex.scu
                 {
                     // After the last element comes one success status with no dataset; an empty
                     // list yields only this.
-                    cmd.PutUS(Tag.STATUS, 0x0000);
+                    cmd.PutUS(Tags.Status, 0x0000);
                     endList = true;
                     Logator.Info("Success");
                     status = new DimseCStatus(cmd, null);

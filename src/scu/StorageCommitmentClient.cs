@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using RenbeBex.data;
+using RenbeBex.dict;
 using RenbeBex.util;
 using RenbeBex.net;
 using RenbeBex.scu;

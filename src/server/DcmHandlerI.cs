@@ -1,4 +1,4 @@
-using Server;
+using static RenbeBex.server.Server;
 using RenbeBex.net;
 
 namespace RenbeBex.server

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using QUALAROCommon.Dicom;
 using System.Linq;
 
 namespace RenbeBex.server {

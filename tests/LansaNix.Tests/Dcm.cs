@@ -51,6 +51,45 @@ namespace LansaNix.Tests
             return file;
         }
 
+        /// <summary>
+        /// Runs a program and returns its exit code with what it printed.
+        /// </summary>
+        public static int Try(string program, string arguments, out string output)
+        {
+            var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(info))
+            {
+                var errors = p.StandardError.ReadToEndAsync();
+                output = p.StandardOutput.ReadToEnd() + errors.Result;
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// A loopback port free at the time of the call.
+        /// </summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static System.Xml.XmlDocument Policy()
+        {
+            var policy = new System.Xml.XmlDocument();
+            policy.Load(Path.Combine(Path.GetDirectoryName(typeof(RenbeBex.Logator).Assembly.Location), "AcceptorPolicy.xml"));
+            return policy;
+        }
+
+        public static LansaNix.DICOMConnection Connection(int port, string called = "SERVER")
+        {
+            return new LansaNix.DICOMConnection { localAET = "CLIENT", remoteAET = called, remoteEP = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, port) };
+        }
+
         public static string Dump(string file)
         {
             return Run("dcmdump", "-M +L \"" + file + "\"");
