@@ -228,13 +228,19 @@ namespace RenbeBex.data
 
 		/// <summary>
 		/// Reads one element header (items and delimiters have no VR; implicit VR comes from the
-		/// dictionary). False at the end of the stream.
+		/// dictionary). False at the end of the stream, where ReadTag becomes 0.
 		/// </summary>
 		public bool ParseHeader()
 		{
 			byte[] b = new byte[4];
 			int n = ReadUpTo(b, 4);
-			if (n == 0) return false;
+			if (n == 0)
+			{
+				ReadTag = 0;
+				ReadVR = VRs.NONE;
+				ReadLength = 0;
+				return false;
+			}
 			if (n < 4) throw new DcmParseException("Stream ends inside an element header");
 			DcmDecodeParam param = DcmDecodeParam ?? META;
 			ReadTag = ((long)Number(b, 0, 2, param) << 16) | Number(b, 2, 2, param);

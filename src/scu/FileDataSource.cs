@@ -25,7 +25,7 @@ namespace RenbeBex.scu
         public void WriteTo(Stream outs, String tsUID)
         {
             DcmEncodeParam encParam = RenbeBex.data.DcmDecodeParam.ValueOf(tsUID);
-            ds.WriteFile(outs, encParam);
+            ds.WriteDataset(outs, encParam);
             if (parser.ReadTag == Tags.PixelData)
             {
                 // write pixel attribute
