@@ -293,12 +293,6 @@ namespace RenbeBex.data
 				WriteElements(deflate, param);
 		}
 
-		public void WriteDataset(Stream outs, DcmDecodeParam param)
-		{
-			WriteDataset(outs, param as DcmEncodeParam ?? new DcmEncodeParam(param.ByteOrder,
-				param.ExplicitVR, param.Deflated, param.Encapsulated, param.SkipGroupLen, true, true));
-		}
-
 		/// <summary>
 		/// Group length elements are left out, or written anew for each group when
 		/// param.SkipGroupLen is false.

@@ -8,15 +8,10 @@ namespace RenbeBex.dict
 		private Status() {}
 
 		public const int Success = 0x0000;
-		public const int Pending = 0xFF00;
 		public const int Cancel = 0xFE00;
 		public const int NoSuchSOPClass = 0x0118;
-		public const int NoSuchObjectInstance = 0x0112;
 		public const int NoSuchActionType = 0x0123;
-		public const int MissingAttribute = 0x0120;
-		public const int InvalidArgumentValue = 0x0115;
 		public const int UnrecognizedOperation = 0x0211;
-		public const int ProcessingFailure = 0x0110;
 
 		/// <summary>
 		/// The status as four hex digits, e.g. "FE00".

@@ -57,11 +57,6 @@ namespace RenbeBex.net
 			extNegotiations.Add(en);
 		}
 
-		public IList<ExtNegotiation> ListExtNegotiation()
-		{
-			return extNegotiations;
-		}
-
 		/// <summary>
 		/// Reads the PDU body after its 6-byte header.
 		/// </summary>

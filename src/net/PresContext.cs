@@ -9,8 +9,7 @@ namespace RenbeBex.net
 	/// </summary>
 	public class PresContext
 	{
-		public const int ACCEPTANCE = 0, USER_REJECTION = 1, NO_REASON = 2,
-			ABSTRACT_SYNTAX_NOT_SUPPORTED = 3, TRANSFER_SYNTAXES_NOT_SUPPORTED = 4;
+		public const int ACCEPTANCE = 0, ABSTRACT_SYNTAX_NOT_SUPPORTED = 3, TRANSFER_SYNTAXES_NOT_SUPPORTED = 4;
 
 		private readonly int type;
 		private readonly int m_pcid;

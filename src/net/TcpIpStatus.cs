@@ -14,11 +14,6 @@ namespace RenbeBex.net
 			this.cause = cause;
 		}
 
-		public Exception Cause
-		{
-			get { return cause; }
-		}
-
 		public override string ToString()
 		{
 			return string.Format("*** TCP/IP status *** {0}", cause == null ? "connection closed" : cause.Message);

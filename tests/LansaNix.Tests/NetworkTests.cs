@@ -124,12 +124,14 @@ namespace LansaNix.Tests
             Dataset ds = new Dataset();
             ds.PutCS(0x00400252L, "IN PROGRESS");
             ds.PutPN(0x00100010L, "Doe^John");
+            ds.PutLT(0x00204000L, new string('x', 40000));
             source.Status = 0;
             Dimse rsp = MppsSCU.Create(Dcm.Connection(port), ds, "1.2.3.77");
             Assert.Equal(0, rsp.Command.Status);
             Assert.Equal("1.2.3.77", rsp.Command.AffectedSOPInstanceUID);
             Assert.Equal("create CLIENT 127.0.0.1 SERVER 1.2.3.77", source.Calls[0]);
             Assert.Equal("IN PROGRESS", source.Datasets[0].GetString(0x00400252L));
+            Assert.Equal(40000, source.Datasets[0].GetString(0x00204000L).Length);
 
             source.Status = 0x0110;
             ds.PutCS(0x00400252L, "COMPLETED");

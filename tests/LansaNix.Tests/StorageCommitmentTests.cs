@@ -107,6 +107,20 @@ namespace LansaNix.Tests
             return rq;
         }
 
+        /// <summary>
+        /// A requester's association proposing the push model; returns its context ID.
+        /// </summary>
+        private int Open(out ActiveAssociation active, out Association assoc, out Socket socket)
+        {
+            AAssociateRQ rq = AssociationFactory.Instance.NewAAssociateRQ();
+            rq.CallingAET = "CLIENT";
+            rq.CalledAET = "SERVER";
+            int pcid = rq.NextPCID();
+            rq.AddPresContext(AssociationFactory.Instance.NewPresContext(pcid, UIDs.StorageCommitmentPushModel, new[] { UIDs.ImplicitVRLittleEndian }));
+            SCU.Open(Dcm.Connection(port), rq, out active, out assoc, out socket, null);
+            return pcid;
+        }
+
         [Fact]
         public void ClientGetsTheReportOnTheSameAssociation()
         {
@@ -124,12 +138,7 @@ namespace LansaNix.Tests
         [Fact]
         public void ReportGoesOnANewAssociationWhenTheRequesterLeft()
         {
-            AAssociateRQ rq = AssociationFactory.Instance.NewAAssociateRQ();
-            rq.CallingAET = "CLIENT";
-            rq.CalledAET = "SERVER";
-            int pcid = rq.NextPCID();
-            rq.AddPresContext(AssociationFactory.Instance.NewPresContext(pcid, UIDs.StorageCommitmentPushModel, new[] { UIDs.ImplicitVRLittleEndian }));
-            SCU.Open(Dcm.Connection(port), rq, out ActiveAssociation active, out Association assoc, out Socket socket, null);
+            int pcid = Open(out ActiveAssociation active, out Association assoc, out Socket socket);
             Command cmd = new Command().InitNActionRQ(assoc.NextMsgID(), UIDs.StorageCommitmentPushModel, UIDs.StorageCommitmentPushModel_InstanceUID, 1);
             Assert.Equal(0, active.Invoke(AssociationFactory.Instance.NewDimse(pcid, cmd, Request())).Get().Command.Status);
             SCU.Close(ref active, ref assoc, ref socket, true);
@@ -142,12 +151,7 @@ namespace LansaNix.Tests
         [Fact]
         public void WrongRequestsAreRefused()
         {
-            AAssociateRQ rq = AssociationFactory.Instance.NewAAssociateRQ();
-            rq.CallingAET = "CLIENT";
-            rq.CalledAET = "SERVER";
-            int pcid = rq.NextPCID();
-            rq.AddPresContext(AssociationFactory.Instance.NewPresContext(pcid, UIDs.StorageCommitmentPushModel, new[] { UIDs.ImplicitVRLittleEndian }));
-            SCU.Open(Dcm.Connection(port), rq, out ActiveAssociation active, out Association assoc, out Socket socket, null);
+            int pcid = Open(out ActiveAssociation active, out Association assoc, out Socket socket);
             try
             {
                 int Status(string iuid, int action, Dataset ds) => active.Invoke(AssociationFactory.Instance.NewDimse(pcid,
