@@ -46,8 +46,9 @@ namespace LansaNix.Tests
             string dumpFile = Path.Combine(folder, name + ".txt");
             File.WriteAllText(dumpFile, dump);
             string file = Path.Combine(folder, name);
-            string errors = Run("dump2dcm", options + " +l 4000000 \"" + dumpFile + "\" \"" + file + "\"");
-            if (!File.Exists(file)) throw new InvalidOperationException("dump2dcm: " + errors);
+            // dump2dcm exits 0 even when it writes nothing, so the file itself is checked.
+            Try("dump2dcm", options + " +l 4000000 \"" + dumpFile + "\" \"" + file + "\"", out string output);
+            if (!File.Exists(file)) throw new InvalidOperationException("dump2dcm: " + output);
             return file;
         }
 
