@@ -122,7 +122,8 @@ namespace LansaNix.Tests
                 "PresentationLUTinFilmSession = false\nImplicitOnly = false\n");
             Process scp = Process.Start(new ProcessStartInfo("dcmprscp", "-c \"" + config + "\" -p PRINTER") { UseShellExecute = false, WorkingDirectory = folder });
             open.Add(scp);
-            Thread.Sleep(1000);
+            for (int i = 0; i < 40 && Dcm.Try("echoscu", "-aec PRINTSCP 127.0.0.1 " + port, out string echo) != 0; i++)
+                Thread.Sleep(250);
 
             IDicomServiceStatus status = new PrintSCU().Print(Dcm.Connection(port, "PRINTSCP"), FilmSession());
             DimseNStatus print = Assert.IsType<DimseNStatus>(status);
