@@ -66,6 +66,7 @@ namespace RenbeBex.server {
             System.Net.IPAddress addr = ( ( System.Net.IPEndPoint ) ss.LocalEndPoint ).Address;
             int port = ( ( System.Net.IPEndPoint ) ss.LocalEndPoint ).Port;
             Logator.Info( "Stop Server listening at port " + port );
+            this.m_Stop = true;
 
             try {
                 ss.Close();
@@ -82,7 +83,6 @@ namespace RenbeBex.server {
             } catch ( System.IO.IOException err ) {
                 Logator.Info( err.Message, err );
             }
-            this.m_Stop = true;
             this.ss = null;
         }
 
@@ -160,6 +160,8 @@ namespace RenbeBex.server {
                             Logator.Error( inErr.Message, inErr );
                         }
                     }
+                } catch ( ObjectDisposedException ) when ( this.m_Stop ) {
+                    // Stop closed the listening socket before Accept was reached; the loop ends.
                 }
             }
         }

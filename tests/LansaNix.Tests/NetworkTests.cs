@@ -118,6 +118,46 @@ namespace LansaNix.Tests
             again.Stop();
         }
 
+        /// <summary>
+        /// A server whose accept loop records how it ended: the test host ignores what a pool
+        /// thread throws, where a program is ended by it.
+        /// </summary>
+        private class WatchedServer : RenbeBex.server.Server
+        {
+            public Exception Thrown;
+            public readonly System.Threading.ManualResetEvent Ended = new System.Threading.ManualResetEvent(false);
+
+            private class Closer : HandlerI
+            {
+                public void Handle(object s) => ((Socket)s).Close();
+                public bool IsSockedClosedByHandler() => true;
+            }
+
+            public WatchedServer() : base(new Closer()) { }
+
+            public override void Run(object listener)
+            {
+                try { base.Run(listener); }
+                catch (Exception e) { Thrown = e; }
+                Ended.Set();
+            }
+        }
+
+        [Fact]
+        public void StoppedServersEndTheirAcceptLoopAndRefuseConnections()
+        {
+            server.Stop();
+            for (int cycle = 0; cycle < 20; cycle++)
+            {
+                var fresh = new WatchedServer();
+                fresh.Start(new IPEndPoint(IPAddress.Loopback, port));
+                fresh.Stop();
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
+                Assert.True(fresh.Ended.WaitOne(5000));
+                Assert.Null(fresh.Thrown);
+            }
+        }
+
         [Fact]
         public void MppsCreateAndSetReachTheDataSource()
         {
