@@ -390,6 +390,7 @@ namespace RenbeBex.scu
 					Logator.Info("Association accepted to send Print-SCU");
 				}
 				getRSP = GetJobStatus(activeAssoc, sopInstanceUid);
+				SCU.Close(ref activeAssoc, ref assoc, ref socket, true);
 			}
 			return getRSP;
 		}

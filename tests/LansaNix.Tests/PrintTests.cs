@@ -163,9 +163,13 @@ namespace LansaNix.Tests
             string job = printer.Instances.Single(i => i.Value == PrintSCP.PrintJob).Key;
             DICOMConnection connection = Dcm.Connection(port, "PRINTSCP");
 
-            Dimse jobStatus = PrintSCU.GetJobStatus(connection, job);
-            Assert.Equal(0, jobStatus.Command.Status);
-            Assert.Equal("DONE", jobStatus.Dataset.GetString(0x21000020L));
+            // More calls than the printer's 4 connections: each must release its association.
+            for (int call = 0; call < 6; call++)
+            {
+                Dimse jobStatus = PrintSCU.GetJobStatus(connection, job);
+                Assert.Equal(0, jobStatus.Command.Status);
+                Assert.Equal("DONE", jobStatus.Dataset.GetString(0x21000020L));
+            }
             Assert.Equal("NORMAL", PrintSCU.GetPrinterStatus(connection).GetString(0x21100010L));
             Assert.Equal("EMPTY", PrintSCU.GetPrinterQueue(connection).GetString(0x21200010L));
             Assert.Equal("HIGH", PrintSCU.ManipulatePrinterQueue(connection, 1, "HIGH", job, "OWNER").GetString(0x20000020L));
