@@ -169,8 +169,8 @@ namespace RenbeBex
 						int i1 = (int)(interceptStep1 * value1 + intercept1);
 						int i2 = (int)(interceptStep2 * value2 + intercept2);
 
-						// Sum of the modified values (more precise)
-						sum5 += (i2 - i1);
+						// Sum of the absolute differences of the modified values (more precise)
+						sum5 += Math.Abs(i2 - i1);
 
 						if (lut1) { // Load the values using the slope and intercept (in this case we have
 									// more than one attribute thanks to lut1 flag
@@ -218,7 +218,7 @@ namespace RenbeBex
 							}
 
 							for (int i = 0; i < values1.Length; i++) {
-								sumValues3[i] += (values2[i] - values1[i]);
+								sumValues3[i] += Math.Abs(values2[i] - values1[i]);
 							}
 						}
 						pixLen -= copylen;

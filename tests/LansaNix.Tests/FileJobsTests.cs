@@ -124,7 +124,13 @@ namespace LansaNix.Tests
             Assert.Contains("(0010,0020) PatientID [ONLY-A]", report);
             Assert.Contains("In FILE 2 value is [Roe^Jane]", report);
             Assert.Contains("Stored Values (SV) have differences (Mean absolute difference: 2)", report);
+            Assert.Contains("Modality LUT Values (MV) have differences (Mean absolute difference: 2)", report);
             Assert.Contains("VOI LUT Values (VV)", report);
+            // The other way round the differences are as large.
+            DSDifference back = FFormat.CompareFiles(b, a);
+            Assert.Equal(2.0, back.RestMV);
+            Assert.Equal(d.RestVV, back.RestVV);
+            Assert.Contains("Modality LUT Values (MV) have differences (Mean absolute difference: 2)", back.ToString());
 
             Assert.Contains("NO DIFFERENCES FOUND", FFormat.CompareFiles(a, a).ToString());
         }
