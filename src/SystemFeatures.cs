@@ -62,8 +62,8 @@ namespace RenbeBex
                 Process p = new Process();
                 p.StartInfo.UseShellExecute = true;
                 p.StartInfo.CreateNoWindow = true;
-                p.StartInfo.FileName = "/sbin/ifconfig";
-                p.StartInfo.Arguments = "| grep eth0 | sed -r \"s/(.*)? ((([0-9A-F][0-9A-F]:)+)[0-9A-F][0-9A-F])(.*)/\\2/\" > " + FileTemp;
+                p.StartInfo.FileName = "/bin/sh";
+                p.StartInfo.Arguments = "-c \"/sbin/ifconfig eth0 | grep -i -E 'HWaddr|ether ' | sed -r 's/(.*)? ((([0-9A-Fa-f][0-9A-Fa-f]:)+)[0-9A-Fa-f][0-9A-Fa-f])(.*)/\\2/' > " + FileTemp + "\"";
                 p.Start();
                 // Get the program result
                 p.WaitForExit();

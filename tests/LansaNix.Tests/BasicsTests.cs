@@ -54,5 +54,12 @@ namespace LansaNix.Tests
             Assert.Equal(string.Format("LansaNix_{0}.{1}", v.Major, v.Minor), Implementation.VersionName);
             Assert.Equal("false", Implementation.BypassAlma);
         }
+
+        [Fact]
+        public void PhysicalAddressIsEth0sAddress()
+        {
+            string eth0 = File.ReadAllText("/sys/class/net/eth0/address").Trim().Replace(":", "");
+            Assert.Equal(Convert.ToUInt64(eth0, 16), new SystemFeatures().GetPhysicalAddress());
+        }
     }
 }
