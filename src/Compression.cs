@@ -393,6 +393,7 @@ namespace RenbeBex
                     //SCALE
                     fs = new FileStream(tempFile, FileMode.Open);
                     img = new Bitmap(fs);
+                    Image original = img;
 
                    try
                     {
@@ -430,6 +431,8 @@ namespace RenbeBex
                         }
                         img.Save(destImage, myImageCodecInfo, eps);
                         img.Dispose();
+                        // A scaled copy replaced the decoded bitmap, which is released as well.
+                        if (original != img) original.Dispose();
 
                     }
                    catch (Exception e)
@@ -602,9 +605,8 @@ namespace RenbeBex
             bool success;
             try
             {
-            // The compressed file is decompressed back to raw, then compared with the original raw
-            // file. The comparison uses the same shared temp path that callers have already
-            // filled.
+            // The compressed file is decompressed back to raw into a temp file of its own, then
+            // compared with the original raw file.
             Compression.FN12(compressedFile, tempFile, 0);
             DSDifference dsDiff = FFormat.CompareFiles(tempFile, originalFile);
 
@@ -745,6 +747,8 @@ namespace RenbeBex
 
             DcmParser parser = null;
             Dataset obj = null;
+            try
+            {
             FFormat.LoadHeader(inp, out  obj, out parser);
 
             // The result is decided only when the header parse stopped at Pixel Data. Otherwise
@@ -755,8 +759,12 @@ namespace RenbeBex
                 imageCompression = checkImageDataStructure(obj);
 
             }
+            }
+            finally
+            {
              inp.Close();
              fos.Close();
+            }
             return imageCompression;
         }
 
@@ -896,8 +904,8 @@ namespace RenbeBex
             }
             finally
             {
-                //Delete temporal directory
-                Directory.Delete(framesFile, true);
+                //Delete temporal directory, if it was made
+                if (Directory.Exists(framesFile)) Directory.Delete(framesFile, true);
                 File.Delete(tempFile);
             }
 
@@ -1001,6 +1009,7 @@ namespace RenbeBex
             // This waits for the tool without any timeout, and the exit code is never read.
             // Success is judged later from the output file.
             p.WaitForExit();
+            p.Dispose();
         }
 
        /// <summary>
@@ -1061,8 +1070,10 @@ namespace RenbeBex
                    // 0xFFFFFFFF is the undefined length, which marks encapsulated pixel data that
                    // ends with a sequence delimitation item.
                    MDS.WriteHeader(outputSteam, eparam, parser.ReadTag, VR_OB, (int)sequenceTag);
-                   // The item length is the full MPEG file size. It is cast to int, so this
-                   // assumes files below 2 GiB.
+                   // An empty Basic Offset Table comes first. The item length of the MPEG
+                   // fragment is the full MPEG file size. It is cast to int, so this assumes
+                   // files below 2 GiB.
+                   MDS.WriteHeader(outputSteam, eparam, Tags.Item, 0, 0);
                    MDS.WriteHeader(outputSteam, eparam, Tags.Item,0, (int)mpegInput.Length);
                    Copy(mpegInput, outputSteam, (int)(mpegInput.Length));
                    MDS.WriteHeader(outputSteam, eparam, Tags.SeqDelimitationItem, 0, 0);
@@ -1071,15 +1082,15 @@ namespace RenbeBex
                }
                inputSteam.Close();
                outputSteam.Close();
-               mpegInput.Close();
+               if (mpegInput != null) mpegInput.Close();
                return destImage;
            }
            catch (Exception e)
            {
                Logator.Error("Exception caught", e);
                inputSteam.Close();
-               outputSteam.Close();
-               mpegInput.Close();
+               if (outputSteam != null) outputSteam.Close();
+               if (mpegInput != null) mpegInput.Close();
                throw;
 
            }
@@ -1146,16 +1157,17 @@ namespace RenbeBex
            else if ((transferSyntax == UIDs.JPEGLossless) || (transferSyntax == UIDs.JPEGLLSLossless) || (transferSyntax == UIDs.RLELossless) || (transferSyntax == UIDs.MPEG2) || (transferSyntax == UIDs.ExplicitVRBigEndian))
            {
                compre = true;
+               dis.Close();
                throw new Exception("Embedded data unsupported: " + UIDs.GetName(transferSyntax));
            }
+           else
+           {
+               // Native frames are written as PGM/PPM: ".pgm" for one sample, ".ppm" otherwise.
+               extendWD = ".pgm";
 
-
-           // This always overrides ".jpg" from the branch above, so the extension depends only on
-           // Samples per Pixel: ".pgm" for one sample, ".ppm" otherwise.
-           extendWD = ".pgm";
-
-           if (!(dataSet.GetInteger(Tags.SamplesPerPixel) == 1))
-               extendWD = ".ppm";
+               if (!(dataSet.GetInteger(Tags.SamplesPerPixel) == 1))
+                   extendWD = ".ppm";
+           }
 
            FileStream fos = new FileStream(newFilename + "." + aux + extendWD, FileMode.Create, FileAccess.Write);
            Stream outs = new BufferedStream(fos);

@@ -49,7 +49,9 @@ namespace RenbeBex
                 if ((Directory.GetDirectories(cdFileSet).Length != 0) || (Directory.GetFiles(cdFileSet).Length != 0))
                 {
                     Logator.Info("Can't create DICOMDIR structure:: FileSet folder present with data");
-                    Directory.Delete(cdFileSet);
+                    // The earlier file set is removed with all it holds, and the folder made anew.
+                    Directory.Delete(cdFileSet, true);
+                    Directory.CreateDirectory(cdFileSet);
                 }
             }
             else
@@ -78,15 +80,13 @@ namespace RenbeBex
                 Dataset dicomdirDataset = DicomDIR.FileSetParsing(new DirectoryInfo(cdFileSet), jerarquicalFiles, file_setID);
 
                 //e.2) S'escriu l'arxiu i es calculen les longituds
-                FileStream file_stream = new FileInfo(dicomDirFile).OpenWrite();
                 DcmEncodeParam encodeParam = new DcmEncodeParam(ByteOrder.LITTLE_ENDIAN, true, false, false, true, false, false);
-                dicomdirDataset.WriteFile(file_stream, encodeParam);
-                file_stream.Close();
+                using (FileStream file_stream = new FileInfo(dicomDirFile).OpenWrite())
+                    dicomdirDataset.WriteFile(file_stream, encodeParam);
                 dicomdirDataset = DicomDIR.UpdateOffsets(dicomDirFile);
-                file_stream = new FileInfo(dicomDirFile).OpenWrite();
                 encodeParam = new DcmEncodeParam(ByteOrder.LITTLE_ENDIAN, true, false, false, true, false, false);
-                dicomdirDataset.WriteFile(file_stream, encodeParam);
-                file_stream.Close();
+                using (FileStream file_stream = new FileInfo(dicomDirFile).OpenWrite())
+                    dicomdirDataset.WriteFile(file_stream, encodeParam);
 
                 ok = true;
             }

@@ -141,7 +141,7 @@ namespace RenbeBex
 					}
 
 					double sum4 = 0d, sum5 = 0d;
-					double[] sumValues3 = null; // Sum for the VVs
+					double[] sumValues3 = new double[0]; // Sum for the VVs
 
 					while (pixLen > 0) {
 
@@ -210,8 +210,8 @@ namespace RenbeBex
 						if (values1.Length == values2.Length) {
 
 							// The sum array is sized from the first pixel whose window counts
-							// match. If the counts never match, sumValues3 stays null and the
-							// averaging below throws.
+							// match. If the counts never match, it stays empty and no window
+							// values are reported.
 							if (firstT) {
 								sumValues3 = new double[values1.Length];
 								firstT = false;
@@ -324,9 +324,8 @@ namespace RenbeBex
 			}
 			finally
 			{
-				// If the FileStream constructor throws, ins is still null here, and this Close
-				// raises a NullReferenceException that hides the original error.
-				ins.Close();
+				// If the FileStream constructor throws, ins is still null here.
+				if (ins != null) ins.Close();
 			}
 			return ds;
 		}
@@ -533,8 +532,10 @@ namespace RenbeBex
 			else cuid = null;
 			// Only the MPEG2 transfer syntax is accepted. A file without meta information is
 			// rejected as well.
-			if (cuid != UIDs.MPEG2)
+			if (cuid != UIDs.MPEG2) {
+				fin.Close();
 				throw new Exception("Embedded MPEG data expected or unknown transfer syntax");
+			}
 
 			FileStream fimg = new System.IO.FileStream(basefile + "." + z + ext, System.IO.FileMode.Create, FileAccess.Write);
 			img = new BufferedStream(fimg);
@@ -665,9 +666,10 @@ namespace RenbeBex
 			ds.WriteFile(outputStream, epxb);
 			// The value length is height * width * 3 bytes, for example 640x480 gives 921600.
 			// Pixels are then written row by row as interleaved R, G, B bytes, matching
-			// PlanarConfiguration 0. An odd product gives an odd length with no padding byte.
+			// PlanarConfiguration 0. An odd product is padded with one zero byte to an even length.
+			int pixelLength = (bImg.Height * bImg.Width)*3;
 			ds.WriteHeader(outputStream, epxb,
-				Tags.PixelData, VRs.OW, (bImg.Height * bImg.Width)*3);
+				Tags.PixelData, VRs.OW, pixelLength + pixelLength % 2);
 
 			for (int i = 0; i < bImg.Height; i++) {
 				for (int j = 0; j < bImg.Width; j++) {
@@ -676,6 +678,7 @@ namespace RenbeBex
 					outputStream.WriteByte(bImg.GetPixel(j,i).B);
 				}
 			}
+			if (pixelLength % 2 != 0) outputStream.WriteByte(0);
 			
 			bImg.Dispose();
 			outputStream.Close();
@@ -703,8 +706,8 @@ namespace RenbeBex
 			if (new FileInfo(mpgFile).Length == 0)
 				throw (new Exception("FFMPEG doesn't succeeded due to encoding troubles"));
 
-			// Frame Increment Pointer is set to the Frame Time tag, written as text.
-			pDsNewAttributes.PutST(Tags.FrameIncrementPointer, "(0018,1063)");
+			// Frame Increment Pointer is set to the Frame Time tag, as an attribute tag (AT).
+			pDsNewAttributes.PutXX(Tags.FrameIncrementPointer, VRs.AT, "(0018,1063)");
 			Dataset ds = Compression.CreateChangesDs(pDsNewAttributes);
 
 			// Creation of the streams...
@@ -731,9 +734,9 @@ namespace RenbeBex
 
 				// Declaring the DICOM <DSet>			
 				DcmObjectFactory of = DcmObjectFactory.Instance;
-				ds.FileMetaInfo = of.NewFileMetaInfo(UIDs.MPEG2,
+				ds.FileMetaInfo = of.NewFileMetaInfo(UIDs.SecondaryCaptureImageStorage,
 					pDsNewAttributes.GetString(Tags.SOPInstanceUID), UIDs.MPEG2);
-				ds.PutUI(Tags.SOPClassUID, UIDs.MPEG2);
+				ds.PutUI(Tags.SOPClassUID, UIDs.SecondaryCaptureImageStorage);
 				ds.PutXX(Tags.Modality, "SC");
 				
 				if (pDsNewAttributes != null || pDsNewAttributes.Size != 0) {
@@ -751,6 +754,8 @@ namespace RenbeBex
 				uint length = 0xFFFFFFFF; // for Fragments!
 				ds.WriteHeader(outputStream, op, Tags.PixelData, VRs.OB,
 					(int)length);
+				// An empty Basic Offset Table comes first, then the MPEG stream as one fragment.
+				ds.WriteHeader(outputStream, op, Tags.Item, 0, 0);
 				ds.WriteHeader(outputStream, op, Tags.Item, 0, (int)inputStream.Length);
 				// The item length is the raw file length with no padding, so an odd-sized MPEG
 				// produces an odd item length.
@@ -769,8 +774,8 @@ namespace RenbeBex
 			catch (Exception e)
 			{
 				Logator.Error("Exception caught", e);
-				outputStream.Close();
-				inputStream.Close();
+				if (outputStream != null) outputStream.Close();
+				if (inputStream != null) inputStream.Close();
 				throw;
 			}
 			finally
@@ -982,9 +987,8 @@ namespace RenbeBex
 				// Create destination Path if it doesn't exists yet
 				String dirName = Path.GetDirectoryName(pStrDestFileName);
 				// The destination directory is created if it does not exist. A file name with no
-				// directory part gives an empty dirName, and Directory.CreateDirectory rejects it,
-				// which is reported as a failure.
-				if (!Directory.Exists(dirName)) {
+				// directory part gives an empty dirName: the file goes to the current directory.
+				if (dirName != "" && !Directory.Exists(dirName)) {
 					DirectoryInfo dirInfo = Directory.CreateDirectory(dirName);
 					Logator.Info(string.Format("Directory was created successfully: {0}", 
 						dirInfo.ToString()));

@@ -153,6 +153,7 @@ namespace LansaNix.Tests
             Assert.Contains("=MPEG2MainProfile@MainLevel", dump);
             Assert.Contains("(0028,0004) CS [YBR_PARTIAL_420]", dump);
             Assert.Contains("(0018,0040) US 25", dump);
+            Assert.Matches(EmptyOffsetTable, dump);
 
             string[] mpegs = FFormat.Dcm2Mpeg(new FileInfo(Out("cine-mpeg.dcm")), Out("mpg"));
             Assert.Single(mpegs);
@@ -163,7 +164,17 @@ namespace LansaNix.Tests
             Assert.Equal(new byte[] { 0, 0, 1, 0xB3 }, File.ReadAllBytes(Out("cine.mpg")).Take(4).ToArray());
 
             Assert.Throws<Exception>(() => Compression.MPEG(Image("nopointer.dcm", 8, 3, 2), Out("x.dcm"), true));
+
+            // JPEG Baseline frames go to ffmpeg as JPEG files.
+            Dcm.Run("dcmcjpeg", "+eb \"" + cine + "\" \"" + Out("cine-jpeg.dcm") + "\"");
+            Compression.MPEG(Out("cine-jpeg.dcm"), Out("jpeg-mpeg.dcm"), true);
+            Assert.Contains("=MPEG2MainProfile@MainLevel", Dcm.Dump(Out("jpeg-mpeg.dcm")));
         }
+
+        /// <summary>
+        /// Encapsulated pixel data whose first item, the Basic Offset Table, is empty.
+        /// </summary>
+        private const string EmptyOffsetTable = @"PixelData\s+\(fffe,e000\) pi \(no value available\) +#\s+0, 1 Item";
 
         [Fact]
         public void DicomizeVideoStoresAnMpeg2File()
@@ -178,6 +189,10 @@ namespace LansaNix.Tests
             Assert.Contains("=MPEG2MainProfile@MainLevel", dump);
             Assert.Contains("(0008,0018) UI [1.2.3.55]", dump);
             Assert.Contains("(0018,1063) DS [40]", dump);
+            Assert.Contains("(0002,0002) UI =SecondaryCaptureImageStorage", dump);
+            Assert.Contains("(0008,0016) UI =SecondaryCaptureImageStorage", dump);
+            Assert.Contains("(0028,0009) AT (0018,1063)", dump);
+            Assert.Matches(EmptyOffsetTable, dump);
         }
     }
 }

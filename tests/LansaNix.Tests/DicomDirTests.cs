@@ -62,6 +62,11 @@ namespace LansaNix.Tests
             Assert.Equal(10, names.Length);
             Assert.All(names, n => Assert.Matches("^[A-Z0-9_]{1,8}$", Path.GetFileName(n)));
 
+            // A new run into the same folder replaces the file set of the earlier one.
+            File.Delete(dicomdir);
+            Assert.True(DicomDIR.CreateDicomDIR(files.Take(1).ToArray(), dicomdir, cd, "TESTSET"));
+            Assert.Equal(4, Directory.GetFileSystemEntries(Path.Combine(cd, "FILESET"), "*", SearchOption.AllDirectories).Length);
+
             string other = Path.Combine(folder, "other");
             Directory.CreateDirectory(other);
             File.WriteAllText(Path.Combine(other, "DICOMDIR"), "");

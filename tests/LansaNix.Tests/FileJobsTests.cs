@@ -133,6 +133,10 @@ namespace LansaNix.Tests
             Assert.Contains("Modality LUT Values (MV) have differences (Mean absolute difference: 2)", back.ToString());
 
             Assert.Contains("NO DIFFERENCES FOUND", FFormat.CompareFiles(a, a).ToString());
+            // With one window against two no window values are compared.
+            DSDifference twoWindows = FFormat.CompareFiles(a, Dcm.Make(folder, "c.dcm", Dcm.Image16.Replace("(0028,0002) US 1\n", "(0028,0002) US 1\n(0028,1050) DS [100\\300]\n(0028,1051) DS [200\\400]\n")));
+            Assert.Empty(twoWindows.RestVV);
+            Assert.Equal(0.0, twoWindows.RestSV);
         }
 
         [Fact]
@@ -157,7 +161,8 @@ namespace LansaNix.Tests
             Assert.Contains("(0028,0004) CS [RGB]", dump);
             Assert.Contains("(0028,0010) US 3", dump);
             Assert.Contains("(0028,0011) US 5", dump);
-            Assert.Contains("#  45, 1 PixelData", dump);
+            // 5x3 RGB gives 45 bytes, padded to an even length.
+            Assert.Contains("#  46, 1 PixelData", dump);
             using (Stream ins = new BufferedStream(File.OpenRead(dcm)))
             {
                 FFormat.LoadHeader(ins, out Dataset ds, out DcmParser parser);
