@@ -116,7 +116,7 @@ namespace RenbeBex
         }
 
         /// <summary>
-        /// The same as Info(string, Exception), but every line is written at Info level, not Debug.
+        /// The same as Info(string, Exception), but every line is written at Debug level.
         /// </summary>
         public static void Debug(string message, Exception exception)
         {
@@ -124,7 +124,7 @@ namespace RenbeBex
                 throw new InvalidOperationException("Call Logator.InitializeQualaroLog() before you log");
 
             if (exception == null) throw new ArgumentNullException("exception");
-            qualaroLog.AddLine(Log.LogKind.Info, message + Console.Out.NewLine + exception.Message + Console.Out.NewLine + exception.StackTrace, GetCallingProcedureName());
+            qualaroLog.AddLine(Log.LogKind.Debug, message + Console.Out.NewLine + exception.Message + Console.Out.NewLine + exception.StackTrace, GetCallingProcedureName());
 
             while (exception.InnerException != null)
             {
@@ -133,16 +133,16 @@ namespace RenbeBex
                 if (exception is SocketException)
                 {
                     SocketException socketException = exception as SocketException;
-                    qualaroLog.AddLine(Log.LogKind.Info, "INNER EXCEPTION:" + Console.Out.NewLine + " Exception type: " + socketException.GetType().ToString() + Console.Out.NewLine + " Exception error code: " + socketException.ErrorCode + exception.Message + Console.Out.NewLine + exception.StackTrace, GetCallingProcedureName());
+                    qualaroLog.AddLine(Log.LogKind.Debug, "INNER EXCEPTION:" + Console.Out.NewLine + " Exception type: " + socketException.GetType().ToString() + Console.Out.NewLine + " Exception error code: " + socketException.ErrorCode + exception.Message + Console.Out.NewLine + exception.StackTrace, GetCallingProcedureName());
                 }
                 else
-                    qualaroLog.AddLine(Log.LogKind.Info, "INNER EXCEPTION:" + exception.Message + Console.Out.NewLine + exception.StackTrace, GetCallingProcedureName());
+                    qualaroLog.AddLine(Log.LogKind.Debug, "INNER EXCEPTION:" + exception.Message + Console.Out.NewLine + exception.StackTrace, GetCallingProcedureName());
             }
         }
 
         /// <summary>
         /// The outer exception and non-socket inner exceptions are written at Warn. SocketException
-        /// inner entries are always written at Info in this and every other overload.
+        /// inner entries are written at Info, as in the Info and Error overloads.
         /// </summary>
         public static void Warning(string message, Exception exception)
         {

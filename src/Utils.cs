@@ -75,11 +75,14 @@ namespace RenbeBex{
         throw;
       }
       
-      // Output is read before WaitForExit so the tool is not left blocked on a full pipe.
+      // Both outputs are read before WaitForExit, standard error alongside standard output, so
+      // the tool is not left blocked on either full pipe.
+      var errorsRead = process.StandardError.ReadToEndAsync();
       string info = process.StandardOutput.ReadToEnd();
-      string errors = process.StandardError.ReadToEnd();
+      string errors = errorsRead.Result;
 
       process.WaitForExit();
+      process.Dispose();
 
       if(info.Length != 0){
         Logator.Info("Standard output in " + commandName + ": " + info);

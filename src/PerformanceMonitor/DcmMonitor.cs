@@ -68,7 +68,8 @@ namespace RenbeBex.PerformanceMonitor
 	/// <summary>
 	/// Builds the name table, replaces any existing category with a new one that has all eighteen
 	/// counters, and opens a writable handle for each counter. It must run only once, because a
-	/// second run would add duplicate keys to counterNames and throw.
+	/// second run would add duplicate keys to counterNames and throw; Event clears what a failed
+	/// run left, so the next event runs it again.
 	/// </summary>
 	private static void Initialize()
 			{	
@@ -178,7 +179,17 @@ namespace RenbeBex.PerformanceMonitor
                 {
                     if(applicationName == null)
  					{
- 						Initialize();
+ 						try
+ 						{
+ 							Initialize();
+ 						}
+ 						catch
+ 						{
+ 							applicationName = null;
+ 							counterNames.Clear();
+ 							counters.Clear();
+ 							throw;
+ 						}
  					}
 
                     ((PerformanceCounter)counters[counterId]).Increment();

@@ -48,12 +48,14 @@ namespace RenbeBex.util
                 FileInfo f = new FileInfo(fileName);
                 StreamReader tf = f.OpenText();
 
-                settingsDocument = new XmlDocument();
+                XmlDocument document = new XmlDocument();
                 // No external DTD or entity references are fetched while the XML is loaded.
-                settingsDocument.XmlResolver = null;
+                document.XmlResolver = null;
                 string strResult = tf.ReadToEnd();
                 tf.Close();
-                settingsDocument.LoadXml(strResult);
+                document.LoadXml(strResult);
+                // Kept only once it has loaded, so a malformed file fails again on the next call.
+                settingsDocument = document;
 
                 // debug
                 Logator.Info(string.Format("Settings read:\n{0}", strResult));
@@ -130,7 +132,9 @@ namespace RenbeBex.util
         {
             object res = null;
 
-            Random rnd = new Random();
+            // Seeded from a new GUID, not the clock, so two calls in quick succession get
+            // different names.
+            Random rnd = new Random(Guid.NewGuid().GetHashCode());
 
             if ((fileExists) && (settingsDocument == null))
             {
@@ -185,9 +189,9 @@ namespace RenbeBex.util
 
                             } while ((File.Exists(res as string)) && (nFiles < maxFiles));
 
-                            // In some unlikely event the number of attempts
-                            // reaches the maximum
-                            if (nFiles == maxFiles)
+                            // In some unlikely event every attempt
+                            // up to the maximum found a file
+                            if (File.Exists(res as string))
                             {
                                 // Derives from ConfigurationErrorsException, so handlers for
                                 // configuration errors also catch it.

@@ -56,6 +56,15 @@ namespace LansaNix.Tests
         }
 
         [Fact]
+        public void ExeCommandReadsAToolThatFillsStandardErrorFirst()
+        {
+            Logator.InitializeQualaroLog(Path.GetTempPath(), "lansanix-tests", "tools.log", true);
+            // 200000 bytes on standard error, more than its pipe holds, then a line on standard output.
+            var run = System.Threading.Tasks.Task.Run(() => Utils.ExeCommand("/bin/sh", "-c \"yes x | head -c 200000 >&2; echo done\""));
+            Assert.True(run.Wait(30000));
+        }
+
+        [Fact]
         public void PhysicalAddressIsEth0sAddress()
         {
             string eth0 = File.ReadAllText("/sys/class/net/eth0/address").Trim().Replace(":", "");
