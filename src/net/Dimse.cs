@@ -65,11 +65,15 @@ namespace RenbeBex.net {
 						throw new InvalidOperationException("Transfer Sytanx UID not expected to be null");
 					}
 					// The first read decodes and closes the stream. Later reads return the cached
-					// dataset, and DataAsStream then returns null.
-					this.ds = new Dataset();
-					ds.ReadDataset(m_ins, DcmDecodeParam.ValueOf(tsUID), 0);
-					m_ins.Close();
+					// dataset, and DataAsStream then returns null. A failed decode caches nothing.
+					Dataset decoded = new Dataset();
+					try {
+						decoded.ReadDataset(m_ins, DcmDecodeParam.ValueOf(tsUID), 0);
+					} finally {
+						m_ins.Close();
+					}
 					this.m_ins = null;
+					this.ds = decoded;
 					return ds;
 				}
 			}

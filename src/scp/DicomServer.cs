@@ -42,17 +42,17 @@ namespace RenbeBex.scp
 			if(xmlAcceptorPolicy == null)
 				throw new ArgumentNullException("xmlAcceptorPolicy");
 
+			if ( server != null )
+			{
+				throw new InvalidOperationException("Service started already");
+			}
+
 			this.availableConnections = maxConnections;
 			this.maxConnections = maxConnections;
 			this.rejectedConnections = 0;
 
 			AcceptorPolicy policy = null;
 			policy = new AcceptorPolicy(xmlAcceptorPolicy);
-
-			if ( server != null )
-			{
-				throw new InvalidOperationException("Service started already");
-			}
 			// Every abstract syntax in the policy is bound to this.service, so a subclass must set
 			// service before Start is called.
 			foreach( RenbeBex.net.PresContext p in policy.ListPresContext() )
@@ -68,6 +68,7 @@ namespace RenbeBex.scp
 		{
 			if ( server != null ) {
 				server.Stop();
+				server = null;
 			}
 		}
 

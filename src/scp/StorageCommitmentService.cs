@@ -69,7 +69,7 @@ namespace RenbeBex.scp {
                 int iStatus = commitQuery.Commit(aAssoc.Association.CallingAET, rq.Dataset, out conn, out result);
                 if (iStatus != 0) { // Aquí solamente si hay fallo
                     // A status outside 0..65535 makes Convert.ToUInt16 throw, which the catch
-                    // below only logs.
+                    // below answers as a processing failure.
                     rspCmd.PutUS(Tags.Status,  Convert.ToUInt16(iStatus));
                 }
                 else {
@@ -95,8 +95,9 @@ namespace RenbeBex.scp {
                 }
             }
             catch (Exception e) {
-                // Logged without rethrowing, so the method still returns normally.
+                // Logged, then answered with status 0110 (processing failure), so no report follows.
                 Logator.Error(e.Message, e);                
+                throw new DcmServiceException(0x0110, e);
             }
             return null; // Unused. Must be null
         }
@@ -153,6 +154,8 @@ namespace RenbeBex.scp {
 
         protected override void DoAfterRsp(ActiveAssociation activeAssoc, Dimse rsp)
         {
+            // Only a successful N-ACTION stored the data its report is built from.
+            if (rsp.Command.Status != Status.Success) return;
             // planifica la llamada para sendNEventReport
             NEventReportArgs args = new NEventReportArgs(activeAssoc, rsp.Command.MessageIDToBeingRespondedTo);
             // Queued so DoAfterRsp returns at once; the report is sent later on a pool thread,

@@ -78,6 +78,10 @@ namespace RenbeBex.scu
                 if (aassoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
                 {
                     Logator.Fatal("Association rejected to send N-CREATE");
+                    // No N-CREATE goes out on a refused context: no response, as when the
+                    // association is refused.
+                    SCU.Close(ref aassoc, ref assoc, ref s, true);
+                    return null;
                 }
                 else
                     Logator.Info("Association accepted to send N-CREATE");
@@ -119,8 +123,8 @@ namespace RenbeBex.scu
 				// Send Release Request and close the Association
                 SCU.Close(ref aassoc, ref assoc, ref s, true);                
             }
-            // The result is null when no association was accepted, and otherwise it is the
-            // N-CREATE response.
+            // The result is null when no association or no context was accepted, and otherwise
+            // it is the N-CREATE response.
             return dimseRsp;
         }
 

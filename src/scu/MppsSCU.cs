@@ -43,13 +43,15 @@ namespace RenbeBex.scu {
             ActiveAssociation active;
             Association assoc;
             Socket s;
-            // rspDimse stays null unless SCU.Open returns an AcseStatus with ErrorCode 2. Callers
-            // must treat null as no response received.
+            // rspDimse stays null unless SCU.Open returns an AcseStatus with ErrorCode 2 and the
+            // context is accepted. Callers must treat null as no response received.
             IDicomServiceStatus status = SCU.Open(connection, assocRQ, out active, out assoc, out s, null);
             if ((status is AcseStatus) &&
                     (((AcseStatus)status).ErrorCode == 2)) {
                 if (active.Association.GetAcceptedTransferSyntaxUID(pcid) == null) {
                     Logator.Fatal("Association rejected to send N-CREATE");
+                    SCU.Close(ref active, ref assoc, ref s, true);
+                    return null;
                 } else {
                     Logator.Info("Association accepted to send N-CREATE");
                 }
@@ -118,12 +120,15 @@ namespace RenbeBex.scu {
 			ActiveAssociation active;
             Association assoc;
             Socket s;
-            // rspDimse stays null unless SCU.Open returns an AcseStatus with ErrorCode 2.
+            // rspDimse stays null unless SCU.Open returns an AcseStatus with ErrorCode 2 and the
+            // context is accepted.
             IDicomServiceStatus status = SCU.Open(connection, assocRQ, out active, out assoc, out s, null);
             if ((status is AcseStatus) &&
                     (((AcseStatus)status).ErrorCode == 2)) {
                 if (active.Association.GetAcceptedTransferSyntaxUID(pcid) == null) {
                     Logator.Fatal("Association rejected to send N-SET");
+                    SCU.Close(ref active, ref assoc, ref s, true);
+                    return null;
                 } else {
                     Logator.Info("Association accepted to send N-SET");
                 }

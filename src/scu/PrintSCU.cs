@@ -88,6 +88,8 @@ namespace RenbeBex.scu
 			if ((object)pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			
 			Logator.Info("SOPClassUID " + pSOPClassUID.ToString());
+			// A DONE or FAILURE event of an earlier job does not end this one.
+			endPrinting = false;
 
 			Association assoc;
 			ActiveAssociation activeAssoc;
@@ -116,12 +118,14 @@ namespace RenbeBex.scu
 			if ((object)status is AcseStatus && ((AcseStatus) status).ErrorCode == 2)
 			{
 			    // The print steps use the presentation context accepted for the meta class, not
-			    // the one originally proposed.
-			    pcid = activeAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			    // the one originally proposed; none is accepted when the printer refused it.
+			    PresContext metaContext = activeAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2");
+			    pcid = metaContext == null ? -1 : metaContext.pcid();
                 					
-				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
+				if (metaContext == null || activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
 					Logator.Fatal("Association rejected to send Print-SCU");
+					SCU.Close(ref activeAssoc, ref assoc, ref socket, true);
 					return new AcseStatus(1, "Association rejected to send Print-SCU. Presentations context haven't been accepted");
 				}
 				
@@ -378,12 +382,15 @@ namespace RenbeBex.scu
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
 			if ((object)status is AcseStatus && ((AcseStatus) status).ErrorCode == 2)
 			{
-				pcid = activeAssoc.Association.GetAcceptedPresContext(
-			    "1.2.840.10008.5.1.1.14", "1.2.840.10008.1.2").pcid();
+				PresContext jobContext = activeAssoc.Association.GetAcceptedPresContext(
+			    "1.2.840.10008.5.1.1.14", "1.2.840.10008.1.2");
+				pcid = jobContext == null ? -1 : jobContext.pcid();
                 			
-				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
+				if (jobContext == null || activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
 					Logator.Fatal("Association rejected to send Print-SCU");
+					SCU.Close(ref activeAssoc, ref assoc, ref socket, true);
+					return null;
 				}
 				else
 				{
@@ -583,12 +590,12 @@ namespace RenbeBex.scu
 				dataset.PutXX(553648144L, printJobId);
 				dataset.PutXX(553648480L, ownerId);
 				// Event type 1 requires a priority, and only HIGH, MED and LOW are accepted. The
-				// checks run after the association is open, so a bad argument throws before the
-				// association is closed.
-				if (eventType == 1 && prioritize == null) throw new ArgumentNullException("prioritize");
+				// checks run after the association is open, so it is closed before a bad argument
+				// throws.
+				if (eventType == 1 && prioritize == null) { SCU.Close(ref activeAssoc, ref assoc, ref socket, true); throw new ArgumentNullException("prioritize"); }
 				if (prioritize != null)
 				{
-					if ((prioritize != "HIGH") && (prioritize != "LOW") && (prioritize != "MED")) throw new ArgumentOutOfRangeException("prioritize");
+					if ((prioritize != "HIGH") && (prioritize != "LOW") && (prioritize != "MED")) { SCU.Close(ref activeAssoc, ref assoc, ref socket, true); throw new ArgumentOutOfRangeException("prioritize"); }
 					dataset.PutXX(536870944L, prioritize);
 				}
 				actionRQ.InitNActionRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.26", "1.2.840.10008.5.1.1.25", eventType);
@@ -674,9 +681,9 @@ namespace RenbeBex.scu
 			FutureRSP future = new FutureRSP();
 			Command ncreateRQ = dof.NewCommand();
 			ncreateRQ.InitNCreateRQ(activeAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.23", presentationLut.SopInstanceUid);
-			// The LUT is created through the grayscale meta class context, so this call requires
-			// that context to have been accepted.
-			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.9", "1.2.840.10008.1.2").pcid();
+			// The LUT is created through the Presentation LUT context, so this call requires that
+			// context to have been accepted.
+			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.23", "1.2.840.10008.1.2").pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ncreateRQ, presentationLut.PresentationLutAttributes);
 			future = activeAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -849,15 +856,17 @@ namespace RenbeBex.scu
 			if(rq.Command.AffectedSOPClassUID == "1.2.840.10008.5.1.1.14")
 			{
 				string executionStatusInfo = rq.Dataset.GetString(553648176L);
-				// Only DONE and FAILURE end the wait. Any other execution status is just logged.
-				if (executionStatusInfo == "DONE" || (executionStatusInfo == "FAILURE"))
+				// Only the Done (3) and Failure (4) events end the wait. Pending (1) and Printing
+				// (2) are just logged.
+				int jobEventTypeId = rq.Command.GetInt(4098L, 1);
+				if (jobEventTypeId == 3 || jobEventTypeId == 4)
 				{
 					endPrinting = true;
-					if(executionStatusInfo == "DONE")
+					if(jobEventTypeId == 3)
 					{
 					    Logator.Info("Can print the job");
 					}
-					else if(executionStatusInfo == "FAILURE")
+					else
 					{
 					    Logator.Info("Can't print the job");
 					}

@@ -58,12 +58,14 @@ namespace RenbeBex.scu
       // Only this status leads to the N-ACTION; any other status from Open is returned as it is.
       if ((status is AcseStatus) && (((AcseStatus)status).ErrorCode == 2))
       {
-        int pc = activeAssoc.Association.GetAcceptedPresContext(
-        UIDs.StorageCommitmentPushModel, UIDs.ImplicitVRLittleEndian).pcid();
+        // The context proposed as pcid1 is looked up: no accepted transfer syntax when refused.
+        int pc = pcid1;
 
         if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pc) == null)
         {
            Logator.Fatal("Association rejected to send Storage-Commitment");
+           SCU.Close(ref activeAssoc, ref a, ref s, true);
+           return new InternalStatus("Storage Commitment presentation context not accepted by " + connection.remoteAET);
         }
         else
         {
@@ -72,19 +74,24 @@ namespace RenbeBex.scu
 
         try
         {
+          // A report of an earlier call is not this call's result.
+          nEventReportRq = null;
           Dimse nActionRsp = nActionRQ(activeAssoc, data);
           if (nActionRsp.Command.Status != Status.Success)
 	        {
             throw new DimseNException(new DimseNStatus(nActionRsp));
           }
 
-          // Released by DoAfterRsp or by the timeout; on timeout nEventReportRq keeps whatever
-          // value it already held.
+          // Released by DoAfterRsp or by the timeout. A report that came before this thread got
+          // here is taken without waiting; none by the timeout gives an internal status.
           lock(m_mutex)
           {
-              System.Threading.Monitor.Wait(m_mutex, waitNEventReportTimeout);
+              if (nEventReportRq == null)
+                  System.Threading.Monitor.Wait(m_mutex, waitNEventReportTimeout);
           }
-          status = new DimseNStatus(nEventReportRq);
+          status = nEventReportRq == null
+              ? (IDicomServiceStatus)new InternalStatus("No N-EVENT-REPORT within " + waitNEventReportTimeout + " ms")
+              : new DimseNStatus(nEventReportRq);
         }
         catch (DimseNException e)
         {

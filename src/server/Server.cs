@@ -44,6 +44,7 @@ namespace RenbeBex.server {
 
         public virtual void Start( IPEndPoint endPoint ) {
             CheckNotRunning();
+            this.m_Stop = false;
             ss = new System.Net.Sockets.Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
             // Lingering is off, so Close does not block waiting for unsent data.
             LingerOption opt = new LingerOption( false, 0 );
@@ -89,7 +90,9 @@ namespace RenbeBex.server {
         public virtual void Run( object tcpListener ) {
             if( tcpListener == null ) return;
             System.Net.Sockets.Socket newSS = null;
-            while( !this.m_Stop ) {
+            // A loop ends on Stop, or when its listening socket is no longer the server's one (the
+            // server was stopped and started again before this loop saw the flag).
+            while( !this.m_Stop && tcpListener == this.ss ) {
                 try {
                     newSS = null;
                     Logator.Debug( "BEFORE tcpClient = ((Socket)tcpListener).Accept();" );
@@ -160,7 +163,7 @@ namespace RenbeBex.server {
                             Logator.Error( inErr.Message, inErr );
                         }
                     }
-                } catch ( ObjectDisposedException ) when ( this.m_Stop ) {
+                } catch ( ObjectDisposedException ) when ( this.m_Stop || tcpListener != this.ss ) {
                     // Stop closed the listening socket before Accept was reached; the loop ends.
                 }
             }

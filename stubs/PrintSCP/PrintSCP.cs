@@ -145,9 +145,19 @@ namespace PrintStandIn
                 if (pc == null) return;
                 ThreadPool.QueueUserWorkItem(state =>
                 {
+                    // The job takes a moment to print.
+                    Thread.Sleep(300);
+                    lock (printer.Instances) printer.Log.Add("event " + job.GetString(0x00081155L));
                     Dataset report = JobStatus("DONE");
                     Command cmd = new Command().InitNEventReportRQ(assoc.Association.NextMsgID(), PrintJob, job.GetString(0x00081155L), 3);
-                    assoc.Invoke(AssociationFactory.Instance.NewDimse(pc.pcid(), cmd, report)).Get();
+                    try
+                    {
+                        assoc.Invoke(AssociationFactory.Instance.NewDimse(pc.pcid(), cmd, report)).Get();
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        // The requester released its association before the job was done.
+                    }
                 });
             }
 
@@ -155,7 +165,7 @@ namespace PrintStandIn
             {
                 Dataset ds = new Dataset();
                 ds.PutCS(0x21000020L, status);
-                ds.PutCS(0x21000030L, status);
+                ds.PutCS(0x21000030L, "NORMAL");
                 ds.PutSH(0x21100030L, "STANDIN");
                 return ds;
             }

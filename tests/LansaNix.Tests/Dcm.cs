@@ -86,6 +86,16 @@ namespace LansaNix.Tests
             return policy;
         }
 
+        /// <summary>
+        /// An acceptor policy with Verification alone, for servers that refuse every other context.
+        /// </summary>
+        public static System.Xml.XmlDocument EchoOnlyPolicy()
+        {
+            var policy = new System.Xml.XmlDocument();
+            policy.LoadXml("<AcceptorPolicy><PresContext AbstractSyntax=\"1.2.840.10008.1.1\"><TransferSyntax>1.2.840.10008.1.2</TransferSyntax></PresContext></AcceptorPolicy>");
+            return policy;
+        }
+
         public static LansaNix.DICOMConnection Connection(int port, string called = "SERVER")
         {
             return new LansaNix.DICOMConnection { localAET = "CLIENT", remoteAET = called, remoteEP = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, port) };

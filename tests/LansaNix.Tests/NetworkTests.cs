@@ -135,6 +135,20 @@ namespace LansaNix.Tests
 
             public WatchedServer() : base(new Closer()) { }
 
+            /// <summary>
+            /// Whether a connection to port is accepted and handed to the handler, which closes it.
+            /// </summary>
+            public static bool Serves(int port)
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    client.ReceiveTimeout = 5000;
+                    try { return client.GetStream().Read(new byte[1], 0, 1) == 0; }
+                    catch (IOException) { return false; }
+                }
+            }
+
             public override void Run(object listener)
             {
                 try { base.Run(listener); }
@@ -155,6 +169,38 @@ namespace LansaNix.Tests
                 Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
                 Assert.True(fresh.Ended.WaitOne(5000));
                 Assert.Null(fresh.Thrown);
+            }
+
+            // The same server started again serves again.
+            var same = new WatchedServer();
+            for (int cycle = 0; cycle < 20; cycle++)
+            {
+                same.Start(new IPEndPoint(IPAddress.Loopback, port));
+                Assert.True(WatchedServer.Serves(port));
+                same.Stop();
+            }
+            Assert.Null(same.Thrown);
+        }
+
+        [Fact]
+        public void ClientsGiveUpWhenTheirContextIsRefused()
+        {
+            server.Stop();
+            var echoOnly = new MppsServer(source);
+            echoOnly.Start(new IPEndPoint(IPAddress.Loopback, port), 1, Dcm.EchoOnlyPolicy());
+            try
+            {
+                Assert.Null(IanSCU.Create(Dcm.Connection(port), new Study { StudyInstanceUID = "1.2.5" }, "1.2.5.99"));
+                Assert.Null(MppsSCU.Create(Dcm.Connection(port), new Dataset(), "1.2.3.79"));
+                Assert.Null(MppsSCU.Set(Dcm.Connection(port), new Dataset(), "1.2.3.79"));
+                Assert.IsType<InternalStatus>(new StorageCommitmentClient().StorageCommitment(Dcm.Connection(port), new Dataset()));
+                // Each released its association: the server's one connection is free again.
+                Assert.Equal(0, Dcm.Try("echoscu", "-aec SERVER 127.0.0.1 " + port, out string output));
+                Assert.Empty(source.Calls);
+            }
+            finally
+            {
+                echoOnly.Stop();
             }
         }
 

@@ -141,18 +141,43 @@ namespace LansaNix.Tests
             PrintSCU scu = new PrintSCU();
             typeof(PrintSCU).GetField("trackingServiceOption", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scu, tracking);
             FieldInfo endPrinting = typeof(PrintSCU).GetField("endPrinting", BindingFlags.NonPublic | BindingFlags.Static);
-            endPrinting.SetValue(null, false);
+            // As an earlier finished job leaves it.
+            endPrinting.SetValue(null, true);
             IDicomServiceStatus status = scu.Print(Dcm.Connection(port, "PRINTSCP"), FilmSession(), PrintSCP.GrayscaleMeta);
 
             Assert.Equal(0, ((DimseNStatus)status).Dimse.Command.Status);
-            if (tracking == "PrintJob.NEventReport") Assert.True((bool)endPrinting.GetValue(null));
+            if (tracking == "PrintJob.NEventReport")
+            {
+                Assert.True((bool)endPrinting.GetValue(null));
+                // The boxes are deleted once the printer reported this job done.
+                Assert.InRange(printer.Log.FindIndex(l => l.StartsWith("event ")), 0, printer.Log.IndexOf("delete 1.2.6.3"));
+            }
             Assert.Equal(2, printer.Log.Count(l => l.StartsWith("set ") && l.EndsWith(" 1")));
             Assert.Contains("delete 1.2.6.3", printer.Log);
-            Assert.Equal("delete 1.2.6.1", printer.Log.Last());
+            Assert.Equal("delete 1.2.6.1", printer.Log.Last(l => !l.StartsWith("event ")));
             Assert.DoesNotContain("1.2.6.1", printer.Instances.Keys);
 
             status = scu.Print(Dcm.Connection(port, "PRINTSCP"), FilmSession("BLUE FILM"), PrintSCP.GrayscaleMeta);
             Assert.Equal(0x0106, ((DimseNStatus)status).Dimse.Command.Status);
+        }
+
+        [Fact]
+        public void PrintAndJobQueriesEndWhenThePrinterRefusesTheirClass()
+        {
+            var echoOnly = new RenbeBex.scp.MppsServer(new NetworkTests.PpsSource());
+            echoOnly.Start(new IPEndPoint(IPAddress.Loopback, port), 1, Dcm.EchoOnlyPolicy());
+            try
+            {
+                AcseStatus status = Assert.IsType<AcseStatus>(new PrintSCU().Print(Dcm.Connection(port), FilmSession()));
+                Assert.Equal(AcseStatus.REJECTED_ASSOCIATION, status.ErrorCode);
+                Assert.Null(PrintSCU.GetJobStatus(Dcm.Connection(port), "1.2.3"));
+                // Each released its association: the server's one connection is free again.
+                Assert.Equal(0, Dcm.Try("echoscu", "-aec SERVER 127.0.0.1 " + port, out string output));
+            }
+            finally
+            {
+                echoOnly.Stop();
+            }
         }
 
         [Fact]

@@ -27,9 +27,12 @@ namespace LansaNix.Tests
             public Dataset Request;
             public string CallingAET;
             public int ReceiverPort;
+            public int Status;
+            public bool Fail;
 
             public int Commit(string callingAET, Dataset request, out DICOMConnection connection, out Dataset result)
             {
+                if (Fail) throw new InvalidOperationException("The archive is down");
                 CallingAET = callingAET;
                 Request = request;
                 result = new Dataset();
@@ -38,7 +41,7 @@ namespace LansaNix.Tests
                 for (int i = 0; i < request.vm(Tags.ReferencedSOPSequence); i++)
                     committed.AddItem(request.GetItem(Tags.ReferencedSOPSequence, i));
                 connection = new DICOMConnection { localAET = "SERVER", remoteAET = "RECEIVER", remoteEP = new IPEndPoint(IPAddress.Loopback, ReceiverPort) };
-                return 0;
+                return Status;
             }
 
             public IDicomServiceMonitor Find(string a, string b, string c, string d, Dataset e) => throw new NotSupportedException();
@@ -73,6 +76,32 @@ namespace LansaNix.Tests
             }
 
             public Receiver() { service = new Service(this); }
+
+            public DcmServiceI Recorder => service;
+        }
+
+        /// <summary>
+        /// Answers each N-ACTION with success; sends its report before the response when Early is
+        /// set, else never.
+        /// </summary>
+        private class Committer : DicomServer
+        {
+            public bool Early;
+
+            private class Service : DcmServiceBase
+            {
+                private readonly Committer owner;
+                public Service(Committer owner) { this.owner = owner; }
+                protected override Dataset DoNAction(ActiveAssociation assoc, Dimse rq, Command rspCmd)
+                {
+                    if (owner.Early)
+                        assoc.Invoke(AssociationFactory.Instance.NewDimse(rq.pcid(), new Command().InitNEventReportRQ(assoc.Association.NextMsgID(),
+                            UIDs.StorageCommitmentPushModel, UIDs.StorageCommitmentPushModel_InstanceUID, 1), rq.Dataset));
+                    return null;
+                }
+            }
+
+            public Committer() { service = new Service(this); }
         }
 
         public StorageCommitmentTests()
@@ -110,14 +139,14 @@ namespace LansaNix.Tests
         /// <summary>
         /// A requester's association proposing the push model; returns its context ID.
         /// </summary>
-        private int Open(out ActiveAssociation active, out Association assoc, out Socket socket)
+        private int Open(out ActiveAssociation active, out Association assoc, out Socket socket, DcmServiceRegistry services = null)
         {
             AAssociateRQ rq = AssociationFactory.Instance.NewAAssociateRQ();
             rq.CallingAET = "CLIENT";
             rq.CalledAET = "SERVER";
             int pcid = rq.NextPCID();
             rq.AddPresContext(AssociationFactory.Instance.NewPresContext(pcid, UIDs.StorageCommitmentPushModel, new[] { UIDs.ImplicitVRLittleEndian }));
-            SCU.Open(Dcm.Connection(port), rq, out active, out assoc, out socket, null);
+            SCU.Open(Dcm.Connection(port), rq, out active, out assoc, out socket, services);
             return pcid;
         }
 
@@ -168,6 +197,55 @@ namespace LansaNix.Tests
             IDicomServiceStatus status = new StorageCommitmentClient().StorageCommitment(Dcm.Connection(port), Request(transaction: false));
             Assert.Equal(0x0115, ((DimseNStatus)status).Dimse.Command.Status);
             Assert.Throws<ArgumentNullException>(() => new StorageCommitmentClient().StorageCommitment(Dcm.Connection(port), null));
+        }
+
+        [Fact]
+        public void FailedCommitsGetAFailureStatusAndNoReport()
+        {
+            Receiver recorder = new Receiver();
+            DcmServiceRegistry services = AssociationFactory.Instance.NewDcmServiceRegistry();
+            services.Bind(UIDs.StorageCommitmentPushModel, recorder.Recorder);
+            int pcid = Open(out ActiveAssociation active, out Association assoc, out Socket socket, services);
+            try
+            {
+                int Status() => active.Invoke(AssociationFactory.Instance.NewDimse(pcid,
+                    new Command().InitNActionRQ(assoc.NextMsgID(), UIDs.StorageCommitmentPushModel, UIDs.StorageCommitmentPushModel_InstanceUID, 1), Request())).Get().Command.Status;
+                source.Status = 0x0213;
+                Assert.Equal(0x0213, Status());
+                source.Fail = true;
+                Assert.Equal(0x0110, Status());
+                Assert.False(recorder.Got.WaitOne(1500));
+            }
+            finally
+            {
+                SCU.Close(ref active, ref assoc, ref socket, true);
+            }
+        }
+
+        [Fact]
+        public void ClientTakesAnEarlyReportAndGivesUpAfterTheTimeout()
+        {
+            int committerPort = Dcm.FreePort();
+            Committer committer = new Committer { Early = true };
+            committer.Start(new IPEndPoint(IPAddress.Loopback, committerPort), 2, Dcm.Policy());
+            try
+            {
+                StorageCommitmentClient client = new StorageCommitmentClient();
+                // The report came before the N-ACTION response: no wait for the 10 s timeout.
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                DimseNStatus status = Assert.IsType<DimseNStatus>(client.StorageCommitment(Dcm.Connection(committerPort), Request()));
+                Assert.InRange(watch.ElapsedMilliseconds, 0, 5000);
+                Assert.Equal(Command.N_EVENT_REPORT_RQ, status.Dimse.Command.CommandField);
+
+                // No report this time: the timeout is the result, not the earlier report.
+                committer.Early = false;
+                typeof(StorageCommitmentClient).GetField("waitNEventReportTimeout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(client, 1000);
+                Assert.IsType<InternalStatus>(client.StorageCommitment(Dcm.Connection(committerPort), Request()));
+            }
+            finally
+            {
+                committer.Stop();
+            }
         }
     }
 }
