@@ -58,10 +58,8 @@ namespace RenbeBex.scu
       // Only this status leads to the N-ACTION; any other status from Open is returned as it is.
       if ((status is AcseStatus) && (((AcseStatus)status).ErrorCode == 2))
       {
-        // The context proposed as pcid1 is looked up: no accepted transfer syntax when refused.
-        int pc = pcid1;
-
-        if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pc) == null)
+        // The context proposed as pcid1 has no accepted transfer syntax when it was refused.
+        if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid1) == null)
         {
            Logator.Fatal("Association rejected to send Storage-Commitment");
            SCU.Close(ref activeAssoc, ref a, ref s, true);
