@@ -49,9 +49,13 @@ namespace RenbeBex
                 if ((Directory.GetDirectories(cdFileSet).Length != 0) || (Directory.GetFiles(cdFileSet).Length != 0))
                 {
                     Logator.Info("Can't create DICOMDIR structure:: FileSet folder present with data");
-                    // The earlier file set is removed with all it holds, and the folder made anew.
-                    Directory.Delete(cdFileSet, true);
-                    Directory.CreateDirectory(cdFileSet);
+                    // A file set left with no DICOMDIR beside it is removed with all it holds, and the
+                    // folder made anew; one whose DICOMDIR is still there stays, as the call is refused below.
+                    if (!File.Exists(dicomDirFile))
+                    {
+                        Directory.Delete(cdFileSet, true);
+                        Directory.CreateDirectory(cdFileSet);
+                    }
                 }
             }
             else

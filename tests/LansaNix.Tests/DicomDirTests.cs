@@ -66,6 +66,9 @@ namespace LansaNix.Tests
             File.Delete(dicomdir);
             Assert.True(DicomDIR.CreateDicomDIR(files.Take(1).ToArray(), dicomdir, cd, "TESTSET"));
             Assert.Equal(4, Directory.GetFileSystemEntries(Path.Combine(cd, "FILESET"), "*", SearchOption.AllDirectories).Length);
+            // A run refused because that DICOMDIR is still there leaves its file set as it was.
+            Assert.Throws<Exception>(() => DicomDIR.CreateDicomDIR(files, dicomdir, cd, "TESTSET"));
+            Assert.Equal(4, Directory.GetFileSystemEntries(Path.Combine(cd, "FILESET"), "*", SearchOption.AllDirectories).Length);
 
             string other = Path.Combine(folder, "other");
             Directory.CreateDirectory(other);
