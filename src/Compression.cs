@@ -47,7 +47,6 @@ namespace RenbeBex
 
         private const long DERIVATION_DESCRIPTION = 0x00082111L;
         private const long CINE_RATE = 0x00180040L;
-        private const long FRAME_INCREMENT_POINTER = 0x00280009L;
         private const long FRAME_TIME = 0x00181063L;
         private const int VR_OB = 0x4F42;
         
@@ -815,8 +814,8 @@ namespace RenbeBex
                         case "1.2.840.10008.1.2.4.64":
                         case "1.2.840.10008.1.2.4.65":
                         case "1.2.840.10008.1.2.4.66":
-                        case "1.2.840.10008.1.2.4.70":
-                        case "1.2.840.10008.1.2.4.80":
+                        case UIDs.JPEGLossless:
+                        case UIDs.JPEGLLSLossless:
                         case "1.2.840.10008.1.2.4.90":
                         case UIDs.RLELossless:
                             resultado = LOSSLESS_COMPRESSION;
@@ -946,7 +945,7 @@ namespace RenbeBex
             changes.PutST(DERIVATION_DESCRIPTION, logNew);
 
             //Puntero de tiempos
-            string pointed = nativeDs.GetString(FRAME_INCREMENT_POINTER);
+            string pointed = nativeDs.GetString(Tags.FrameIncrementPointer);
             // Frame Increment Pointer decides which timing attribute players read. When that
             // attribute is missing, a 40 ms default is filled in, matching the cine rate of 25
             // frames per second set above (1000 / 25 = 40).

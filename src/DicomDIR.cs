@@ -129,10 +129,10 @@ namespace RenbeBex
 
             //el dataset està serialitzat en format recursiu per carpetes
             fileSetCD.FileSetID = dicomdirDataset.GetString(TagDictionary.FILE_SET_ID );
-            DcmElement sequenceRootItems = dicomdirDataset.Get(TagDictionary.DIRECTORY_RECORD_SEQUENCE);
-            for (int i = 0; i < ((SQElement)sequenceRootItems).vm(); i++)
+            SQElement sequenceRootItems = (SQElement)dicomdirDataset.Get(TagDictionary.DIRECTORY_RECORD_SEQUENCE);
+            for (int i = 0; i < sequenceRootItems.vm(); i++)
             {
-                Dataset currentDataset = ((SQElement)sequenceRootItems).GetItem(i);
+                Dataset currentDataset = sequenceRootItems.GetItem(i);
                 String dataRecordType = currentDataset.GetString(TagDictionary.DIRECTORY_RECORD_TYPE);
                 switch (dataRecordType)
                 {
@@ -353,7 +353,7 @@ namespace RenbeBex
             FileInfo[] lvlSeries;
 
             Dataset dicomdirDataset = new Dataset();
-            SQElement sequenceRootItems = (SQElement)dicomdirDataset.PutSQ(TagDictionary.DIRECTORY_RECORD_SEQUENCE);
+            SQElement sequenceRootItems = dicomdirDataset.PutSQ(TagDictionary.DIRECTORY_RECORD_SEQUENCE);
 
             lvlFileSet = fileSetDir.GetDirectories();
             if (lvlFileSet.Length != 0)
@@ -451,8 +451,8 @@ namespace RenbeBex
                                             sequenceItem.PutIS(TagDictionary.IMAGE_NUMBER, original_dataset.GetString(TagDictionary.IMAGE_NUMBER));
                                             sequenceItem.PutCS(TagDictionary.DIRECTORY_RECORD_TYPE, "IMAGE");
                                             sequenceItem.PutUS(TagDictionary.OFFSET_IN_DIRECTORY_RECORD, 0xFFFF);
-                                            sequenceItem.PutUI(TagDictionary.REFERENCED_SOP_CLASS_UID_IN_FILE, original_dataset.GetString(0x00080016L)); // SOP class UID
-                                            sequenceItem.PutUI(TagDictionary.REFERENCED_SOP_INSTANCE_UID_IN_FILE, original_dataset.GetString(0x00080018L)); // SOP instance UID
+                                            sequenceItem.PutUI(TagDictionary.REFERENCED_SOP_CLASS_UID_IN_FILE, original_dataset.GetString(Tags.SOPClassUID));
+                                            sequenceItem.PutUI(TagDictionary.REFERENCED_SOP_INSTANCE_UID_IN_FILE, original_dataset.GetString(Tags.SOPInstanceUID));
                                             sequenceItem.PutUI(TagDictionary.TRANSFER_SYNTAX_UID_IN_FILE, original_dataset.FileMetaInfo.TransferSyntaxUID);
                                             sequenceItem.PutUS(TagDictionary.ROWS, original_dataset.GetString(TagDictionary.ROWS));
                                             sequenceItem.PutUS(TagDictionary.COLUMNS, original_dataset.GetString(TagDictionary.COLUMNS));
@@ -460,7 +460,7 @@ namespace RenbeBex
                                             if (original_dataset.Contains(TagDictionary.REFERENCED_IMAGE_SEQUENCE))
                                             {
                                                 SQElement original_sequenceItem = (SQElement)original_dataset.Get(TagDictionary.REFERENCED_IMAGE_SEQUENCE);
-                                                SQElement new_sequenceItem = (SQElement)sequenceItem.PutSQ(TagDictionary.REFERENCED_IMAGE_SEQUENCE);
+                                                SQElement new_sequenceItem = sequenceItem.PutSQ(TagDictionary.REFERENCED_IMAGE_SEQUENCE);
                                                 for (int m = 0; m < original_sequenceItem.vm(); m++) new_sequenceItem.AddItem(original_sequenceItem.GetItem(m));
 
                                             }
@@ -480,7 +480,7 @@ namespace RenbeBex
             CUIDGenerator.gInstitution = "1.2.826.0.1.3680043.2.403.1";
             CUIDGenerator.gMachine = "1";
             string instance_UID = CUIDGenerator.GetUID(64); //64 is the standard length
-            dicomdirDataset.FileMetaInfo = dFactory.NewFileMetaInfo("1.2.840.10008.1.3.10" , instance_UID, "1.2.840.10008.1.2.1");
+            dicomdirDataset.FileMetaInfo = dFactory.NewFileMetaInfo("1.2.840.10008.1.3.10" , instance_UID, UIDs.ExplicitVRLittleEndian);
 
             dicomdirDataset.PutCS(TagDictionary.FILE_SET_ID , file_setID);
 

@@ -104,7 +104,7 @@ namespace RenbeBex.scu
 
                 rspN = aassoc.Invoke(nCreateRQDimse);
                 
-                    dimseRsp = (Dimse)rspN.Get();
+                    dimseRsp = rspN.Get();
                     Command nCreateRSP = dimseRsp.Command;
                     // A zero status means success in DICOM, and every other value is logged as a
                     // failure.
@@ -155,7 +155,7 @@ namespace RenbeBex.scu
 
             // The series sequence is always written, so a study with no series gives an empty
             // sequence.
-            SQElement referencedSeriesSequence = (SQElement)dataset.PutSQ(Tags.ReferencedSeriesSequence);
+            SQElement referencedSeriesSequence = dataset.PutSQ(Tags.ReferencedSeriesSequence);
             //iterate through all the series
             foreach (RenbeBex.data.Series series in study.Series)
             {
@@ -163,7 +163,7 @@ namespace RenbeBex.scu
                 referencedSeriesSequenceDS.PutUI(Tags.SeriesInstanceUID, series.SeriesInstanceUID);                
                 
                 // create the reference SOP Sequence
-                SQElement referencedSOPSequence = (SQElement)referencedSeriesSequenceDS.PutSQ(Tags.ReferencedSOPSequence);
+                SQElement referencedSOPSequence = referencedSeriesSequenceDS.PutSQ(Tags.ReferencedSOPSequence);
                 
                  // iterate through all the instances in the series
                  foreach (RenbeBex.data.InstanceIAN instanceIN in series.Instances)

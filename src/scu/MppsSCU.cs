@@ -47,7 +47,7 @@ namespace RenbeBex.scu {
             // context is accepted. Callers must treat null as no response received.
             IDicomServiceStatus status = SCU.Open(connection, assocRQ, out active, out assoc, out s, null);
             if ((status is AcseStatus) &&
-                    (((AcseStatus)status).ErrorCode == 2)) {
+                    (((AcseStatus)status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)) {
                 if (active.Association.GetAcceptedTransferSyntaxUID(pcid) == null) {
                     Logator.Fatal("Association rejected to send N-CREATE");
                     SCU.Close(ref active, ref assoc, ref s, true);
@@ -124,7 +124,7 @@ namespace RenbeBex.scu {
             // context is accepted.
             IDicomServiceStatus status = SCU.Open(connection, assocRQ, out active, out assoc, out s, null);
             if ((status is AcseStatus) &&
-                    (((AcseStatus)status).ErrorCode == 2)) {
+                    (((AcseStatus)status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)) {
                 if (active.Association.GetAcceptedTransferSyntaxUID(pcid) == null) {
                     Logator.Fatal("Association rejected to send N-SET");
                     SCU.Close(ref active, ref assoc, ref s, true);

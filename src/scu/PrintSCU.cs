@@ -85,7 +85,7 @@ namespace RenbeBex.scu
 			if (pConnection.remoteAET == null) throw new ArgumentNullException("Connection.remoteAET");
 			if (pConnection.localAET == null) throw new ArgumentNullException("Connection.localAET");
 			if (pFilmSession == null) throw new ArgumentNullException("FilmSession");
-			if ((object)pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
+			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			
 			Logator.Info("SOPClassUID " + pSOPClassUID.ToString());
 			// A DONE or FAILURE event of an earlier job does not end this one.
@@ -101,32 +101,32 @@ namespace RenbeBex.scu
 			rq.MaxPduLength = 16384;
 			// Every context offers only Implicit VR Little Endian. A printer that accepts only
 			// other transfer syntaxes rejects the context.
-			rq.AddPresContext(af.NewPresContext(pcid, pSOPClassUID, new string[]{"1.2.840.10008.1.2"}));
+			rq.AddPresContext(af.NewPresContext(pcid, pSOPClassUID, new string[]{UIDs.ImplicitVRLittleEndian}));
 			pcid = rq.NextPCID();
 			// The Print Job context is proposed so the job status can be tracked after printing
 			// starts.
-			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.14", new string[]{"1.2.840.10008.1.2"}));
+			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.14", new string[]{UIDs.ImplicitVRLittleEndian}));
 			// The Presentation LUT context is proposed only with the default grayscale meta class.
 			if (pSOPClassUID == "1.2.840.10008.5.1.1.9")
 			{
 				pcid = rq.NextPCID();
-				rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.23", new string[]{"1.2.840.10008.1.2"}));
+				rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.23", new string[]{UIDs.ImplicitVRLittleEndian}));
 			}
 			IDicomServiceStatus status = SCU.Open(pConnection, rq, out activeAssoc, out assoc, out socket, this.services);
 			// Error code 2 from SCU.Open is the only outcome treated as an open association.
 			// Otherwise the open status is returned unchanged.
-			if ((object)status is AcseStatus && ((AcseStatus) status).ErrorCode == 2)
+			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
 			{
 			    // The print steps use the presentation context accepted for the meta class, not
 			    // the one originally proposed; none is accepted when the printer refused it.
-			    PresContext metaContext = activeAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2");
+			    PresContext metaContext = activeAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian);
 			    pcid = metaContext == null ? -1 : metaContext.pcid();
                 					
 				if (metaContext == null || activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
 					Logator.Fatal("Association rejected to send Print-SCU");
 					SCU.Close(ref activeAssoc, ref assoc, ref socket, true);
-					return new AcseStatus(1, "Association rejected to send Print-SCU. Presentations context haven't been accepted");
+					return new AcseStatus(AcseStatus.REJECTED_ASSOCIATION, "Association rejected to send Print-SCU. Presentations context haven't been accepted");
 				}
 				
 				Logator.Info("Association accepted to send Print-SCU");
@@ -144,7 +144,7 @@ namespace RenbeBex.scu
 						if (! (pSOPClassUID != "1.2.840.10008.5.1.1.9"))
 						{
 							if (activeAssoc.Association.GetAcceptedPresContext(
-							       "1.2.840.10008.5.1.1.23", "1.2.840.10008.1.2")
+							       "1.2.840.10008.5.1.1.23", UIDs.ImplicitVRLittleEndian)
                                 != null)
 							{
 								if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
@@ -158,7 +158,7 @@ namespace RenbeBex.scu
 									{
 										// This one non-zero status is let through alongside
 										// success. Any other failure aborts the print.
-										if (!(rspDimse.Command.Status == 46597))
+										if (!(rspDimse.Command.Status == 0xB605))
 										{
 											throw new DimseNException(new DimseNStatus(rspDimse));
 										}
@@ -210,11 +210,11 @@ namespace RenbeBex.scu
 						throw new DimseNException(new DimseNStatus(rspDimse));
 					}
 					if (activeAssoc.Association.GetAcceptedPresContext(
-				        "1.2.840.10008.5.1.1.14", "1.2.840.10008.1.2")
+				        "1.2.840.10008.5.1.1.14", UIDs.ImplicitVRLittleEndian)
                         != null)
 					{
 					    pcid = activeAssoc.Association.GetAcceptedPresContext(
-				        "1.2.840.10008.5.1.1.14", "1.2.840.10008.1.2").pcid();
+				        "1.2.840.10008.5.1.1.14", UIDs.ImplicitVRLittleEndian).pcid();
                 					
 						if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 						{
@@ -236,13 +236,13 @@ namespace RenbeBex.scu
 									// The Print Job instance UID is read from one of two sequences
 									// in the print response, whichever the printer returned, and
 									// then used for polling.
-									if (rspAttrs.Contains(555745392L))
+									if (rspAttrs.Contains(0x21200070L))
 									{
-										sopInstanceUid = rspAttrs.GetItem(555745392L).GetString(528725L);
+										sopInstanceUid = rspAttrs.GetItem(0x21200070L).GetString(0x00081155L);
 									}
 									else
 									{
-										sopInstanceUid = rspAttrs.GetItem(553649408L).GetString(528725L);
+										sopInstanceUid = rspAttrs.GetItem(0x21000500L).GetString(0x00081155L);
 									}
 									Dimse rspDimse1 = GetJobStatus(activeAssoc, sopInstanceUid);
 									if (rspDimse1.Command.Status != 0)
@@ -252,7 +252,7 @@ namespace RenbeBex.scu
 									Dataset rspAttrs1 = rspDimse1.Dataset;
 									if (rspAttrs1 != null)
 									{
-										string str = rspAttrs1.GetString(553648160L);
+										string str = rspAttrs1.GetString(0x21000020L);
 										Logator.Info("Can get Print Job Sop Instance");
 										// Polling stops on DONE or FAILURE, when the status
 										// attribute is missing, or when waitForJobTermination is
@@ -261,7 +261,7 @@ namespace RenbeBex.scu
 										while (str != null && !str.Equals("DONE") && !str.Equals("FAILURE") && PrintSCU.waitForJobTermination)
 										{
 											Logator.Info("ExecutionStatus: " + str);
-											str = GetJobStatus(activeAssoc, sopInstanceUid).Dataset.GetString(553648160L);
+											str = GetJobStatus(activeAssoc, sopInstanceUid).Dataset.GetString(0x21000020L);
 											System.Threading.Thread.Sleep(PrintSCU.queryStatusPeriod);
 										}
 										// Boxes and the session are deleted only after a final job
@@ -378,12 +378,12 @@ namespace RenbeBex.scu
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
 			rq.MaxPduLength = 16384;
-			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.14", new string[]{"1.2.840.10008.1.2"}));
+			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.14", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
-			if ((object)status is AcseStatus && ((AcseStatus) status).ErrorCode == 2)
+			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
 			{
 				PresContext jobContext = activeAssoc.Association.GetAcceptedPresContext(
-			    "1.2.840.10008.5.1.1.14", "1.2.840.10008.1.2");
+			    "1.2.840.10008.5.1.1.14", UIDs.ImplicitVRLittleEndian);
 				pcid = jobContext == null ? -1 : jobContext.pcid();
                 			
 				if (jobContext == null || activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
@@ -409,12 +409,12 @@ namespace RenbeBex.scu
 		private static Dimse GetJobStatus(ActiveAssociation activeAssoc, string sopInstanceUid)
 		{
 			if (activeAssoc == null) throw new ArgumentNullException("pActiveAssoc");
-			if ((object)sopInstanceUid == null) throw new ArgumentNullException("sopInstanceUid");
+			if (sopInstanceUid == null) throw new ArgumentNullException("sopInstanceUid");
 			
 			FutureRSP future = new FutureRSP();
 			Command getRQ = dof.NewCommand();
-			getRQ.InitNGetRQ(activeAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.14", sopInstanceUid, new int[]{553648160, 553648176, 536870944, 553648192, 553648208, 554696752, 553648240});
-			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.14", "1.2.840.10008.1.2").pcid();
+			getRQ.InitNGetRQ(activeAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.14", sopInstanceUid, new int[]{0x21000020, 0x21000030, 0x20000020, 0x21000040, 0x21000050, 0x21100030, 0x21000070});
+			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.14", UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rq = af.NewDimse(pcid, getRQ);
 			future = activeAssoc.Invoke(rq);
 			Dimse rsp = future.Get();
@@ -425,7 +425,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-GET operation failed. Status is <{0:X4}>", (object) rspCmd.Status));
+				Logator.Info(string.Format("N-GET operation failed. Status is <{0:X4}>", rspCmd.Status));
 			}
 			return rsp;
 		}
@@ -449,9 +449,9 @@ namespace RenbeBex.scu
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
 			rq.MaxPduLength = 16384;
-			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.16", new string[]{"1.2.840.10008.1.2"}));
+			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.16", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
-			if ((object)status is AcseStatus && ((AcseStatus) status).ErrorCode == 2)
+			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
 			{
 				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
@@ -463,7 +463,7 @@ namespace RenbeBex.scu
 				}
 				FutureRSP future=new FutureRSP();
 				Command getRQ = dof.NewCommand();
-				getRQ.InitNGetRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.16", "1.2.840.10008.5.1.1.17", new int[]{554696720, 554696736, 554696752, 524400, 528528, 1576960, 1576992, 1577472, 1577473});
+				getRQ.InitNGetRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.16", "1.2.840.10008.5.1.1.17", new int[]{0x21100010, 0x21100020, 0x21100030, 0x00080070, 0x00081090, 0x00181000, 0x00181020, 0x00181200, 0x00181201});
 				// Presentation context id 1 is used directly. It matches the first id handed out
 				// by NextPCID on this request.
 				Dimse rq1 = af.NewDimse(1, getRQ);
@@ -508,9 +508,9 @@ namespace RenbeBex.scu
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
 			rq.MaxPduLength = 16384;
-			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.26", new string[]{"1.2.840.10008.1.2"}));
+			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.26", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
-			if ((object)status is AcseStatus && ((AcseStatus) status).ErrorCode == 2)
+			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
 			{
 				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
@@ -525,9 +525,9 @@ namespace RenbeBex.scu
 				
 				getRQ.InitNGetRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.26", "1.2.840.10008.5.1.1.25", new int[]
 				                 {
-				                 	555745296, 555745360, 553648144, 553648160, 553648176, 553648192, 553648208, 
-				                 	536870944, 553648448, 554696752, 536870976, 536870992, 536870960, 553648496, 
-				                 	555745392, 528720, 528725
+				                 	0x21200010, 0x21200050, 0x21000010, 0x21000020, 0x21000030, 0x21000040, 0x21000050, 
+				                 	0x20000020, 0x21000140, 0x21100030, 0x20000040, 0x20000050, 0x20000030, 0x21000170, 
+				                 	0x21200070, 0x00081150, 0x00081155
 				                 });
 				
 				Dimse rq1 = af.NewDimse(1, getRQ);
@@ -572,9 +572,9 @@ namespace RenbeBex.scu
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
 			rq.MaxPduLength = 16384;
-			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.26", new string[]{"1.2.840.10008.1.2"}));
+			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.26", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
-			if ((object)status is AcseStatus && ((AcseStatus) status).ErrorCode == 2)
+			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
 			{
 				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
@@ -587,8 +587,8 @@ namespace RenbeBex.scu
 				FutureRSP future=new FutureRSP();
 				Command actionRQ = dof.NewCommand();
 				Dataset dataset = new Dataset();
-				dataset.PutXX(553648144L, printJobId);
-				dataset.PutXX(553648480L, ownerId);
+				dataset.PutXX(0x21000010L, printJobId);
+				dataset.PutXX(0x21000160L, ownerId);
 				// Event type 1 requires a priority, and only HIGH, MED and LOW are accepted. The
 				// checks run after the association is open, so it is closed before a bad argument
 				// throws.
@@ -596,7 +596,7 @@ namespace RenbeBex.scu
 				if (prioritize != null)
 				{
 					if ((prioritize != "HIGH") && (prioritize != "LOW") && (prioritize != "MED")) { SCU.Close(ref activeAssoc, ref assoc, ref socket, true); throw new ArgumentOutOfRangeException("prioritize"); }
-					dataset.PutXX(536870944L, prioritize);
+					dataset.PutXX(0x20000020L, prioritize);
 				}
 				actionRQ.InitNActionRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.26", "1.2.840.10008.5.1.1.25", eventType);
 				
@@ -635,7 +635,7 @@ namespace RenbeBex.scu
 			// The session is created with the caller's SOP instance UID, and the same UID is later
 			// used to print and delete it.
 			ncreateRQ.InitNCreateRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid);
-			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ncreateRQ, pFilmSession.FilmSessionAttributes);
 			future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -646,7 +646,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-CREATE operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-CREATE operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -659,7 +659,7 @@ namespace RenbeBex.scu
 			FutureRSP future = new FutureRSP();
 			Command ndeleteRQ = dof.NewCommand();
 			ndeleteRQ.InitNDeleteRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid);
-			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ndeleteRQ);
 			future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -670,7 +670,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-DELETE operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-DELETE operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -683,7 +683,7 @@ namespace RenbeBex.scu
 			ncreateRQ.InitNCreateRQ(activeAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.23", presentationLut.SopInstanceUid);
 			// The LUT is created through the Presentation LUT context, so this call requires that
 			// context to have been accepted.
-			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.23", "1.2.840.10008.1.2").pcid();
+			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.23", UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ncreateRQ, presentationLut.PresentationLutAttributes);
 			future = activeAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -694,7 +694,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-CREATE operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-CREATE operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -706,11 +706,11 @@ namespace RenbeBex.scu
 			{
 				//Create the sequence item
 				Dataset item = new Dataset();
-				item.PutXX(528720L, "1.2.840.10008.5.1.1.23");
-				item.PutXX(528725L, presentationLut.SopInstanceUid);
+				item.PutXX(0x00081150L, "1.2.840.10008.5.1.1.23");
+				item.PutXX(0x00081155L, presentationLut.SopInstanceUid);
 				
 				//Add the sequence
-				SQElement sq = (SQElement) filmBox.FilmBoxAttributes.PutSQ(542115072L);
+				SQElement sq = filmBox.FilmBoxAttributes.PutSQ(0x20500500L);
 				sq.AddItem(item);
 			}
 		}
@@ -720,12 +720,12 @@ namespace RenbeBex.scu
 		{
 			if (pActiveAssoc == null) throw new ArgumentNullException("pActiveAssoc");
 			if (pFilmBox == null) throw new ArgumentNullException("pFilmBox");
-			if ((object)pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
+			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			FutureRSP future = new FutureRSP();
 			Command ncreateRQ = dof.NewCommand();
 			if (pFilmBox.FilmBoxAttributes == null) throw new ArgumentNullException("pFilmBox.FilmBoxAttributes");
 			ncreateRQ.InitNCreateRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.2", pFilmBox.SopInstanceUid);
-			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ncreateRQ, pFilmBox.FilmBoxAttributes);
 			future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -736,7 +736,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-CREATE operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-CREATE operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -745,11 +745,11 @@ namespace RenbeBex.scu
 		{
 			if (pActiveAssoc == null) throw new ArgumentNullException("ActiveAssoc");
 			if (pFilmBox == null) throw new ArgumentNullException("FilmBox");
-			if ((object)pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
+			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			FutureRSP future = new FutureRSP();
 			Command ndeleteRQ = dof.NewCommand();
 			ndeleteRQ.InitNDeleteRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.2", pFilmBox.SopInstanceUid);
-			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ndeleteRQ);
 			future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -760,7 +760,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-DELETE operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-DELETE operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -770,16 +770,16 @@ namespace RenbeBex.scu
 			if (pActiveAssoc == null) throw new ArgumentNullException("ActiveAssoc");
 			if (pImageBox == null) throw new ArgumentNullException("ImageBox");
 			if (pCurFilmBox == null) throw new ArgumentNullException("CurFilmBox");
-			if ((object)pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
+			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			FutureRSP future = new FutureRSP();
 			Command nsetRQ = dof.NewCommand();
 			if (pImageBox.ImageBoxAttributes == null) throw new ArgumentNullException("pImageBox.ImageBoxAttributes");
 			// Image box instances come from the sequence in the film box N-CREATE response, not
 			// from the caller. The position must be within the number of image boxes the printer
 			// created.
-			Dataset imageBoxItem = pCurFilmBox.GetItem(537920784L, pImagePosition - 1);
-			nsetRQ.InitNSetRQ(pActiveAssoc.Association.NextMsgID(), imageBoxItem.GetString(528720L), imageBoxItem.GetString(528725L));
-			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			Dataset imageBoxItem = pCurFilmBox.GetItem(0x20100510L, pImagePosition - 1);
+			nsetRQ.InitNSetRQ(pActiveAssoc.Association.NextMsgID(), imageBoxItem.GetString(0x00081150L), imageBoxItem.GetString(0x00081155L));
+			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			// The image box content is sent from DataSource. ImageBoxAttributes is only checked
 			// for null.
 			Dimse rqdimse = af.NewDimse(pcid, nsetRQ, pImageBox.DataSource);
@@ -792,7 +792,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-SET operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-SET operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -802,11 +802,11 @@ namespace RenbeBex.scu
 			
 			if (pActiveAssoc == null) throw new ArgumentNullException("pActiveAssoc");
 			if (pFilmBox == null) throw new ArgumentNullException("pFilmBox");
-			if ((object)pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
+			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			FutureRSP future = new FutureRSP();
 			Command actionRQ = dof.NewCommand();
 			actionRQ.InitNActionRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.2", pFilmBox.SopInstanceUid, 1);
-			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, actionRQ);
 			future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -817,7 +817,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-ACTION operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-ACTION operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -826,11 +826,11 @@ namespace RenbeBex.scu
 		{
 			if (pActiveAssoc == null) throw new ArgumentNullException("ActiveAssoc");
 			if (pFilmSession == null) throw new ArgumentNullException("FilmSession");
-			if ((object)pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
+			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			FutureRSP future = new FutureRSP();
 			Command actionTenRQ = dof.NewCommand();
 			actionTenRQ.InitNActionRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid, 1);
-			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, "1.2.840.10008.1.2").pcid();
+			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, actionTenRQ);
 			future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
@@ -841,7 +841,7 @@ namespace RenbeBex.scu
 			}
 			else
 			{
-				Logator.Info(string.Format("N-ACTION operation failed. Status is <{0:X4}>", (object) rsp.Status));
+				Logator.Info(string.Format("N-ACTION operation failed. Status is <{0:X4}>", rsp.Status));
 			}
 			return rspdimse;
 		}
@@ -855,10 +855,10 @@ namespace RenbeBex.scu
 		{
 			if(rq.Command.AffectedSOPClassUID == "1.2.840.10008.5.1.1.14")
 			{
-				string executionStatusInfo = rq.Dataset.GetString(553648176L);
+				string executionStatusInfo = rq.Dataset.GetString(0x21000030L);
 				// Only the Done (3) and Failure (4) events end the wait. Pending (1) and Printing
 				// (2) are just logged.
-				int jobEventTypeId = rq.Command.GetInt(4098L, 1);
+				int jobEventTypeId = rq.Command.GetInt(Tags.EventTypeID, 1);
 				if (jobEventTypeId == 3 || jobEventTypeId == 4)
 				{
 					endPrinting = true;
@@ -872,23 +872,23 @@ namespace RenbeBex.scu
 					}
 				}
 				Logator.Info(string.Format("Execution Status Info: <{0}>", executionStatusInfo));
-				Logator.Info(string.Format("Film Session Label: <{0}>", rq.Dataset.GetString(536870992L)));
-				Logator.Info(string.Format("Printer Name: <{0}>", rq.Dataset.GetString(554696752L)));
+				Logator.Info(string.Format("Film Session Label: <{0}>", rq.Dataset.GetString(0x20000050L)));
+				Logator.Info(string.Format("Printer Name: <{0}>", rq.Dataset.GetString(0x21100030L)));
 			}
 			else if (rq.Command.AffectedSOPClassUID == "1.2.840.10008.5.1.1.16")
 			{
 				// Tells the finally block in Print to wait for this response before the
 				// association is closed.
 				nEventReport = true;
-				int eventTypeId = rq.Command.GetInt(4098L, 1);
+				int eventTypeId = rq.Command.GetInt(Tags.EventTypeID, 1);
 				Logator.Info(string.Format("Event Type ID: <{0}>", eventTypeId));
 				// Event type 1 carries no extra attributes here. Other event types log printer
 				// status, film destination and printer name.
 				if (eventTypeId != 1)
 				{
-					Logator.Info(string.Format("Printer Status: <{0}>", rq.Dataset.GetString(554696736L)));
-					Logator.Info(string.Format("Film Destination: <{0}>", rq.Dataset.GetString(536870976L)));
-					Logator.Info(string.Format("Printer Name: <{0}>", rq.Dataset.GetString(554696752L)));
+					Logator.Info(string.Format("Printer Status: <{0}>", rq.Dataset.GetString(0x21100020L)));
+					Logator.Info(string.Format("Film Destination: <{0}>", rq.Dataset.GetString(0x20000040L)));
+					Logator.Info(string.Format("Printer Name: <{0}>", rq.Dataset.GetString(0x21100030L)));
 				}
 			}
 			else

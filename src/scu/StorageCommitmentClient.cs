@@ -45,7 +45,7 @@ namespace RenbeBex.scu
       //rq: Associate Request
       rq.CalledAET = connection.remoteAET;
       rq.CallingAET = connection.localAET;
-      rq.MaxPduLength = 16*1024;
+      rq.MaxPduLength = 16 * Const.KB;
       rq.AddPresContext(af.NewPresContext(pcid1,
     		UIDs.StorageCommitmentPushModel,
     		new String[] { UIDs.ImplicitVRLittleEndian }));
@@ -56,7 +56,7 @@ namespace RenbeBex.scu
       IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out a, out s, services);
 
       // Only this status leads to the N-ACTION; any other status from Open is returned as it is.
-      if ((status is AcseStatus) && (((AcseStatus)status).ErrorCode == 2))
+      if ((status is AcseStatus) && (((AcseStatus)status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION))
       {
         // The context proposed as pcid1 has no accepted transfer syntax when it was refused.
         if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid1) == null)
@@ -122,7 +122,7 @@ namespace RenbeBex.scu
        *    (0000,1001) US = 1
        */
       cmd.InitNActionRQ(activeAssoc.Association.NextMsgID(), UIDs.StorageCommitmentPushModel,
-          "1.2.840.10008.1.20.1.1", 1);
+          UIDs.StorageCommitmentPushModel_InstanceUID, 1);
 
       int pc = activeAssoc.Association.GetAcceptedPresContext(
           UIDs.StorageCommitmentPushModel, UIDs.ImplicitVRLittleEndian).pcid();
