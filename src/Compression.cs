@@ -48,7 +48,6 @@ namespace RenbeBex
         private const long DERIVATION_DESCRIPTION = 0x00082111L;
         private const long CINE_RATE = 0x00180040L;
         private const long FRAME_TIME = 0x00181063L;
-        private const int VR_OB = 0x4F42;
         
         /// <summary>
         /// Compress the source image into LI_BASELINE Standard
@@ -229,7 +228,7 @@ namespace RenbeBex
                     throw new FileNotFoundException("destImage file not generated", destImage);
                 }
                 
-                ds.Clear(); ;
+                ds.Clear();
             }
             else //original class != image --- generated instance
             {
@@ -474,8 +473,7 @@ namespace RenbeBex
         {
   
             string cmd;
-            string tempFile = null;
-            tempFile = (string)Settings.ConfigurationSettings("tempFile");
+            string tempFile = (string)Settings.ConfigurationSettings("tempFile");
 
             try
             {
@@ -552,8 +550,7 @@ namespace RenbeBex
         {
            
             string cmd;
-            string tempFile = null;
-            tempFile = (string)Settings.ConfigurationSettings("tempFile");
+            string tempFile = (string)Settings.ConfigurationSettings("tempFile");
 
             try
             {
@@ -659,7 +656,7 @@ namespace RenbeBex
         /// <param name="ds">Dataset filled with the DICOM attributes</param>
         public static bool CheckAlreadyCompressedImage(Dataset ds, string inputFile)
         {
-            bool success = true; ;
+            bool success = true;
             string fmt = null;
             System.IO.Stream inp = null; 
             try
@@ -692,7 +689,7 @@ namespace RenbeBex
 
         public static bool CheckAlreadyCompressedImage(string pInputFile)
         {
-            bool success = true; ;
+            bool success = true;
             string fmt = null;
 
             Dataset ds = FFormat.LoadHeader(pInputFile);
@@ -715,7 +712,7 @@ namespace RenbeBex
         /// <param name="pDs">Dataset filled with the DICOM attributes</param>
         public static bool CheckAlreadyCompressedImage(Dataset pDs)
         {
-            bool success = true; ;
+            bool success = true;
             string fmt = null;
 
             if (!pDs.FileMetaInfo.IsEmpty())
@@ -741,8 +738,7 @@ namespace RenbeBex
             string imageCompression = UNCOMPRESS;
 
             FileStream fos = new FileStream(pInputFile, FileMode.Open, FileAccess.Read);
-            System.IO.Stream inp = null;
-            inp = new BufferedStream(fos);
+            System.IO.Stream inp = new BufferedStream(fos);
 
             DcmParser parser = null;
             Dataset obj = null;
@@ -1065,17 +1061,16 @@ namespace RenbeBex
                if (parser.ReadTag == Tags.PixelData)
                {
                    mpegInput = new BufferedStream(fisPIN);
-                   uint sequenceTag = 0xFFFFFFFFu;
                    // 0xFFFFFFFF is the undefined length, which marks encapsulated pixel data that
                    // ends with a sequence delimitation item.
-                   MDS.WriteHeader(outputSteam, eparam, parser.ReadTag, VR_OB, (int)sequenceTag);
+                   MDS.WriteHeader(outputSteam, eparam, parser.ReadTag, VRs.OB, -1);
                    // An empty Basic Offset Table comes first. The item length of the MPEG
                    // fragment is the full MPEG file size. It is cast to int, so this assumes
                    // files below 2 GiB.
-                   MDS.WriteHeader(outputSteam, eparam, Tags.Item, 0, 0);
-                   MDS.WriteHeader(outputSteam, eparam, Tags.Item,0, (int)mpegInput.Length);
+                   MDS.WriteHeader(outputSteam, eparam, Tags.Item, VRs.NONE, 0);
+                   MDS.WriteHeader(outputSteam, eparam, Tags.Item, VRs.NONE, (int)mpegInput.Length);
                    Copy(mpegInput, outputSteam, (int)(mpegInput.Length));
-                   MDS.WriteHeader(outputSteam, eparam, Tags.SeqDelimitationItem, 0, 0);
+                   MDS.WriteHeader(outputSteam, eparam, Tags.SeqDelimitationItem, VRs.NONE, 0);
                    MDS.Clear();
 
                }

@@ -139,14 +139,12 @@ namespace RenbeBex
                     #region Directory field
 
                     case "PATIENT":
-                        patientFileSetCD = null;
                         patientFileSetCD = new Patient();
                         patientFileSetCD.PatientID = currentDataset.GetString(TagDictionary.PATIENT_ID );
                         patientFileSetCD.PatientName = currentDataset.GetString(TagDictionary.PATIENT_NAME );
                         fileSetCD.Patients.Add(patientFileSetCD);
                         break;
                     case "STUDY":
-                        studyFileSetCD = null;
                         studyFileSetCD = new Study();
                         studyFileSetCD.StudyInstanceUID = currentDataset.GetString(TagDictionary.STUDY_INSTANCE_UID );
                         studyFileSetCD.StudyDate = currentDataset.GetString(TagDictionary.STUDY_DATE );
@@ -155,7 +153,6 @@ namespace RenbeBex
                         patientFileSetCD.Studies.Add(studyFileSetCD);
                         break;
                     case "SERIES":
-                        seriesFileSetCD = null;
                         seriesFileSetCD = new Series();
                         seriesFileSetCD.SeriesInstanceUID = currentDataset.GetString(TagDictionary.SERIES_INSTANCE_UID );
                         seriesFileSetCD.SeriesDescription = currentDataset.GetString(TagDictionary.SERIES_DESCRIPTION );
@@ -163,7 +160,6 @@ namespace RenbeBex
                         studyFileSetCD.Series.Add(seriesFileSetCD);
                         break;
                     case "IMAGE":
-                        instanceFileSetCD = null;
                         instanceFileSetCD = new Instance();
                         instanceFileSetCD.SopInstanceUID = currentDataset.GetString(TagDictionary.REFERENCED_SOP_INSTANCE_UID_IN_FILE );
                         instanceFileSetCD.DirectoryRecordType = currentDataset.GetString(TagDictionary.DIRECTORY_RECORD_TYPE );
@@ -180,7 +176,6 @@ namespace RenbeBex
                         break;
                      #endregion
                     default:
-                        instanceFileSetCD = null;
                         instanceFileSetCD = new Instance();
                         instanceFileSetCD.DirectoryRecordType = currentDataset.GetString(TagDictionary.DIRECTORY_RECORD_TYPE );
 

@@ -250,10 +250,9 @@ namespace RenbeBex
 				// a DSets object, so it can be read by the application in order
 				// to accomplish with the inheritance rules
 
-				DSets ds3 = new DSets();
 				// The header difference is computed whether or not pixel data was compared. A null
 				// result leaves the four difference sets unset.
-				ds3 = ds1.CompareTo(ds2);
+				DSets ds3 = ds1.CompareTo(ds2);
 
 				if (ds3 != null) {
 					dsDif.AminusB = ds3.AminusB;
@@ -429,7 +428,7 @@ namespace RenbeBex
 						while (parser.ReadTag == Tags.Item)
 						{
 							ds.WriteHeader(outs, encodeParam,
-								parser.ReadTag, 0, parser.ReadLength);
+								parser.ReadTag, VRs.NONE, parser.ReadLength);
 							Copy(parser.InputStream, outs, parser.ReadLength);
 							parser.ParseHeader();
 						}
@@ -439,7 +438,7 @@ namespace RenbeBex
 							throw new FormatException(
 								"No more data expected after pixel data fragments");
 						ds.WriteHeader(outs, encodeParam,
-							Tags.SeqDelimitationItem, 0, parser.ReadLength);
+							Tags.SeqDelimitationItem, VRs.NONE, parser.ReadLength);
 					}
 					else
 					{
@@ -751,16 +750,16 @@ namespace RenbeBex
 				inputStream = new BufferedStream(fin);
 
 				// Write Data Attribute
-				uint length = 0xFFFFFFFF; // for Fragments!
+				// Undefined length, for fragments.
 				ds.WriteHeader(outputStream, op, Tags.PixelData, VRs.OB,
-					(int)length);
+					-1);
 				// An empty Basic Offset Table comes first, then the MPEG stream as one fragment.
-				ds.WriteHeader(outputStream, op, Tags.Item, 0, 0);
-				ds.WriteHeader(outputStream, op, Tags.Item, 0, (int)inputStream.Length);
+				ds.WriteHeader(outputStream, op, Tags.Item, VRs.NONE, 0);
+				ds.WriteHeader(outputStream, op, Tags.Item, VRs.NONE, (int)inputStream.Length);
 				// The item length is the raw file length with no padding, so an odd-sized MPEG
 				// produces an odd item length.
 				Copy(inputStream, outputStream, (int)inputStream.Length);
-				ds.WriteHeader(outputStream, op, Tags.SeqDelimitationItem, 0, 0);
+				ds.WriteHeader(outputStream, op, Tags.SeqDelimitationItem, VRs.NONE, 0);
 				
 				ds.Clear();
 				outputStream.Close();

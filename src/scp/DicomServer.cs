@@ -51,8 +51,7 @@ namespace RenbeBex.scp
 			this.maxConnections = maxConnections;
 			this.rejectedConnections = 0;
 
-			AcceptorPolicy policy = null;
-			policy = new AcceptorPolicy(xmlAcceptorPolicy);
+			AcceptorPolicy policy = new AcceptorPolicy(xmlAcceptorPolicy);
 			// Every abstract syntax in the policy is bound to this.service, so a subclass must set
 			// service before Start is called.
 			foreach( RenbeBex.net.PresContext p in policy.ListPresContext() )

@@ -87,8 +87,6 @@ namespace RenbeBex.scu
                     Logator.Info("Association accepted to send N-CREATE");
 
 				
-                FutureRSP rspN = new FutureRSP();
-				
                 Command nCreateRQ = dof.NewCommand();
                 nCreateRQ.InitNCreateRQ(aassoc.Association.NextMsgID(),
                                         Const.INSTANCE_AVAILABILITY_NOTIFICATION_SOP_CLASS,
@@ -102,7 +100,7 @@ namespace RenbeBex.scu
 				
                 Dimse nCreateRQDimse = af.NewDimse(acceptedPCID, nCreateRQ, dataset);
 
-                rspN = aassoc.Invoke(nCreateRQDimse);
+                FutureRSP rspN = aassoc.Invoke(nCreateRQDimse);
                 
                     dimseRsp = rspN.Get();
                     Command nCreateRSP = dimseRsp.Command;

@@ -55,13 +55,12 @@ namespace RenbeBex.scu {
                 } else {
                     Logator.Info("Association accepted to send N-CREATE");
                 }
-                FutureRSP future = new FutureRSP();
                 Command command = dof.NewCommand();
 				command.InitNCreateRQ(active.Association.NextMsgID(), UIDs.ModalityPerformedProcedureStep, affectedSopInstanceUid);
                 int pcid_1 = active.Association.GetAcceptedPresContext(UIDs.ModalityPerformedProcedureStep,
                         UIDs.ImplicitVRLittleEndian).pcid();
                 Dimse rqDimse = af.NewDimse(pcid_1, command, ds);
-                future = active.Invoke(rqDimse);
+                FutureRSP future = active.Invoke(rqDimse);
                 // Blocks until the peer's response arrives.
                 rspDimse = future.Get();
                 Command rspCmd = rspDimse.Command;
@@ -95,8 +94,7 @@ namespace RenbeBex.scu {
                 throw new ArgumentNullException("Connection.localAET");                
             // Only the header is loaded, and it is sent as the request dataset.
             Dataset ds = FFormat.LoadHeader(filename);			
-			Dimse m= Create(connection, ds, affectedSopInstanceUid);
-			return m;
+			return Create(connection, ds, affectedSopInstanceUid);
         }
 
         /// <summary>
@@ -132,13 +130,12 @@ namespace RenbeBex.scu {
                 } else {
                     Logator.Info("Association accepted to send N-SET");
                 }
-				FutureRSP future = new FutureRSP();
                 Command command = dof.NewCommand();
                 command.InitNSetRQ(active.Association.NextMsgID(), UIDs.ModalityPerformedProcedureStep, affectedSopInstanceUid);
                 int pcid_1 = active.Association.GetAcceptedPresContext(UIDs.ModalityPerformedProcedureStep,
                         UIDs.ImplicitVRLittleEndian).pcid();
                 Dimse rqDimse = af.NewDimse(pcid_1, command, ds);
-                future = active.Invoke(rqDimse);
+                FutureRSP future = active.Invoke(rqDimse);
                 rspDimse = future.Get();
                 Command rspCmd = rspDimse.Command;
                 if (rspCmd.Status == Status.Success) {
@@ -166,8 +163,7 @@ namespace RenbeBex.scu {
             if (connection.localAET == null)
                 throw new ArgumentNullException("Connection.localAET");           
 			Dataset ds = FFormat.LoadHeader(filename);
-            Dimse m= Set(connection, ds, affectedSopInstanceUid);
-			return m;
+            return Set(connection, ds, affectedSopInstanceUid);
         }
     }
 }

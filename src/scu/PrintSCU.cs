@@ -411,12 +411,11 @@ namespace RenbeBex.scu
 			if (activeAssoc == null) throw new ArgumentNullException("pActiveAssoc");
 			if (sopInstanceUid == null) throw new ArgumentNullException("sopInstanceUid");
 			
-			FutureRSP future = new FutureRSP();
 			Command getRQ = dof.NewCommand();
 			getRQ.InitNGetRQ(activeAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.14", sopInstanceUid, new int[]{0x21000020, 0x21000030, 0x20000020, 0x21000040, 0x21000050, 0x21100030, 0x21000070});
 			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.14", UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rq = af.NewDimse(pcid, getRQ);
-			future = activeAssoc.Invoke(rq);
+			FutureRSP future = activeAssoc.Invoke(rq);
 			Dimse rsp = future.Get();
 			Command rspCmd = rsp.Command;
 			if (rspCmd.Status == 0)
@@ -461,13 +460,12 @@ namespace RenbeBex.scu
 				{
 					Logator.Info("Association accepted to send N-GET");
 				}
-				FutureRSP future=new FutureRSP();
 				Command getRQ = dof.NewCommand();
 				getRQ.InitNGetRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.16", "1.2.840.10008.5.1.1.17", new int[]{0x21100010, 0x21100020, 0x21100030, 0x00080070, 0x00081090, 0x00181000, 0x00181020, 0x00181200, 0x00181201});
 				// Presentation context id 1 is used directly. It matches the first id handed out
 				// by NextPCID on this request.
 				Dimse rq1 = af.NewDimse(1, getRQ);
-				future = activeAssoc.Invoke(rq1);
+				FutureRSP future = activeAssoc.Invoke(rq1);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
 				if (rspCmd.Status == 0)
@@ -520,7 +518,6 @@ namespace RenbeBex.scu
 				{
 					Logator.Info("Association accepted to send N-GET");
 				}
-				FutureRSP future=new FutureRSP();
 				Command getRQ = dof.NewCommand();
 				
 				getRQ.InitNGetRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.26", "1.2.840.10008.5.1.1.25", new int[]
@@ -531,7 +528,7 @@ namespace RenbeBex.scu
 				                 });
 				
 				Dimse rq1 = af.NewDimse(1, getRQ);
-				future = activeAssoc.Invoke(rq1);
+				FutureRSP future = activeAssoc.Invoke(rq1);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
 				if (rspCmd.Status == 0)
@@ -584,7 +581,6 @@ namespace RenbeBex.scu
 				{
 					Logator.Info("Association accepted to send N-GET");
 				}
-				FutureRSP future=new FutureRSP();
 				Command actionRQ = dof.NewCommand();
 				Dataset dataset = new Dataset();
 				dataset.PutXX(0x21000010L, printJobId);
@@ -601,7 +597,7 @@ namespace RenbeBex.scu
 				actionRQ.InitNActionRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.26", "1.2.840.10008.5.1.1.25", eventType);
 				
 				Dimse rq1 = af.NewDimse(1, actionRQ, dataset);
-				future = activeAssoc.Invoke(rq1);
+				FutureRSP future = activeAssoc.Invoke(rq1);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
 				if (rspCmd.Status == 0)
@@ -629,7 +625,6 @@ namespace RenbeBex.scu
 			// Empty and null SOP class UIDs are both rejected here. The other helpers reject null
 			// only.
 			if (string.IsNullOrEmpty(pSOPClassUID)) throw new ArgumentNullException("SOPClassUID");
-			FutureRSP future = new FutureRSP();
 			Command ncreateRQ = dof.NewCommand();
 			if (pFilmSession.FilmSessionAttributes == null) throw new ArgumentNullException("pFilmSession.FilmSessionAttributes");
 			// The session is created with the caller's SOP instance UID, and the same UID is later
@@ -637,7 +632,7 @@ namespace RenbeBex.scu
 			ncreateRQ.InitNCreateRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid);
 			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ncreateRQ, pFilmSession.FilmSessionAttributes);
-			future = pActiveAssoc.Invoke(rqdimse);
+			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)
@@ -656,12 +651,11 @@ namespace RenbeBex.scu
 			if (pActiveAssoc == null) throw new ArgumentNullException("ActiveAssoc");
 			if (pFilmSession == null) throw new ArgumentNullException("FilmSession");
 			if (string.IsNullOrEmpty(pSOPClassUID)) throw new ArgumentNullException("SOPClassUID");
-			FutureRSP future = new FutureRSP();
 			Command ndeleteRQ = dof.NewCommand();
 			ndeleteRQ.InitNDeleteRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid);
 			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ndeleteRQ);
-			future = pActiveAssoc.Invoke(rqdimse);
+			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)
@@ -678,14 +672,13 @@ namespace RenbeBex.scu
 		private static Dimse CreatePresentationLut(ActiveAssociation activeAssoc, IPresentationLut presentationLut)
 		{
 			if (activeAssoc == null) throw new ArgumentNullException("pActiveAssoc");
-			FutureRSP future = new FutureRSP();
 			Command ncreateRQ = dof.NewCommand();
 			ncreateRQ.InitNCreateRQ(activeAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.23", presentationLut.SopInstanceUid);
 			// The LUT is created through the Presentation LUT context, so this call requires that
 			// context to have been accepted.
 			int pcid = activeAssoc.Association.GetAcceptedPresContext("1.2.840.10008.5.1.1.23", UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ncreateRQ, presentationLut.PresentationLutAttributes);
-			future = activeAssoc.Invoke(rqdimse);
+			FutureRSP future = activeAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)
@@ -721,13 +714,12 @@ namespace RenbeBex.scu
 			if (pActiveAssoc == null) throw new ArgumentNullException("pActiveAssoc");
 			if (pFilmBox == null) throw new ArgumentNullException("pFilmBox");
 			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
-			FutureRSP future = new FutureRSP();
 			Command ncreateRQ = dof.NewCommand();
 			if (pFilmBox.FilmBoxAttributes == null) throw new ArgumentNullException("pFilmBox.FilmBoxAttributes");
 			ncreateRQ.InitNCreateRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.2", pFilmBox.SopInstanceUid);
 			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ncreateRQ, pFilmBox.FilmBoxAttributes);
-			future = pActiveAssoc.Invoke(rqdimse);
+			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)
@@ -746,12 +738,11 @@ namespace RenbeBex.scu
 			if (pActiveAssoc == null) throw new ArgumentNullException("ActiveAssoc");
 			if (pFilmBox == null) throw new ArgumentNullException("FilmBox");
 			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
-			FutureRSP future = new FutureRSP();
 			Command ndeleteRQ = dof.NewCommand();
 			ndeleteRQ.InitNDeleteRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.2", pFilmBox.SopInstanceUid);
 			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, ndeleteRQ);
-			future = pActiveAssoc.Invoke(rqdimse);
+			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)
@@ -771,7 +762,6 @@ namespace RenbeBex.scu
 			if (pImageBox == null) throw new ArgumentNullException("ImageBox");
 			if (pCurFilmBox == null) throw new ArgumentNullException("CurFilmBox");
 			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
-			FutureRSP future = new FutureRSP();
 			Command nsetRQ = dof.NewCommand();
 			if (pImageBox.ImageBoxAttributes == null) throw new ArgumentNullException("pImageBox.ImageBoxAttributes");
 			// Image box instances come from the sequence in the film box N-CREATE response, not
@@ -783,7 +773,7 @@ namespace RenbeBex.scu
 			// The image box content is sent from DataSource. ImageBoxAttributes is only checked
 			// for null.
 			Dimse rqdimse = af.NewDimse(pcid, nsetRQ, pImageBox.DataSource);
-			future = pActiveAssoc.Invoke(rqdimse);
+			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)
@@ -803,12 +793,11 @@ namespace RenbeBex.scu
 			if (pActiveAssoc == null) throw new ArgumentNullException("pActiveAssoc");
 			if (pFilmBox == null) throw new ArgumentNullException("pFilmBox");
 			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
-			FutureRSP future = new FutureRSP();
 			Command actionRQ = dof.NewCommand();
 			actionRQ.InitNActionRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.2", pFilmBox.SopInstanceUid, 1);
 			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, actionRQ);
-			future = pActiveAssoc.Invoke(rqdimse);
+			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)
@@ -827,12 +816,11 @@ namespace RenbeBex.scu
 			if (pActiveAssoc == null) throw new ArgumentNullException("ActiveAssoc");
 			if (pFilmSession == null) throw new ArgumentNullException("FilmSession");
 			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
-			FutureRSP future = new FutureRSP();
 			Command actionTenRQ = dof.NewCommand();
 			actionTenRQ.InitNActionRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid, 1);
 			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
 			Dimse rqdimse = af.NewDimse(pcid, actionTenRQ);
-			future = pActiveAssoc.Invoke(rqdimse);
+			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
 			if (rsp.Status == 0)

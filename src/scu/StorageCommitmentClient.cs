@@ -111,7 +111,6 @@ namespace RenbeBex.scu
     {
       if (activeAssoc == null) {throw new ArgumentNullException("activeAssoc");}
 
-      FutureRSP futureRSP = new FutureRSP();
       Command cmd = dof.NewCommand();
       /* N-ACTION-RQ command
        *    (0000,0000) UI = 1.2.840.10008.1.20.1 AffectedSOPClassUID
@@ -129,7 +128,7 @@ namespace RenbeBex.scu
 
       Dimse rq = af.NewDimse(pc, cmd, data);
 
-      futureRSP = activeAssoc.Invoke(rq);
+      FutureRSP futureRSP = activeAssoc.Invoke(rq);
 
       // Blocks until the remote answers the N-ACTION.
       Dimse rsp = futureRSP.Get();

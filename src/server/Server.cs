@@ -37,8 +37,6 @@ namespace RenbeBex.server {
 
         public Server( HandlerI handler ) {
             if ( handler == null ) throw new NullReferenceException();
-
-            if ( handler == null ) throw new NullReferenceException();
             this.handler = handler;
         }
 
