@@ -920,8 +920,8 @@ namespace RenbeBex
         public static Dataset CreateChangesDs(Dataset nativeDs)
         {
             Dataset changes = new Dataset();
-            String POINTED_MINIMAL_INTRAVOP_TAG = "(0018,1063)";
-            String POINTED_MINIMAL_PLUS_INTERVOP = "(0018,1065)";
+            String POINTED_FRAME_TIME = "(0018,1063)";
+            String POINTED_FRAME_TIME_VECTOR = "(0018,1065)";
 
             // These attributes describe the pixel data as 8-bit YBR_PARTIAL_420 with three
             // samples, replacing the values of the source image.
@@ -936,8 +936,8 @@ namespace RenbeBex
 
             //Modify Derivation Description
             string log = "{0} {1}.{2}.{3}.{4} - FFmpeg revision 10461 - {5}";
-            string lisencia = "MPEG-2 main profile @ main level";
-            string logNew = string.Format(log, Implementation.AssemblyName, Implementation.AssemblyVersion.Major, Implementation.AssemblyVersion.Minor, Implementation.AssemblyVersion.Build, Implementation.AssemblyVersion.Revision, lisencia);
+            string mpegProfile = "MPEG-2 main profile @ main level";
+            string logNew = string.Format(log, Implementation.AssemblyName, Implementation.AssemblyVersion.Major, Implementation.AssemblyVersion.Minor, Implementation.AssemblyVersion.Build, Implementation.AssemblyVersion.Revision, mpegProfile);
             changes.PutST(DERIVATION_DESCRIPTION, logNew);
 
             //Puntero de tiempos
@@ -945,22 +945,22 @@ namespace RenbeBex
             // Frame Increment Pointer decides which timing attribute players read. When that
             // attribute is missing, a 40 ms default is filled in, matching the cine rate of 25
             // frames per second set above (1000 / 25 = 40).
-            if (pointed == POINTED_MINIMAL_INTRAVOP_TAG)
+            if (pointed == POINTED_FRAME_TIME)
             {
                 if (nativeDs.GetString(FRAME_TIME) == null)
                     changes.PutDS(FRAME_TIME, 40f);
             }
-            else if (pointed == POINTED_MINIMAL_PLUS_INTERVOP)
+            else if (pointed == POINTED_FRAME_TIME_VECTOR)
             {
                 if (nativeDs.GetString(Tags.FrameTimeVector) == null)
                 {
                     // The vector gets one 40 ms entry per frame, using Number of Frames. A frame
                     // count of zero makes the element at index 0 fail to exist.
-                    float[] vector_empty = new float[(nativeDs.GetInteger(Tags.NumberOfFrames))];
-                    vector_empty[0] = 40;
-                    for (int i = 1; i < vector_empty.Length; i++)
-                        vector_empty[i] = 40;
-                    changes.PutDS(Tags.FrameTimeVector, vector_empty);
+                    float[] frameTimeVector = new float[(nativeDs.GetInteger(Tags.NumberOfFrames))];
+                    frameTimeVector[0] = 40;
+                    for (int i = 1; i < frameTimeVector.Length; i++)
+                        frameTimeVector[i] = 40;
+                    changes.PutDS(Tags.FrameTimeVector, frameTimeVector);
                 }
 
             }
@@ -1017,20 +1017,20 @@ namespace RenbeBex
         /// <returns></returns>
        public static string StoreDcmFile(string inFile, string mpegImage, string destImage, Dataset changes)
        {
-           string listenTS;
+           string transferSyntax;
            FileStream fisInt = new FileStream(inFile, FileMode.Open, FileAccess.Read);
            FileStream fosInt = new FileStream(destImage, FileMode.Create, FileAccess.Write);
            FileStream fisPIN = new FileStream(mpegImage, FileMode.Open, FileAccess.Read, FileShare.Read);
-           Stream inputSteam = null;
-           Stream outputSteam = null;
+           Stream inputStream = null;
+           Stream outputStream = null;
            Stream mpegInput = null;
 
            try
            {
-               inputSteam = new BufferedStream(fisInt);
+               inputStream = new BufferedStream(fisInt);
                DcmParser parser = null;
                Dataset MDS = null;
-               FFormat.LoadHeader(inputSteam, out MDS, out parser);
+               FFormat.LoadHeader(inputStream, out MDS, out parser);
                //Check if Changes dataset is no null
                if (changes != null && changes.Size != 0)
                {
@@ -1040,13 +1040,13 @@ namespace RenbeBex
                    }
                }
 
-               outputSteam = new BufferedStream(fosInt);
+               outputStream = new BufferedStream(fosInt);
                
 
                // The output is always written with the MPEG-2 transfer syntax, encapsulated. Group
                // lengths are handled as the decode parameters of that syntax specify.
-               listenTS = UIDs.MPEG2;
-               DcmEncodeParam eparam = new DcmEncodeParam(DcmDecodeParam.ValueOf(listenTS).ByteOrder, DcmDecodeParam.ValueOf(listenTS).ExplicitVR, DcmDecodeParam.ValueOf(listenTS).Deflated, DcmDecodeParam.ValueOf(listenTS).Encapsulated, DcmDecodeParam.ValueOf(listenTS).SkipGroupLen, false, false);
+               transferSyntax = UIDs.MPEG2;
+               DcmEncodeParam eparam = new DcmEncodeParam(DcmDecodeParam.ValueOf(transferSyntax).ByteOrder, DcmDecodeParam.ValueOf(transferSyntax).ExplicitVR, DcmDecodeParam.ValueOf(transferSyntax).Deflated, DcmDecodeParam.ValueOf(transferSyntax).Encapsulated, DcmDecodeParam.ValueOf(transferSyntax).SkipGroupLen, false, false);
                // The transfer syntax in the meta header must match the encoding of the MPEG pixel
                // data. When the input has no meta header, one is built from the SOP class and
                // instance UIDs.
@@ -1055,7 +1055,7 @@ namespace RenbeBex
                else
                    MDS.FileMetaInfo = DcmObjectFactory.Instance.NewFileMetaInfo(MDS.GetString(Tags.SOPClassUID), MDS.GetString(Tags.SOPInstanceUID), UIDs.MPEG2);
 
-               MDS.WriteFile(outputSteam, eparam);
+               MDS.WriteFile(outputStream, eparam);
 
                // PixelData
                if (parser.ReadTag == Tags.PixelData)
@@ -1063,27 +1063,27 @@ namespace RenbeBex
                    mpegInput = new BufferedStream(fisPIN);
                    // 0xFFFFFFFF is the undefined length, which marks encapsulated pixel data that
                    // ends with a sequence delimitation item.
-                   MDS.WriteHeader(outputSteam, eparam, parser.ReadTag, VRs.OB, -1);
+                   MDS.WriteHeader(outputStream, eparam, parser.ReadTag, VRs.OB, -1);
                    // An empty Basic Offset Table comes first. The item length of the MPEG
                    // fragment is the full MPEG file size. It is cast to int, so this assumes
                    // files below 2 GiB.
-                   MDS.WriteHeader(outputSteam, eparam, Tags.Item, VRs.NONE, 0);
-                   MDS.WriteHeader(outputSteam, eparam, Tags.Item, VRs.NONE, (int)mpegInput.Length);
-                   Copy(mpegInput, outputSteam, (int)(mpegInput.Length));
-                   MDS.WriteHeader(outputSteam, eparam, Tags.SeqDelimitationItem, VRs.NONE, 0);
+                   MDS.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, 0);
+                   MDS.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, (int)mpegInput.Length);
+                   Copy(mpegInput, outputStream, (int)(mpegInput.Length));
+                   MDS.WriteHeader(outputStream, eparam, Tags.SeqDelimitationItem, VRs.NONE, 0);
                    MDS.Clear();
 
                }
-               inputSteam.Close();
-               outputSteam.Close();
+               inputStream.Close();
+               outputStream.Close();
                if (mpegInput != null) mpegInput.Close();
                return destImage;
            }
            catch (Exception e)
            {
                Logator.Error("Exception caught", e);
-               inputSteam.Close();
-               if (outputSteam != null) outputSteam.Close();
+               inputStream.Close();
+               if (outputStream != null) outputStream.Close();
                if (mpegInput != null) mpegInput.Close();
                throw;
 
@@ -1114,10 +1114,10 @@ namespace RenbeBex
        public static Mpeg2struct frameExtractor(string inputDCMFile, string outputPath)
        {
            //Definition of bab extensions for each photointerpretation
-           string extendWD;
+           string extension;
            String  transferSyntax;
-           int aux = 0;
-           bool compre = false;
+           int frameFileIndex = 0;
+           bool encapsulated = false;
 
            //Read original file
            DirectoryInfo dir = new DirectoryInfo(outputPath);
@@ -1139,36 +1139,36 @@ namespace RenbeBex
            else
            {
                transferSyntax = UIDs.ImplicitVRLittleEndian;
-               compre = false;
+               encapsulated = false;
            }
            // Only JPEG Baseline is treated as encapsulated and extracted fragment by fragment. The
            // transfer syntaxes listed next raise an exception before any output file is created.
            if (transferSyntax == UIDs.JPEGBaseline) //"1.2.840.10008.1.2.4.50"
            {
-               compre = true;
-               extendWD = ".jpg";
+               encapsulated = true;
+               extension = ".jpg";
            }
            else if ((transferSyntax == UIDs.JPEGLossless) || (transferSyntax == UIDs.JPEGLLSLossless) || (transferSyntax == UIDs.RLELossless) || (transferSyntax == UIDs.MPEG2) || (transferSyntax == UIDs.ExplicitVRBigEndian))
            {
-               compre = true;
+               encapsulated = true;
                dis.Close();
                throw new Exception("Embedded data unsupported: " + UIDs.GetName(transferSyntax));
            }
            else
            {
                // Native frames are written as PGM/PPM: ".pgm" for one sample, ".ppm" otherwise.
-               extendWD = ".pgm";
+               extension = ".pgm";
 
                if (!(dataSet.GetInteger(Tags.SamplesPerPixel) == 1))
-                   extendWD = ".ppm";
+                   extension = ".ppm";
            }
 
-           FileStream fos = new FileStream(newFilename + "." + aux + extendWD, FileMode.Create, FileAccess.Write);
+           FileStream fos = new FileStream(newFilename + "." + frameFileIndex + extension, FileMode.Create, FileAccess.Write);
            Stream outs = new BufferedStream(fos);
 
            try
            {
-           if (compre) //whether the image is compressed or not
+           if (encapsulated) //whether the image is compressed or not
            {
                // For encapsulated data the first item is skipped by its own length. This is the
                // offset table, not image data.
@@ -1189,8 +1189,8 @@ namespace RenbeBex
                    {
                        outs.Close();
                        fos.Close();
-                       aux++;
-                       fos = new FileStream(newFilename + "." + aux + extendWD, FileMode.Create, FileAccess.Write);
+                       frameFileIndex++;
+                       fos = new FileStream(newFilename + "." + frameFileIndex + extension, FileMode.Create, FileAccess.Write);
                        outs = new BufferedStream(fos);
 
                    }
@@ -1255,8 +1255,8 @@ namespace RenbeBex
                    {
                        outs.Close();
                        fos.Close();
-                       aux++;
-                       fos = new FileStream(newFilename + "." + aux + extendWD, FileMode.Create, FileAccess.Write);
+                       frameFileIndex++;
+                       fos = new FileStream(newFilename + "." + frameFileIndex + extension, FileMode.Create, FileAccess.Write);
                        outs = new BufferedStream(fos);
                    }
                    totLen += frameLen;
@@ -1276,8 +1276,8 @@ namespace RenbeBex
            {
                outs.Close();
                fos.Close();
-               File.Delete(newFilename + "." + aux + extendWD);
-               aux--;
+               File.Delete(newFilename + "." + frameFileIndex + extension);
+               frameFileIndex--;
            }
 
            outs.Close();
@@ -1286,7 +1286,7 @@ namespace RenbeBex
            Mpeg2struct data = new Mpeg2struct();
            // The "%d" placeholder lets ffmpeg read the numbered frame files in order, starting at
            // index 0.
-           data.frameName = newFilename + ".%d" + extendWD;
+           data.frameName = newFilename + ".%d" + extension;
            data.ds = dataSet;
            return data;
            }

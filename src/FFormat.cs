@@ -74,7 +74,7 @@ namespace RenbeBex
 				string sopInstanceUid1 = ds1.GetString(Tags.SOPInstanceUID);
 				string sopInstanceUid2 = ds2.GetString(Tags.SOPInstanceUID);
 
-				float[] slope1 = null, slope2 = null, rslope1 = null, rslope2 = null;
+				float[] windowCenters1 = null, windowCenters2 = null, windowWidths1 = null, windowWidths2 = null;
 				bool lut1 = false, lut2 = false;
 				int[] values1 = null, values2 = null;
 
@@ -89,14 +89,14 @@ namespace RenbeBex
 					byte[] buf1 = new byte[BUFFER_SIZE], buf2 = new byte[BUFFER_SIZE];
 
 					int pixLen = parser1.ReadLength;
-					float intercept1 = float.Parse(
+					float rescaleIntercept1 = float.Parse(
 						ds1.GetString(Tags.RescaleIntercept, "0"), CultureInfo.InvariantCulture);
-					float interceptStep1 = float.Parse(
+					float rescaleSlope1 = float.Parse(
 						ds1.GetString(Tags.RescaleSlope, "1"), CultureInfo.InvariantCulture);
 
-					float intercept2 = float.Parse(
+					float rescaleIntercept2 = float.Parse(
 						ds2.GetString(Tags.RescaleIntercept, "0"), CultureInfo.InvariantCulture);
-					float interceptStep2 = float.Parse(
+					float rescaleSlope2 = float.Parse(
 						ds2.GetString(Tags.RescaleSlope, "1"), CultureInfo.InvariantCulture);
 						
 						
@@ -105,17 +105,17 @@ namespace RenbeBex
 
 					if (ds1.GetString(Tags.WindowCenter) != null) {
 						int vm = ds1.Get(Tags.WindowCenter).vm();
-						slope1 = new float[vm];
-						rslope1 = new float[vm];
+						windowCenters1 = new float[vm];
+						windowWidths1 = new float[vm];
 						// Every window center needs a matching window width, because the width at
 						// index i is parsed alongside the center at index i.
 						Debug.Assert(vm == ds1.Get(Tags.WindowWidth).vm());
 
 						for (int i = 0; i < vm; i++) {
-							slope1[i] = float.Parse(
+							windowCenters1[i] = float.Parse(
 								ds1.GetString(Tags.WindowCenter, i),
 								CultureInfo.InvariantCulture);
-							rslope1[i] = float.Parse(
+							windowWidths1[i] = float.Parse(
 								ds1.GetString(Tags.WindowWidth, i),
 								CultureInfo.InvariantCulture);
 						}
@@ -124,15 +124,15 @@ namespace RenbeBex
 
 					if (ds2.GetString(Tags.WindowCenter) != null) {
 						int vm = ds2.Get(Tags.WindowCenter).vm();
-						slope2 = new float[vm];
-						rslope2 = new float[vm];
+						windowCenters2 = new float[vm];
+						windowWidths2 = new float[vm];
 						Debug.Assert(vm == ds2.Get(Tags.WindowWidth).vm());
 
 						for (int i = 0; i < vm; i++) {
-							slope2[i] = float.Parse(
+							windowCenters2[i] = float.Parse(
 								ds2.GetString(Tags.WindowCenter, i),
 								CultureInfo.InvariantCulture);
-							rslope2[i] = float.Parse(
+							windowWidths2[i] = float.Parse(
 								ds2.GetString(Tags.WindowWidth, i),
 								CultureInfo.InvariantCulture);
 
@@ -140,8 +140,8 @@ namespace RenbeBex
 						lut2 = true;
 					}
 
-					double sum4 = 0d, sum5 = 0d;
-					double[] sumValues3 = new double[0]; // Sum for the VVs
+					double sumSV = 0d, sumMV = 0d;
+					double[] sumVV = new double[0]; // Sum for the VVs
 
 					while (pixLen > 0) {
 
@@ -153,24 +153,24 @@ namespace RenbeBex
 
 						// Test has been developed in order to prove that if any of the
 						// files finishes, we have achieved the end of the compare process
-						int read = ins1.Read(buf1, 0, copylen);
-						int read1 = ins2.Read(buf2, 0, copylen);
-						if (read < copylen)
-							throw new FileDataSourceException(string.Format("Stream shorter than expected in <{0}>", file1));
+						int read1 = ins1.Read(buf1, 0, copylen);
+						int read2 = ins2.Read(buf2, 0, copylen);
 						if (read1 < copylen)
+							throw new FileDataSourceException(string.Format("Stream shorter than expected in <{0}>", file1));
+						if (read2 < copylen)
 							throw new FileDataSourceException(string.Format("Stream shorter than expected in <{0}>", file2));
 
 						int value1 = Readuint16(buf1), value2 = Readuint16(buf2);
 						// SV is the mean absolute difference of the raw stored values. For
 						// example, raw values 100 and 103 add 3.
-						sum4 += Math.Abs(value2 - value1);
+						sumSV += Math.Abs(value2 - value1);
 
 						// Get the modified value from each one
-						int i1 = (int)(interceptStep1 * value1 + intercept1);
-						int i2 = (int)(interceptStep2 * value2 + intercept2);
+						int modified1 = (int)(rescaleSlope1 * value1 + rescaleIntercept1);
+						int modified2 = (int)(rescaleSlope2 * value2 + rescaleIntercept2);
 
 						// Sum of the absolute differences of the modified values (more precise)
-						sum5 += Math.Abs(i2 - i1);
+						sumMV += Math.Abs(modified2 - modified1);
 
 						if (lut1) { // Load the values using the slope and intercept (in this case we have
 									// more than one attribute thanks to lut1 flag
@@ -182,13 +182,13 @@ namespace RenbeBex
 								// and value 40, the result is 128. A window width of 0 divides by
 								// zero, and the float-to-int conversion then gives an undefined
 								// value.
-								values1[i] = (int)(256f / (rslope1[i]) *
-									(i1 - slope1[i] + (rslope1[i] / 2f)));
+								values1[i] = (int)(256f / (windowWidths1[i]) *
+									(modified1 - windowCenters1[i] + (windowWidths1[i] / 2f)));
 							}
 						} else { // Single lut, no need to deal with several attributes
 
 							values1 = new int[1];
-							values1[0] = i1;
+							values1[0] = modified1;
 						}
 
 						if (lut2) {	// Same for the second LUT
@@ -197,12 +197,12 @@ namespace RenbeBex
 							values2 = new int[vm];
 
 							for (int i = 0; i < vm; i++) {
-								values2[i] = (int)(256f / (rslope2[i]) *
-									(i2 - slope2[i] + (rslope2[i] / 2f)));
+								values2[i] = (int)(256f / (windowWidths2[i]) *
+									(modified2 - windowCenters2[i] + (windowWidths2[i] / 2f)));
 							}
 						} else {
 							values2 = new int[1];
-							values2[0] = i2;
+							values2[0] = modified2;
 						}
 
 						// Compare the resulting values only if they're equal in length
@@ -213,12 +213,12 @@ namespace RenbeBex
 							// match. If the counts never match, it stays empty and no window
 							// values are reported.
 							if (firstT) {
-								sumValues3 = new double[values1.Length];
+								sumVV = new double[values1.Length];
 								firstT = false;
 							}
 
 							for (int i = 0; i < values1.Length; i++) {
-								sumValues3[i] += Math.Abs(values2[i] - values1[i]);
+								sumVV[i] += Math.Abs(values2[i] - values1[i]);
 							}
 						}
 						pixLen -= copylen;
@@ -227,20 +227,20 @@ namespace RenbeBex
 					// The sums are divided by the number of 16-bit samples, for example 524288
 					// bytes gives 262144 samples. The divisor is integer division, so an odd byte
 					// count drops the last byte, and a length below 2 divides by zero.
-					sum4 /= (parser1.ReadLength / 2);
-					sum5 /= (parser1.ReadLength / 2);
+					sumSV /= (parser1.ReadLength / 2);
+					sumMV /= (parser1.ReadLength / 2);
 
 
-					for (int i = 0; i < sumValues3.Length; i++) {
-						sumValues3[i] = sumValues3[i] / (parser1.ReadLength / 2);
+					for (int i = 0; i < sumVV.Length; i++) {
+						sumVV[i] = sumVV[i] / (parser1.ReadLength / 2);
 					}
 
-					dsDif.RestSV = sum4;
-					dsDif.RestMV = sum5;
-					dsDif.RestVV = new double[sumValues3.Length];
+					dsDif.RestSV = sumSV;
+					dsDif.RestMV = sumMV;
+					dsDif.RestVV = new double[sumVV.Length];
 
-					for (int i = 0; i < sumValues3.Length; i++) {
-						dsDif.RestVV[i] = sumValues3[i];
+					for (int i = 0; i < sumVV.Length; i++) {
+						dsDif.RestVV[i] = sumVV[i];
 					}
 
 				}
@@ -252,13 +252,13 @@ namespace RenbeBex
 
 				// The header difference is computed whether or not pixel data was compared. A null
 				// result leaves the four difference sets unset.
-				DSets ds3 = ds1.CompareTo(ds2);
+				DSets differences = ds1.CompareTo(ds2);
 
-				if (ds3 != null) {
-					dsDif.AminusB = ds3.AminusB;
-					dsDif.BminusA = ds3.BminusA;
-					dsDif.AdiffersB = ds3.AdiffersB;
-					dsDif.BdiffersA = ds3.BdiffersA;
+				if (differences != null) {
+					dsDif.AminusB = differences.AminusB;
+					dsDif.BminusA = differences.BminusA;
+					dsDif.AdiffersB = differences.AdiffersB;
+					dsDif.BdiffersA = differences.BdiffersA;
 				}
 				dsDif.file1 = file1;
 				dsDif.file2 = file2;
@@ -354,7 +354,7 @@ namespace RenbeBex
 		// If attribute is not present in the file, it will be added
 		// other attributes won't be touched
 		public static void Modify(string fileName, Dataset newAttributes) {
-			string cuid;
+			string transferSyntax;
 			
 			// Generate a temp file
 			string tmpFileName = Path.GetTempPath() + Path.GetRandomFileName();
@@ -377,16 +377,16 @@ namespace RenbeBex
 				// Look for the Transfer Syntax
 				if (ds.FileMetaInfo != null)
 				{
-					cuid = ds.FileMetaInfo.TransferSyntaxUID;
+					transferSyntax = ds.FileMetaInfo.TransferSyntaxUID;
 				}
 				else
 				{
-					cuid = UIDs.ImplicitVRLittleEndian;
+					transferSyntax = UIDs.ImplicitVRLittleEndian;
 					ds.FileMetaInfo = of.NewFileMetaInfo(
 						ds.GetString(
 							Tags.SOPClassUID),
 						ds.GetString(
-							Tags.SOPInstanceUID), cuid);
+							Tags.SOPInstanceUID), transferSyntax);
 				}
 
 				if (newAttributes != null && newAttributes.Size != 0) {
@@ -400,11 +400,11 @@ namespace RenbeBex
 				outs = new BufferedStream(fout);
 
 				DcmEncodeParam encodeParam = new DcmEncodeParam(
-					DcmDecodeParam.ValueOf(cuid).ByteOrder, 
-					DcmDecodeParam.ValueOf(cuid).ExplicitVR,
-					DcmDecodeParam.ValueOf(cuid).Deflated,
-					DcmDecodeParam.ValueOf(cuid).Encapsulated,
-					DcmDecodeParam.ValueOf(cuid).SkipGroupLen,
+					DcmDecodeParam.ValueOf(transferSyntax).ByteOrder, 
+					DcmDecodeParam.ValueOf(transferSyntax).ExplicitVR,
+					DcmDecodeParam.ValueOf(transferSyntax).Deflated,
+					DcmDecodeParam.ValueOf(transferSyntax).Encapsulated,
+					DcmDecodeParam.ValueOf(transferSyntax).SkipGroupLen,
 					false,
 					false
 					);
@@ -517,7 +517,7 @@ namespace RenbeBex
 			
 			FileStream fin = new FileStream(inputDCMFile.FullName, FileMode.Open, FileAccess.Read);
 			String ext = ".mpg";
-			string cuid;
+			string transferSyntax;
 			Stream ins = null, img = null;
 			int z = 0;
 
@@ -527,11 +527,11 @@ namespace RenbeBex
 			Dataset ds = null;
 			LoadHeader(ins, out ds, out parser);
 			
-			if (ds.FileMetaInfo != null) cuid = ds.FileMetaInfo.TransferSyntaxUID;
-			else cuid = null;
+			if (ds.FileMetaInfo != null) transferSyntax = ds.FileMetaInfo.TransferSyntaxUID;
+			else transferSyntax = null;
 			// Only the MPEG2 transfer syntax is accepted. A file without meta information is
 			// rejected as well.
-			if (cuid != UIDs.MPEG2) {
+			if (transferSyntax != UIDs.MPEG2) {
 				fin.Close();
 				throw new Exception("Embedded MPEG data expected or unknown transfer syntax");
 			}
@@ -648,26 +648,26 @@ namespace RenbeBex
 											FileAccess.Write));
 
 			// Default transfer syntax
-			string cuid;
+			string transferSyntax;
 			if (ds.FileMetaInfo != null) 
-				cuid = ds.FileMetaInfo.TransferSyntaxUID;
-			else cuid = UIDs.ImplicitVRLittleEndian;
+				transferSyntax = ds.FileMetaInfo.TransferSyntaxUID;
+			else transferSyntax = UIDs.ImplicitVRLittleEndian;
 
-			DcmEncodeParam epxb = new DcmEncodeParam(
-				DcmDecodeParam.ValueOf(cuid).ByteOrder,
-				DcmDecodeParam.ValueOf(cuid).ExplicitVR,
-				DcmDecodeParam.ValueOf(cuid).Deflated,
-				DcmDecodeParam.ValueOf(cuid).Encapsulated,
-				DcmDecodeParam.ValueOf(cuid).SkipGroupLen,
+			DcmEncodeParam encParam = new DcmEncodeParam(
+				DcmDecodeParam.ValueOf(transferSyntax).ByteOrder,
+				DcmDecodeParam.ValueOf(transferSyntax).ExplicitVR,
+				DcmDecodeParam.ValueOf(transferSyntax).Deflated,
+				DcmDecodeParam.ValueOf(transferSyntax).Encapsulated,
+				DcmDecodeParam.ValueOf(transferSyntax).SkipGroupLen,
 				false,
 				false
 				);
-			ds.WriteFile(outputStream, epxb);
+			ds.WriteFile(outputStream, encParam);
 			// The value length is height * width * 3 bytes, for example 640x480 gives 921600.
 			// Pixels are then written row by row as interleaved R, G, B bytes, matching
 			// PlanarConfiguration 0. An odd product is padded with one zero byte to an even length.
 			int pixelLength = (bImg.Height * bImg.Width)*3;
-			ds.WriteHeader(outputStream, epxb,
+			ds.WriteHeader(outputStream, encParam,
 				Tags.PixelData, VRs.OW, pixelLength + pixelLength % 2);
 
 			for (int i = 0; i < bImg.Height; i++) {
@@ -688,7 +688,7 @@ namespace RenbeBex
 			String pStrDicomFile, Dataset pDsNewAttributes) {
 
 			String mpgFile = pStrVideoFile+".mpg";
-			String cuid;
+			String transferSyntax;
 
 			// CDTH Command Obtaining
 
@@ -720,13 +720,13 @@ namespace RenbeBex
 				outputStream = new BufferedStream(fout);
 				
 				// Default transfer syntax
-				cuid = UIDs.MPEG2;
-				DcmEncodeParam op = new DcmEncodeParam(
-					DcmDecodeParam.ValueOf(cuid).ByteOrder,
-					DcmDecodeParam.ValueOf(cuid).ExplicitVR,
-					DcmDecodeParam.ValueOf(cuid).Deflated,
-					DcmDecodeParam.ValueOf(cuid).Encapsulated,
-					DcmDecodeParam.ValueOf(cuid).SkipGroupLen,
+				transferSyntax = UIDs.MPEG2;
+				DcmEncodeParam encParam = new DcmEncodeParam(
+					DcmDecodeParam.ValueOf(transferSyntax).ByteOrder,
+					DcmDecodeParam.ValueOf(transferSyntax).ExplicitVR,
+					DcmDecodeParam.ValueOf(transferSyntax).Deflated,
+					DcmDecodeParam.ValueOf(transferSyntax).Encapsulated,
+					DcmDecodeParam.ValueOf(transferSyntax).SkipGroupLen,
 					false,
 					false
 					);
@@ -744,22 +744,22 @@ namespace RenbeBex
 					}
 				}
 
-				ds.WriteFile(outputStream, op);
+				ds.WriteFile(outputStream, encParam);
 
 				// Open a new Stream for the input file			
 				inputStream = new BufferedStream(fin);
 
 				// Write Data Attribute
 				// Undefined length, for fragments.
-				ds.WriteHeader(outputStream, op, Tags.PixelData, VRs.OB,
+				ds.WriteHeader(outputStream, encParam, Tags.PixelData, VRs.OB,
 					-1);
 				// An empty Basic Offset Table comes first, then the MPEG stream as one fragment.
-				ds.WriteHeader(outputStream, op, Tags.Item, VRs.NONE, 0);
-				ds.WriteHeader(outputStream, op, Tags.Item, VRs.NONE, (int)inputStream.Length);
+				ds.WriteHeader(outputStream, encParam, Tags.Item, VRs.NONE, 0);
+				ds.WriteHeader(outputStream, encParam, Tags.Item, VRs.NONE, (int)inputStream.Length);
 				// The item length is the raw file length with no padding, so an odd-sized MPEG
 				// produces an odd item length.
 				Copy(inputStream, outputStream, (int)inputStream.Length);
-				ds.WriteHeader(outputStream, op, Tags.SeqDelimitationItem, VRs.NONE, 0);
+				ds.WriteHeader(outputStream, encParam, Tags.SeqDelimitationItem, VRs.NONE, 0);
 				
 				ds.Clear();
 				outputStream.Close();

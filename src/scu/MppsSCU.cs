@@ -57,9 +57,9 @@ namespace RenbeBex.scu {
                 }
                 Command command = dof.NewCommand();
 				command.InitNCreateRQ(active.Association.NextMsgID(), UIDs.ModalityPerformedProcedureStep, affectedSopInstanceUid);
-                int pcid_1 = active.Association.GetAcceptedPresContext(UIDs.ModalityPerformedProcedureStep,
+                int acceptedPCID = active.Association.GetAcceptedPresContext(UIDs.ModalityPerformedProcedureStep,
                         UIDs.ImplicitVRLittleEndian).pcid();
-                Dimse rqDimse = af.NewDimse(pcid_1, command, ds);
+                Dimse rqDimse = af.NewDimse(acceptedPCID, command, ds);
                 FutureRSP future = active.Invoke(rqDimse);
                 // Blocks until the peer's response arrives.
                 rspDimse = future.Get();
@@ -132,9 +132,9 @@ namespace RenbeBex.scu {
                 }
                 Command command = dof.NewCommand();
                 command.InitNSetRQ(active.Association.NextMsgID(), UIDs.ModalityPerformedProcedureStep, affectedSopInstanceUid);
-                int pcid_1 = active.Association.GetAcceptedPresContext(UIDs.ModalityPerformedProcedureStep,
+                int acceptedPCID = active.Association.GetAcceptedPresContext(UIDs.ModalityPerformedProcedureStep,
                         UIDs.ImplicitVRLittleEndian).pcid();
-                Dimse rqDimse = af.NewDimse(pcid_1, command, ds);
+                Dimse rqDimse = af.NewDimse(acceptedPCID, command, ds);
                 FutureRSP future = active.Invoke(rqDimse);
                 rspDimse = future.Get();
                 Command rspCmd = rspDimse.Command;

@@ -816,10 +816,10 @@ namespace RenbeBex.scu
 			if (pActiveAssoc == null) throw new ArgumentNullException("ActiveAssoc");
 			if (pFilmSession == null) throw new ArgumentNullException("FilmSession");
 			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
-			Command actionTenRQ = dof.NewCommand();
-			actionTenRQ.InitNActionRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid, 1);
+			Command actionRQ = dof.NewCommand();
+			actionRQ.InitNActionRQ(pActiveAssoc.Association.NextMsgID(), "1.2.840.10008.5.1.1.1", pFilmSession.SopInstanceUid, 1);
 			int pcid = pActiveAssoc.Association.GetAcceptedPresContext(pSOPClassUID, UIDs.ImplicitVRLittleEndian).pcid();
-			Dimse rqdimse = af.NewDimse(pcid, actionTenRQ);
+			Dimse rqdimse = af.NewDimse(pcid, actionRQ);
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
