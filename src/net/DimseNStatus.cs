@@ -29,7 +29,7 @@ namespace RenbeBex.net
         public override string ToString()
         {
             // Status tag (0000,0900). If the tag is absent, the result is -1.
-            int statusCode = dimse.Command.GetInt(0x0900, -1);
+            int statusCode = dimse.Command.GetInt(data.Tags.Status, -1);
             return $"*** Dimse-N status *** {dict.Status.ToHexString(statusCode)}";
         }
 

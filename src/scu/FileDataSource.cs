@@ -56,7 +56,7 @@ namespace RenbeBex.scu
                     }
 
                     ds.WriteHeader(outs, encParam, Tags.SeqDelimitationItem, 
-                            0 /*VR is nulled*/ , parser.ReadLength);
+                            VRs.NONE, parser.ReadLength);
                 } else
                 {
                     // copy native pixel data
