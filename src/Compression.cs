@@ -1159,7 +1159,7 @@ namespace RenbeBex
                // Native frames are written as PGM/PPM: ".pgm" for one sample, ".ppm" otherwise.
                extension = ".pgm";
 
-               if (!(dataSet.GetInteger(Tags.SamplesPerPixel) == 1))
+               if (dataSet.GetInteger(Tags.SamplesPerPixel) != 1)
                    extension = ".ppm";
            }
 
@@ -1223,7 +1223,7 @@ namespace RenbeBex
                for (int i = 0; i < frames; i++)
                {
                    string header;
-                   if (!(samples == 1))
+                   if (samples != 1)
                    {
                        // Builds a binary PPM header for colour samples. The max value is 2^bits -
                        // 1, so 8 bits allocated gives 255 and 16 gives 65535.
@@ -1265,7 +1265,7 @@ namespace RenbeBex
 
                // Every frame has now been consumed. Any bytes left after the pixel data mean the
                // frame length or frame count did not match the file, so processing stops here.
-               if (!(parser.InputStream.Position == parser.InputStream.Length))
+               if (parser.InputStream.Position != parser.InputStream.Length)
                {
                    throw new FormatException("No more data expected after pixel data fragments");
                }

@@ -139,9 +139,9 @@ namespace RenbeBex.scu
 					}
 					// A Presentation LUT is only created for the grayscale meta class (the
 					// default), because only then was its presentation context proposed.
-					if (! (pFilmSession.PresentationLut == null))
+					if (pFilmSession.PresentationLut != null)
 					{
-						if (! (pSOPClassUID != "1.2.840.10008.5.1.1.9"))
+						if (pSOPClassUID == "1.2.840.10008.5.1.1.9")
 						{
 							if (activeAssoc.Association.GetAcceptedPresContext(
 							       "1.2.840.10008.5.1.1.23", UIDs.ImplicitVRLittleEndian)
@@ -158,7 +158,7 @@ namespace RenbeBex.scu
 									{
 										// This one non-zero status is let through alongside
 										// success. Any other failure aborts the print.
-										if (!(rspDimse.Command.Status == 0xB605))
+										if (rspDimse.Command.Status != 0xB605)
 										{
 											throw new DimseNException(new DimseNStatus(rspDimse));
 										}
@@ -244,30 +244,30 @@ namespace RenbeBex.scu
 									{
 										sopInstanceUid = rspAttrs.GetItem(0x21000500L).GetString(0x00081155L);
 									}
-									Dimse rspDimse1 = GetJobStatus(activeAssoc, sopInstanceUid);
-									if (rspDimse1.Command.Status != 0)
+									Dimse jobStatusRsp = GetJobStatus(activeAssoc, sopInstanceUid);
+									if (jobStatusRsp.Command.Status != 0)
 									{
-										throw new DimseNException(new DimseNStatus(rspDimse1));
+										throw new DimseNException(new DimseNStatus(jobStatusRsp));
 									}
-									Dataset rspAttrs1 = rspDimse1.Dataset;
-									if (rspAttrs1 != null)
+									Dataset jobAttrs = jobStatusRsp.Dataset;
+									if (jobAttrs != null)
 									{
-										string str = rspAttrs1.GetString(0x21000020L);
+										string executionStatus = jobAttrs.GetString(0x21000020L);
 										Logator.Info("Can get Print Job Sop Instance");
 										// Polling stops on DONE or FAILURE, when the status
 										// attribute is missing, or when waitForJobTermination is
 										// false. Each new query is followed by a pause of
 										// queryStatusPeriod milliseconds.
-										while (str != null && !str.Equals("DONE") && !str.Equals("FAILURE") && PrintSCU.waitForJobTermination)
+										while (executionStatus != null && !executionStatus.Equals("DONE") && !executionStatus.Equals("FAILURE") && PrintSCU.waitForJobTermination)
 										{
-											Logator.Info("ExecutionStatus: " + str);
-											str = GetJobStatus(activeAssoc, sopInstanceUid).Dataset.GetString(0x21000020L);
+											Logator.Info("ExecutionStatus: " + executionStatus);
+											executionStatus = GetJobStatus(activeAssoc, sopInstanceUid).Dataset.GetString(0x21000020L);
 											System.Threading.Thread.Sleep(PrintSCU.queryStatusPeriod);
 										}
 										// Boxes and the session are deleted only after a final job
 										// status. If polling stopped for another reason, they are
 										// left on the printer.
-										if (str == "DONE" || (str == "FAILURE"))
+										if (executionStatus == "DONE" || (executionStatus == "FAILURE"))
 										{
 											// The enumerator is fetched again because the earlier
 											// one was consumed while the film boxes were created.
@@ -275,16 +275,16 @@ namespace RenbeBex.scu
 											while (enumFilmBoxes.MoveNext())
 											{
 												IFilmBox filmBox = (IFilmBox) enumFilmBoxes.Current;
-												Dimse rspDimse2 = DeleteFilmBox(activeAssoc, filmBox, pSOPClassUID);
-												if (rspDimse2.Command.Status != 0)
+												Dimse deleteBoxRsp = DeleteFilmBox(activeAssoc, filmBox, pSOPClassUID);
+												if (deleteBoxRsp.Command.Status != 0)
 												{
-													throw new DimseNException(new DimseNStatus(rspDimse2));
+													throw new DimseNException(new DimseNStatus(deleteBoxRsp));
 												}
 											}
-											Dimse rspDimse3 = DeleteFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
-											if (rspDimse3.Command.Status != 0)
+											Dimse deleteSessionRsp = DeleteFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
+											if (deleteSessionRsp.Command.Status != 0)
 											{
-												throw new DimseNException(new DimseNStatus(rspDimse3));
+												throw new DimseNException(new DimseNStatus(deleteSessionRsp));
 											}
 										}
 									}
@@ -313,16 +313,16 @@ namespace RenbeBex.scu
 								while (enumFilmBoxes.MoveNext())
 								{
 									IFilmBox filmBox = (IFilmBox) enumFilmBoxes.Current;
-									Dimse rspDimse2 = DeleteFilmBox(activeAssoc, filmBox, pSOPClassUID);
-									if (rspDimse2.Command.Status != 0)
+									Dimse deleteBoxRsp = DeleteFilmBox(activeAssoc, filmBox, pSOPClassUID);
+									if (deleteBoxRsp.Command.Status != 0)
 									{
-										throw new DimseNException(new DimseNStatus(rspDimse2));
+										throw new DimseNException(new DimseNStatus(deleteBoxRsp));
 									}
 								}
-								Dimse rspDimse3 = DeleteFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
-								if (rspDimse3.Command.Status != 0)
+								Dimse deleteSessionRsp = DeleteFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
+								if (deleteSessionRsp.Command.Status != 0)
 								{
-									throw new DimseNException(new DimseNStatus(rspDimse3));
+									throw new DimseNException(new DimseNStatus(deleteSessionRsp));
 								}
 							}
 						}
