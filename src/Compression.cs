@@ -1064,12 +1064,14 @@ namespace RenbeBex
                    // 0xFFFFFFFF is the undefined length, which marks encapsulated pixel data that
                    // ends with a sequence delimitation item.
                    MDS.WriteHeader(outputStream, eparam, parser.ReadTag, VRs.OB, -1);
-                   // An empty Basic Offset Table comes first. The item length of the MPEG
-                   // fragment is the full MPEG file size. It is cast to int, so this assumes
-                   // files below 2 GiB.
+                   // An empty Basic Offset Table comes first. The MPEG fragment holds the full
+                   // MPEG file, padded with one zero byte to an even length where it is odd. The
+                   // size is cast to int, so this assumes files below 2 GiB.
                    MDS.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, 0);
-                   MDS.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, (int)mpegInput.Length);
-                   Copy(mpegInput, outputStream, (int)(mpegInput.Length));
+                   int mpegLength = (int)mpegInput.Length;
+                   MDS.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, mpegLength + mpegLength % 2);
+                   Copy(mpegInput, outputStream, mpegLength);
+                   if (mpegLength % 2 != 0) outputStream.WriteByte(0);
                    MDS.WriteHeader(outputStream, eparam, Tags.SeqDelimitationItem, VRs.NONE, 0);
                    MDS.Clear();
 
@@ -1181,11 +1183,12 @@ namespace RenbeBex
                // loop ends at the first tag that is not an item, such as the sequence delimiter.
                while (parser.ReadTag == Tags.Item)
                {
-                   Copy(parser.InputStream, outs, parser.ReadLength);
-                   // Once the current output file reaches 50000 bytes, later fragments go to the
-                   // next numbered file. Fragments are never split, so a file can go past 50000
-                   // bytes.
-                   if (outs.Length >= 50000)
+                   // A fragment that begins with a JPEG SOI marker (FF D8) starts a new frame, which
+                   // goes to the next numbered file; a frame's later fragments follow it in the
+                   // same file. So each file holds one frame, as ffmpeg reads one image a file.
+                   bool frameStart = parser.InputStream.ReadByte() == 0xFF & parser.InputStream.ReadByte() == 0xD8;
+                   parser.InputStream.Seek(-2, SeekOrigin.Current);
+                   if (frameStart && outs.Length != 0)
                    {
                        outs.Close();
                        fos.Close();
@@ -1194,6 +1197,7 @@ namespace RenbeBex
                        outs = new BufferedStream(fos);
 
                    }
+                   Copy(parser.InputStream, outs, parser.ReadLength);
                    parser.ParseHeader();
                }
 

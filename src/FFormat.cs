@@ -647,6 +647,7 @@ namespace RenbeBex
 											FileMode.Create,
 											FileAccess.Write));
 
+			try {
 			// Default transfer syntax
 			string transferSyntax;
 			if (ds.FileMetaInfo != null) 
@@ -679,9 +680,11 @@ namespace RenbeBex
 			}
 			if (pixelLength % 2 != 0) outputStream.WriteByte(0);
 			
+			} finally {
+			// The bitmap and the output file are released when writing fails, too.
 			bImg.Dispose();
 			outputStream.Close();
-			
+			}
 		}
 
 		public static void DicomizeVideo(String pStrVideoFile, 
@@ -755,10 +758,11 @@ namespace RenbeBex
 					-1);
 				// An empty Basic Offset Table comes first, then the MPEG stream as one fragment.
 				ds.WriteHeader(outputStream, encParam, Tags.Item, VRs.NONE, 0);
-				ds.WriteHeader(outputStream, encParam, Tags.Item, VRs.NONE, (int)inputStream.Length);
-				// The item length is the raw file length with no padding, so an odd-sized MPEG
-				// produces an odd item length.
-				Copy(inputStream, outputStream, (int)inputStream.Length);
+				// An odd-sized MPEG is padded with one zero byte, so the item length is even.
+				int mpegLength = (int)inputStream.Length;
+				ds.WriteHeader(outputStream, encParam, Tags.Item, VRs.NONE, mpegLength + mpegLength % 2);
+				Copy(inputStream, outputStream, mpegLength);
+				if (mpegLength % 2 != 0) outputStream.WriteByte(0);
 				ds.WriteHeader(outputStream, encParam, Tags.SeqDelimitationItem, VRs.NONE, 0);
 				
 				ds.Clear();

@@ -147,7 +147,7 @@ namespace LansaNix.Tests
         [Fact]
         public void MPEGEncodesFramesIntoDicomOrPlainMpeg2()
         {
-            string cine = Image("cine.dcm", 8, 3, 4, "(0018,1063) DS [40]\n(0028,0009) AT (0018,1063)\n");
+            string cine = Image("cine.dcm", 8, 3, 5, "(0018,1063) DS [40]\n(0028,0009) AT (0018,1063)\n");
             Compression.MPEG(cine, Out("cine-mpeg.dcm"), true);
             string dump = Dcm.Dump(Out("cine-mpeg.dcm"));
             Assert.Contains("=MPEG2MainProfile@MainLevel", dump);
@@ -157,6 +157,8 @@ namespace LansaNix.Tests
 
             string[] mpegs = FFormat.Dcm2Mpeg(new FileInfo(Out("cine-mpeg.dcm")), Out("mpg"));
             Assert.Single(mpegs);
+            // Five frames make an odd-sized MPEG stream, which the fragment pads to an even length.
+            Assert.Equal(0, new FileInfo(mpegs[0]).Length % 2);
             Assert.Equal(new byte[] { 0, 0, 1, 0xB3 }, File.ReadAllBytes(mpegs[0]).Take(4).ToArray());
             Assert.Throws<Exception>(() => FFormat.Dcm2Mpeg(new FileInfo(cine), Out("mpg")));
 
@@ -165,10 +167,12 @@ namespace LansaNix.Tests
 
             Assert.Throws<Exception>(() => Compression.MPEG(Image("nopointer.dcm", 8, 3, 2), Out("x.dcm"), true));
 
-            // JPEG Baseline frames go to ffmpeg as JPEG files.
+            // JPEG Baseline frames go to ffmpeg as JPEG files, one frame a file, so no frame is lost.
             Dcm.Run("dcmcjpeg", "+eb \"" + cine + "\" \"" + Out("cine-jpeg.dcm") + "\"");
             Compression.MPEG(Out("cine-jpeg.dcm"), Out("jpeg-mpeg.dcm"), true);
             Assert.Contains("=MPEG2MainProfile@MainLevel", Dcm.Dump(Out("jpeg-mpeg.dcm")));
+            string jpegMpeg = FFormat.Dcm2Mpeg(new FileInfo(Out("jpeg-mpeg.dcm")), Out("jpeg-mpg")).Single();
+            Assert.Equal("5", Dcm.Run("ffprobe", "-v 0 -count_frames -show_entries stream=nb_read_frames -of default=nw=1:nk=1 \"" + jpegMpeg + "\"").Trim());
         }
 
         /// <summary>
