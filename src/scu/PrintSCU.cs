@@ -431,7 +431,8 @@ namespace RenbeBex.scu
 
 		/// <summary>
 		/// Sends N-GET for the well-known Printer instance, closes the association, and returns the
-		/// response dataset. Returns null if the association could not be opened.
+		/// response dataset. Returns null if the association could not be opened or its context was
+		/// refused.
 		/// </summary>
 		public static Dataset GetPrinterStatus(DICOMConnection connection)
 		{
@@ -455,6 +456,10 @@ namespace RenbeBex.scu
 				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
 					Logator.Fatal("Association rejected to send N-GET");
+					// Nothing is sent on a refused context: the association is released and no
+					// dataset comes back.
+					SCU.Close(ref activeAssoc, ref assoc, ref socket, true);
+					return null;
 				}
 				else
 				{
@@ -513,6 +518,10 @@ namespace RenbeBex.scu
 				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
 					Logator.Fatal("Association rejected to send N-GET");
+					// Nothing is sent on a refused context: the association is released and no
+					// dataset comes back.
+					SCU.Close(ref activeAssoc, ref assoc, ref socket, true);
+					return null;
 				}
 				else
 				{
@@ -576,6 +585,10 @@ namespace RenbeBex.scu
 				if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
 				{
 					Logator.Fatal("Association rejected to send N-GET");
+					// Nothing is sent on a refused context: the association is released and no
+					// dataset comes back.
+					SCU.Close(ref activeAssoc, ref assoc, ref socket, true);
+					return null;
 				}
 				else
 				{

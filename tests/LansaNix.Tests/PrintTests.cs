@@ -171,6 +171,9 @@ namespace LansaNix.Tests
                 AcseStatus status = Assert.IsType<AcseStatus>(new PrintSCU().Print(Dcm.Connection(port), FilmSession()));
                 Assert.Equal(AcseStatus.REJECTED_ASSOCIATION, status.ErrorCode);
                 Assert.Null(PrintSCU.GetJobStatus(Dcm.Connection(port), "1.2.3"));
+                Assert.Null(PrintSCU.GetPrinterStatus(Dcm.Connection(port)));
+                Assert.Null(PrintSCU.GetPrinterQueue(Dcm.Connection(port)));
+                Assert.Null(PrintSCU.ManipulatePrinterQueue(Dcm.Connection(port), 2, null, "1.2.3", "OWNER"));
                 // Each released its association: the server's one connection is free again.
                 Assert.Equal(0, Dcm.Try("echoscu", "-aec SERVER 127.0.0.1 " + port, out string output));
             }
