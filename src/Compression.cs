@@ -1325,7 +1325,7 @@ namespace RenbeBex
        /// </summary>
        private static void Copy(Stream ins, Stream outs, int attributeLength)
        {
-           int bufferSize = 131072;
+           int bufferSize = 128 * Const.KB;
            byte[] buffer = new byte[bufferSize];
 
            int remain = attributeLength;

@@ -1,5 +1,6 @@
 namespace RenbeBex.net
 {
+    using RenbeBex.data;
     using RenbeBex.util;
     using System;
 	using System.Collections;
@@ -11,7 +12,7 @@ namespace RenbeBex.net
         public DcmServiceRegistry() {
             // The Verification SOP Class is bound when the registry is built, so Bind with that
             // UID returns false until UnBind removes it.
-            Add("1.2.840.10008.1.1", DcmServiceBase.VERIFICATION_SCP);
+            Add(UIDs.Verification, DcmServiceBase.VERIFICATION_SCP);
         }
 
         public virtual bool Bind(string uid, DcmServiceI service) {

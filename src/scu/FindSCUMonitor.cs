@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using RenbeBex.data;
+using RenbeBex.dict;
 using RenbeBex.net;
 
 /// FindSCUMonitor ///////////////////////////////////
@@ -70,7 +71,7 @@ namespace RenbeBex.scu
                 {
                     // After the last element comes one success status with no dataset; an empty
                     // list yields only this.
-                    cmd.PutUS(Tags.Status, 0x0000);
+                    cmd.PutUS(Tags.Status, Status.Success);
                     endList = true;
                     Logator.Info("Success");
                     status = new DimseCStatus(cmd, null);

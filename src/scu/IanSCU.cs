@@ -5,6 +5,7 @@ using LansaNix;
 
 using RenbeBex;
 using RenbeBex.data;
+using RenbeBex.dict;
 using RenbeBex.net;
 using RenbeBex.util;
 
@@ -106,7 +107,7 @@ namespace RenbeBex.scu
                     Command nCreateRSP = dimseRsp.Command;
                     // A zero status means success in DICOM, and every other value is logged as a
                     // failure.
-                    if (nCreateRSP.Status == 0x0000)
+                    if (nCreateRSP.Status == Status.Success)
                     {
                         Logator.Info("N-CREATE operation succeeded");
                     }

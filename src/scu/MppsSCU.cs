@@ -36,7 +36,7 @@ namespace RenbeBex.scu {
             assocRQ.CalledAET = connection.remoteAET;
             assocRQ.CallingAET = connection.localAET;
             // Proposes a maximum PDU length of 16384 bytes.
-            assocRQ.MaxPduLength = 16384;
+            assocRQ.MaxPduLength = 16 * Const.KB;
             // Only MPPS with Implicit VR Little Endian is offered, so that pair is the only
             // context the later lookup can find.
             assocRQ.AddPresContext(af.NewPresContext(pcid, UIDs.ModalityPerformedProcedureStep, new string[] { UIDs.ImplicitVRLittleEndian }));
@@ -112,7 +112,7 @@ namespace RenbeBex.scu {
             Dimse rspDimse = null;			
             assocRQ.CalledAET = connection.remoteAET;
 			assocRQ.CallingAET = connection.localAET;
-            assocRQ.MaxPduLength = 16384;
+            assocRQ.MaxPduLength = 16 * Const.KB;
             assocRQ.AddPresContext(af.NewPresContext(pcid,
 				UIDs.ModalityPerformedProcedureStep, new string[] { UIDs.ImplicitVRLittleEndian }));            
 			ActiveAssociation active;

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 using RenbeBex;
 using RenbeBex.data;
+using RenbeBex.dict;
 using RenbeBex.net;
 using RenbeBex.util;
 using LansaNix;
@@ -98,7 +99,7 @@ namespace RenbeBex.scu
 			int pcid = rq.NextPCID();
 			rq.CalledAET = pConnection.remoteAET;
 			rq.CallingAET = pConnection.localAET;
-			rq.MaxPduLength = 16384;
+			rq.MaxPduLength = 16 * Const.KB;
 			// Every context offers only Implicit VR Little Endian. A printer that accepts only
 			// other transfer syntaxes rejects the context.
 			rq.AddPresContext(af.NewPresContext(pcid, pSOPClassUID, new string[]{UIDs.ImplicitVRLittleEndian}));
@@ -133,7 +134,7 @@ namespace RenbeBex.scu
 				try
 				{
 					Dimse rspDimse = CreateFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
-					if (rspDimse.Command.Status != 0)
+					if (rspDimse.Command.Status != Status.Success)
 					{
 						throw new DimseNException(new DimseNStatus(rspDimse));
 					}
@@ -154,7 +155,7 @@ namespace RenbeBex.scu
 								else
 								{
 									rspDimse = CreatePresentationLut(activeAssoc, pFilmSession.PresentationLut);
-									if (rspDimse.Command.Status != 0)
+									if (rspDimse.Command.Status != Status.Success)
 									{
 										// This one non-zero status is let through alongside
 										// success. Any other failure aborts the print.
@@ -179,7 +180,7 @@ namespace RenbeBex.scu
 							appendPresentationLutToFilmBox(filmBox, pFilmSession.PresentationLut);
 						}
 						rspDimse = CreateFilmBox(activeAssoc, filmBox, pSOPClassUID);
-						if (rspDimse.Command.Status != 0)
+						if (rspDimse.Command.Status != Status.Success)
 						{
 							throw new DimseNException(new DimseNStatus(rspDimse));
 						}
@@ -193,7 +194,7 @@ namespace RenbeBex.scu
 						{
 							IImageBox imageBox = (IImageBox) enumImageBoxes.Current;
 							rspDimse = SetImageBox(activeAssoc, imagePosition, imageBox, curFilmBox, pSOPClassUID);
-							if (rspDimse.Command.Status != 0)
+							if (rspDimse.Command.Status != Status.Success)
 							{
 								throw new DimseNException(new DimseNStatus(rspDimse));
 							}
@@ -205,7 +206,7 @@ namespace RenbeBex.scu
 					// The whole session is printed at once. PrintFilmBox is not used by this flow.
 					rspDimse = PrintFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
 					status = new DimseNStatus(rspDimse);
-					if (rspDimse.Command.Status != 0)
+					if (rspDimse.Command.Status != Status.Success)
 					{
 						throw new DimseNException(new DimseNStatus(rspDimse));
 					}
@@ -245,7 +246,7 @@ namespace RenbeBex.scu
 										sopInstanceUid = rspAttrs.GetItem(0x21000500L).GetString(0x00081155L);
 									}
 									Dimse jobStatusRsp = GetJobStatus(activeAssoc, sopInstanceUid);
-									if (jobStatusRsp.Command.Status != 0)
+									if (jobStatusRsp.Command.Status != Status.Success)
 									{
 										throw new DimseNException(new DimseNStatus(jobStatusRsp));
 									}
@@ -276,13 +277,13 @@ namespace RenbeBex.scu
 											{
 												IFilmBox filmBox = (IFilmBox) enumFilmBoxes.Current;
 												Dimse deleteBoxRsp = DeleteFilmBox(activeAssoc, filmBox, pSOPClassUID);
-												if (deleteBoxRsp.Command.Status != 0)
+												if (deleteBoxRsp.Command.Status != Status.Success)
 												{
 													throw new DimseNException(new DimseNStatus(deleteBoxRsp));
 												}
 											}
 											Dimse deleteSessionRsp = DeleteFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
-											if (deleteSessionRsp.Command.Status != 0)
+											if (deleteSessionRsp.Command.Status != Status.Success)
 											{
 												throw new DimseNException(new DimseNStatus(deleteSessionRsp));
 											}
@@ -314,13 +315,13 @@ namespace RenbeBex.scu
 								{
 									IFilmBox filmBox = (IFilmBox) enumFilmBoxes.Current;
 									Dimse deleteBoxRsp = DeleteFilmBox(activeAssoc, filmBox, pSOPClassUID);
-									if (deleteBoxRsp.Command.Status != 0)
+									if (deleteBoxRsp.Command.Status != Status.Success)
 									{
 										throw new DimseNException(new DimseNStatus(deleteBoxRsp));
 									}
 								}
 								Dimse deleteSessionRsp = DeleteFilmSession(activeAssoc, pFilmSession, pSOPClassUID);
-								if (deleteSessionRsp.Command.Status != 0)
+								if (deleteSessionRsp.Command.Status != Status.Success)
 								{
 									throw new DimseNException(new DimseNStatus(deleteSessionRsp));
 								}
@@ -377,7 +378,7 @@ namespace RenbeBex.scu
 			int pcid = rq.NextPCID();
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
-			rq.MaxPduLength = 16384;
+			rq.MaxPduLength = 16 * Const.KB;
 			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.14", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
 			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
@@ -418,7 +419,7 @@ namespace RenbeBex.scu
 			FutureRSP future = activeAssoc.Invoke(rq);
 			Dimse rsp = future.Get();
 			Command rspCmd = rsp.Command;
-			if (rspCmd.Status == 0)
+			if (rspCmd.Status == Status.Success)
 			{
 				Logator.Info("N-GET operation succeeded");
 			}
@@ -448,7 +449,7 @@ namespace RenbeBex.scu
 			int pcid = rq.NextPCID();
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
-			rq.MaxPduLength = 16384;
+			rq.MaxPduLength = 16 * Const.KB;
 			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.16", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
 			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
@@ -467,13 +468,11 @@ namespace RenbeBex.scu
 				}
 				Command getRQ = dof.NewCommand();
 				getRQ.InitNGetRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.16", "1.2.840.10008.5.1.1.17", new int[]{0x21100010, 0x21100020, 0x21100030, 0x00080070, 0x00081090, 0x00181000, 0x00181020, 0x00181200, 0x00181201});
-				// Presentation context id 1 is used directly. It matches the first id handed out
-				// by NextPCID on this request.
-				Dimse rq1 = af.NewDimse(1, getRQ);
+				Dimse rq1 = af.NewDimse(pcid, getRQ);
 				FutureRSP future = activeAssoc.Invoke(rq1);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
-				if (rspCmd.Status == 0)
+				if (rspCmd.Status == Status.Success)
 				{
 					Logator.Info(connection.localAET + " N-GET operation on " + connection.remoteAET + " succeeded");
 				}
@@ -510,7 +509,7 @@ namespace RenbeBex.scu
 			int pcid = rq.NextPCID();
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
-			rq.MaxPduLength = 16384;
+			rq.MaxPduLength = 16 * Const.KB;
 			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.26", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
 			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
@@ -536,11 +535,11 @@ namespace RenbeBex.scu
 				                 	0x21200070, 0x00081150, 0x00081155
 				                 });
 				
-				Dimse rq1 = af.NewDimse(1, getRQ);
+				Dimse rq1 = af.NewDimse(pcid, getRQ);
 				FutureRSP future = activeAssoc.Invoke(rq1);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
-				if (rspCmd.Status == 0)
+				if (rspCmd.Status == Status.Success)
 				{
 					Logator.Info(connection.localAET + " N-GET operation on " + connection.remoteAET + " succeeded");
 				}
@@ -577,7 +576,7 @@ namespace RenbeBex.scu
 			int pcid = rq.NextPCID();
 			rq.CalledAET = connection.remoteAET;
 			rq.CallingAET = connection.localAET;
-			rq.MaxPduLength = 16384;
+			rq.MaxPduLength = 16 * Const.KB;
 			rq.AddPresContext(af.NewPresContext(pcid, "1.2.840.10008.5.1.1.26", new string[]{UIDs.ImplicitVRLittleEndian}));
 			IDicomServiceStatus status = SCU.Open(connection, rq, out activeAssoc, out assoc, out socket, null);
 			if (status is AcseStatus && ((AcseStatus) status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION)
@@ -609,11 +608,11 @@ namespace RenbeBex.scu
 				}
 				actionRQ.InitNActionRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.26", "1.2.840.10008.5.1.1.25", eventType);
 				
-				Dimse rq1 = af.NewDimse(1, actionRQ, dataset);
+				Dimse rq1 = af.NewDimse(pcid, actionRQ, dataset);
 				FutureRSP future = activeAssoc.Invoke(rq1);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
-				if (rspCmd.Status == 0)
+				if (rspCmd.Status == Status.Success)
 				{
 					Logator.Info(connection.localAET + " N-ACTION operation on " + connection.remoteAET + " succeeded");
 				}
@@ -648,7 +647,7 @@ namespace RenbeBex.scu
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-CREATE operation succeeded");
 			}
@@ -671,7 +670,7 @@ namespace RenbeBex.scu
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-DELETE operation succeeded");
 			}
@@ -694,7 +693,7 @@ namespace RenbeBex.scu
 			FutureRSP future = activeAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-CREATE operation succeeded");
 			}
@@ -735,7 +734,7 @@ namespace RenbeBex.scu
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-CREATE operation succeeded");
 			}
@@ -758,7 +757,7 @@ namespace RenbeBex.scu
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-DELETE operation succeeded");
 			}
@@ -789,7 +788,7 @@ namespace RenbeBex.scu
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-SET operation succeeded");
 			}
@@ -813,7 +812,7 @@ namespace RenbeBex.scu
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-ACTION operation succeeded");
 			}
@@ -836,7 +835,7 @@ namespace RenbeBex.scu
 			FutureRSP future = pActiveAssoc.Invoke(rqdimse);
 			Dimse rspdimse = future.Get();
 			Command rsp = rspdimse.Command;
-			if (rsp.Status == 0)
+			if (rsp.Status == Status.Success)
 			{
 				Logator.Info("N-ACTION operation succeeded");
 			}
