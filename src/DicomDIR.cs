@@ -393,7 +393,6 @@ namespace RenbeBex
 
                                                 sequenceItem.PutUS(TagDictionary.OFFSET_IN_DIRECTORY_RECORD, 0xFFFF);
                                                 sequenceRootItems.AddItem(sequenceItem);
-                                                sequenceItem = null;
                                             }
 
                                             if (j == 0 && k == 0)
@@ -411,7 +410,6 @@ namespace RenbeBex
                                                 sequenceItem.PutCS(TagDictionary.DIRECTORY_RECORD_TYPE, "STUDY");
                                                 sequenceItem.PutUS(TagDictionary.OFFSET_IN_DIRECTORY_RECORD, 0xFFFF);
                                                 sequenceRootItems.AddItem(sequenceItem);
-                                                sequenceItem = null;
                                             }
 
                                             if (k == 0)
@@ -430,7 +428,6 @@ namespace RenbeBex
                                                 sequenceItem.PutCS(TagDictionary.DIRECTORY_RECORD_TYPE, "SERIES");
                                                 sequenceItem.PutUS(TagDictionary.OFFSET_IN_DIRECTORY_RECORD, 0xFFFF);
                                                 sequenceRootItems.AddItem(sequenceItem);
-                                                sequenceItem = null;
                                             }
 
                                             sequenceItem = new Dataset();
@@ -461,7 +458,6 @@ namespace RenbeBex
                                             }
                                             sequenceItem.PutCS(TagDictionary.REFERENCED_FILE_ID, new string[] { "FILESET", lvl1.Name, lvlPatient[i].Name, lvlStudy[j].Name, lvlSeries[k].Name });
                                             sequenceRootItems.AddItem(sequenceItem);
-                                            sequenceItem = null;
                                         }
                                     }
                                 }

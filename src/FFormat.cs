@@ -26,8 +26,8 @@ namespace RenbeBex
 		
 			// Combines two bytes as little-endian: buffer {0x34, 0x12} gives 0x1234. Only the
 			// first two bytes are read, so the buffer must hold at least two.
-			ushort u = (ushort)buffer[1]; u = (ushort)(u << 8);
-			u += (ushort)buffer[0];
+			ushort u = buffer[1]; u = (ushort)(u << 8);
+			u += buffer[0];
 			return u;
 		}
 
@@ -928,7 +928,7 @@ namespace RenbeBex
 
 					// Even Check
 					if (filelength != fileInfo.Length)
-						outputStream.WriteByte((byte)0);	// Write a 0x00 Pad
+						outputStream.WriteByte(0);	// Write a 0x00 Pad
 
 					// Required attribute by DICOM3.0 doesn't exists: Add It!
 					ds = new Dataset();

@@ -51,7 +51,6 @@ namespace RenbeBex
         private Implementation()
         {
             // No instance is ever created, and all members are static.
-            return;
         }
 
         /// <summary>

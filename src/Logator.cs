@@ -100,8 +100,6 @@ namespace RenbeBex
             while (exception.InnerException != null)
             {
                 exception = exception.InnerException;
-                // message is reassigned here, but nothing after this reads it.
-                message = exception.Message;
                 // Socket errors also log the runtime type and ErrorCode. The code is concatenated
                 // straight onto the message with no separator, so an ErrorCode of 10054 followed
                 // by "Connection reset" comes out as "10054Connection reset".
@@ -129,7 +127,6 @@ namespace RenbeBex
             while (exception.InnerException != null)
             {
                 exception = exception.InnerException;
-                message = exception.Message;
                 if (exception is SocketException)
                 {
                     SocketException socketException = exception as SocketException;
@@ -155,7 +152,6 @@ namespace RenbeBex
             while (exception.InnerException != null)
             {
                 exception = exception.InnerException;
-                message = exception.Message;
                 if (exception is SocketException)
                 {
                     SocketException socketException = exception as SocketException;
@@ -181,7 +177,6 @@ namespace RenbeBex
             while (exception.InnerException != null)
             {
                 exception = exception.InnerException;
-                message = exception.Message;
                 if (exception is SocketException)
                 {
                     SocketException socketException = exception as SocketException;
@@ -207,7 +202,6 @@ namespace RenbeBex
             while (exception.InnerException != null)
             {
                 exception = exception.InnerException;
-                message = exception.Message;
                 if (exception is SocketException)
                 {
                     SocketException socketException = exception as SocketException;

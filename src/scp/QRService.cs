@@ -18,12 +18,12 @@ namespace RenbeBex.scp
         private const int CLASS_INSTANCE_CONFLICT = 0x0119;
 
         /** DIMSE_ERROR_StatusCode.MISSING_UID. */
-        private const int MISSING_UID = unchecked((int)0xA900);
+        private const int MISSING_UID = 0xA900;
 
         /** DIMSE_ERROR_StatusCode.MISMATCH_UID. */
-        private const int MISMATCH_UID = unchecked((int)0xA901);
+        private const int MISMATCH_UID = 0xA901;
 
-        private const int CANNOT_UNDERSTAND = unchecked((int)0xC000);
+        private const int CANNOT_UNDERSTAND = 0xC000;
 
         private IIADataSource queryLocal = null;
         protected DcmParserFactory parserFact = DcmParserFactory.Instance;
@@ -54,8 +54,7 @@ namespace RenbeBex.scp
             DateTime t1 = DateTime.Now;
             TimeSpan d = t1 - t0;
             Logator.Info(string.Format("queryLocal.Find call took {0}", d.ToString()));
-            MultiDimseRsp retVal = new QrMultiDimseRsp(monitor);
-            return retVal;
+            return new QrMultiDimseRsp(monitor);
         }
 
         protected override DcmServiceBase.MultiDimseRsp DoCMove(ActiveAssociation assoc, Dimse rq, Command rspCmd)
@@ -71,8 +70,7 @@ namespace RenbeBex.scp
             DateTime t1 = DateTime.Now;
             TimeSpan d = t1 - t0;
             Logator.Info(string.Format("queryLocal.Move call took {0}", d.ToString()));
-            MultiDimseRsp retVal = new QrMultiDimseRsp(monitor);
-            return retVal;
+            return new QrMultiDimseRsp(monitor);
         }
     }
 }

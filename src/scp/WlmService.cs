@@ -45,9 +45,7 @@ namespace RenbeBex.scp {
 			TimeSpan differenceTime = endTime - startTime;
 			Logator.Info( string.Format( "queryLocal.Find call took {0}",differenceTime.ToString()));
 			// C-FIND and C-MOVE results both go out through QrMultiDimseRsp.
-			MultiDimseRsp rsp = new QrMultiDimseRsp( find );
-
-            return rsp;
+			return new QrMultiDimseRsp( find );
         }
 
         protected override MultiDimseRsp DoCMove(ActiveAssociation assoc, Dimse rq,Command rspCmd) {
@@ -63,9 +61,7 @@ namespace RenbeBex.scp {
 			DateTime endTime = DateTime.Now;
 			TimeSpan differenceTime = endTime - startTime;
 			Logator.Info( string.Format( "queryLocal.Move call took {0}",differenceTime.ToString()));
-			MultiDimseRsp rsp = new QrMultiDimseRsp( move );
-
-            return rsp;
+			return new QrMultiDimseRsp( move );
         }
     }
 }

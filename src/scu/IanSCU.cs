@@ -179,16 +179,10 @@ namespace RenbeBex.scu
                  
                      //add the datset to the seuqences
                      referencedSOPSequence.AddItem(referencedSOPDS);
-
-                     //mark the object for garbage collection
-                     referencedSOPDS = null;
                  }
 
                 //-- add the series dataset to the sequence.
                 referencedSeriesSequence.AddItem(referencedSeriesSequenceDS);
-
-                //-- mark the series dataset for garbage collection
-                referencedSeriesSequenceDS = null;
             }
 
             return dataset;

@@ -88,7 +88,7 @@ namespace RenbeBex.scu
 			if (pFilmSession == null) throw new ArgumentNullException("FilmSession");
 			if (pSOPClassUID == null) throw new ArgumentNullException("SOPClassUID");
 			
-			Logator.Info("SOPClassUID " + pSOPClassUID.ToString());
+			Logator.Info("SOPClassUID " + pSOPClassUID);
 			// A DONE or FAILURE event of an earlier job does not end this one.
 			endPrinting = false;
 

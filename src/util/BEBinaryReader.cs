@@ -36,16 +36,14 @@ namespace RenbeBex.util {
 			// byte-reversed and the bits reinterpreted, mirroring the writer.
 			byte[] temp = BitConverter.GetBytes(base.ReadSingle());
 			System.Array.Reverse(temp);
-			float toRet = BitConverter.ToSingle(temp, 0);
-			return toRet;
+			return BitConverter.ToSingle(temp, 0);
 		}
 		
 		public override double ReadDouble()
 		{
 			byte[] temp = BitConverter.GetBytes(base.ReadDouble());
 			System.Array.Reverse(temp);
-			double toRet = BitConverter.ToDouble(temp, 0);
-			return toRet;
+			return BitConverter.ToDouble(temp, 0);
 		}
 	}
 }

@@ -36,8 +36,7 @@ namespace RenbeBex.util {
             // significant byte first, as ReadSingle expects.
             byte[] temp = BitConverter.GetBytes(value);
             System.Array.Reverse(temp);
-            float fvalue = BitConverter.ToSingle(temp, 0);
-            base.Write(fvalue);		
+            base.Write(BitConverter.ToSingle(temp, 0));		
         }
 
         public override void Write(double  value)
@@ -45,8 +44,7 @@ namespace RenbeBex.util {
             // Same reversal as for float, over eight bytes.
             byte[] temp = BitConverter.GetBytes(value);
             System.Array.Reverse(temp);
-            double dvalue = BitConverter.ToDouble(temp, 0);
-            base.Write(dvalue);
+            base.Write(BitConverter.ToDouble(temp, 0));
         }
 	}
 }
