@@ -506,14 +506,14 @@ namespace RenbeBex
                             }
                         } 
                         #endregion //VERIFY LOSLESS COMPRESSION FUNCTION
-                        Dataset ds1 = FFormat.LoadHeader(destImage);
+                        Dataset destDs = FFormat.LoadHeader(destImage);
                         // The new Derivation Description puts this assembly name and version, and
                         // the tool name, in front of the existing text.
-                        string log = ds1.GetString(DERIVATION_DESCRIPTION, "");
-                        Dataset ds2 = new Dataset();
+                        string log = destDs.GetString(DERIVATION_DESCRIPTION, "");
+                        Dataset changes = new Dataset();
                         string logNew = string.Format("{0} {1}.{2}.{3}.{4} - dcmcjpeg v3.6.0 - {5}", Implementation.AssemblyName, Implementation.AssemblyVersion.Major, Implementation.AssemblyVersion.Minor, Implementation.AssemblyVersion.Build, Implementation.AssemblyVersion.Revision, log);
-                        ds2.PutST(DERIVATION_DESCRIPTION, logNew);
-                        FFormat.Modify(destImage,ds2);
+                        changes.PutST(DERIVATION_DESCRIPTION, logNew);
+                        FFormat.Modify(destImage,changes);
                     }
                     else if (compressionQuality > 0 && compressionQuality <= 100) //LossyCompression
                     {
@@ -1018,29 +1018,29 @@ namespace RenbeBex
        public static string StoreDcmFile(string inFile, string mpegImage, string destImage, Dataset changes)
        {
            string transferSyntax;
-           FileStream fisInt = new FileStream(inFile, FileMode.Open, FileAccess.Read);
-           FileStream fosInt = new FileStream(destImage, FileMode.Create, FileAccess.Write);
-           FileStream fisPIN = new FileStream(mpegImage, FileMode.Open, FileAccess.Read, FileShare.Read);
+           FileStream inFileStream = new FileStream(inFile, FileMode.Open, FileAccess.Read);
+           FileStream destFileStream = new FileStream(destImage, FileMode.Create, FileAccess.Write);
+           FileStream mpegFileStream = new FileStream(mpegImage, FileMode.Open, FileAccess.Read, FileShare.Read);
            Stream inputStream = null;
            Stream outputStream = null;
            Stream mpegInput = null;
 
            try
            {
-               inputStream = new BufferedStream(fisInt);
+               inputStream = new BufferedStream(inFileStream);
                DcmParser parser = null;
-               Dataset MDS = null;
-               FFormat.LoadHeader(inputStream, out MDS, out parser);
+               Dataset ds = null;
+               FFormat.LoadHeader(inputStream, out ds, out parser);
                //Check if Changes dataset is no null
                if (changes != null && changes.Size != 0)
                {
                    foreach (DcmElement e in changes)
                    {
-                       MDS.Put(e);
+                       ds.Put(e);
                    }
                }
 
-               outputStream = new BufferedStream(fosInt);
+               outputStream = new BufferedStream(destFileStream);
                
 
                // The output is always written with the MPEG-2 transfer syntax, encapsulated. Group
@@ -1050,30 +1050,30 @@ namespace RenbeBex
                // The transfer syntax in the meta header must match the encoding of the MPEG pixel
                // data. When the input has no meta header, one is built from the SOP class and
                // instance UIDs.
-               if (MDS.FileMetaInfo != null)
-                   MDS.FileMetaInfo.PutUI(Tags.TransferSyntaxUID, UIDs.MPEG2);
+               if (ds.FileMetaInfo != null)
+                   ds.FileMetaInfo.PutUI(Tags.TransferSyntaxUID, UIDs.MPEG2);
                else
-                   MDS.FileMetaInfo = DcmObjectFactory.Instance.NewFileMetaInfo(MDS.GetString(Tags.SOPClassUID), MDS.GetString(Tags.SOPInstanceUID), UIDs.MPEG2);
+                   ds.FileMetaInfo = DcmObjectFactory.Instance.NewFileMetaInfo(ds.GetString(Tags.SOPClassUID), ds.GetString(Tags.SOPInstanceUID), UIDs.MPEG2);
 
-               MDS.WriteFile(outputStream, eparam);
+               ds.WriteFile(outputStream, eparam);
 
                // PixelData
                if (parser.ReadTag == Tags.PixelData)
                {
-                   mpegInput = new BufferedStream(fisPIN);
+                   mpegInput = new BufferedStream(mpegFileStream);
                    // 0xFFFFFFFF is the undefined length, which marks encapsulated pixel data that
                    // ends with a sequence delimitation item.
-                   MDS.WriteHeader(outputStream, eparam, parser.ReadTag, VRs.OB, -1);
+                   ds.WriteHeader(outputStream, eparam, parser.ReadTag, VRs.OB, -1);
                    // An empty Basic Offset Table comes first. The MPEG fragment holds the full
                    // MPEG file, padded with one zero byte to an even length where it is odd. The
                    // size is cast to int, so this assumes files below 2 GiB.
-                   MDS.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, 0);
+                   ds.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, 0);
                    int mpegLength = (int)mpegInput.Length;
-                   MDS.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, mpegLength + mpegLength % 2);
+                   ds.WriteHeader(outputStream, eparam, Tags.Item, VRs.NONE, mpegLength + mpegLength % 2);
                    Copy(mpegInput, outputStream, mpegLength);
                    if (mpegLength % 2 != 0) outputStream.WriteByte(0);
-                   MDS.WriteHeader(outputStream, eparam, Tags.SeqDelimitationItem, VRs.NONE, 0);
-                   MDS.Clear();
+                   ds.WriteHeader(outputStream, eparam, Tags.SeqDelimitationItem, VRs.NONE, 0);
+                   ds.Clear();
 
                }
                inputStream.Close();
@@ -1092,17 +1092,17 @@ namespace RenbeBex
            }
            finally
            {
-               if (fisInt != null)
+               if (inFileStream != null)
                {
-                   fisInt.Close();
+                   inFileStream.Close();
                }
-               if (fosInt != null)
+               if (destFileStream != null)
                {
-                   fosInt.Close();
+                   destFileStream.Close();
                }
-               if (fisPIN != null)
+               if (mpegFileStream != null)
                {
-                   fisPIN.Close();
+                   mpegFileStream.Close();
                }
            }
        }
@@ -1294,9 +1294,9 @@ namespace RenbeBex
            data.ds = dataSet;
            return data;
            }
-           catch (Exception errorX)
+           catch (Exception e)
            {
-               Logator.Debug("Exception caught",errorX);
+               Logator.Debug("Exception caught",e);
                outs.Close();
                dis.Close();
                throw;

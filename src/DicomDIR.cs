@@ -374,8 +374,8 @@ namespace RenbeBex
                                         for (int k = 0; k < lvlSeries.Length; k++)  // the img files
                                         {
                                             Dataset sequenceItem = null;
-                                            int Idx = datasetList.IndexOfKey(lvlSeries[k].Name);
-                                            Dataset original_dataset = (Dataset)datasetList.GetByIndex(Idx);
+                                            int index = datasetList.IndexOfKey(lvlSeries[k].Name);
+                                            Dataset original_dataset = (Dataset)datasetList.GetByIndex(index);
 
                                             if (i == 0 && j == 0 && k == 0)
                                             {

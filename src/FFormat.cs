@@ -22,7 +22,7 @@ namespace RenbeBex
 
 		private FFormat() { }
 		
-		private static ushort Readuint16(byte[] buffer) {
+		private static ushort ReadUInt16(byte[] buffer) {
 		
 			// Combines two bytes as little-endian: buffer {0x34, 0x12} gives 0x1234. Only the
 			// first two bytes are read, so the buffer must hold at least two.
@@ -160,7 +160,7 @@ namespace RenbeBex
 						if (read2 < copylen)
 							throw new FileDataSourceException(string.Format("Stream shorter than expected in <{0}>", file2));
 
-						int value1 = Readuint16(buf1), value2 = Readuint16(buf2);
+						int value1 = ReadUInt16(buf1), value2 = ReadUInt16(buf2);
 						// SV is the mean absolute difference of the raw stored values. For
 						// example, raw values 100 and 103 add 3.
 						sumSV += Math.Abs(value2 - value1);
@@ -519,7 +519,7 @@ namespace RenbeBex
 			String ext = ".mpg";
 			string transferSyntax;
 			Stream ins = null, img = null;
-			int z = 0;
+			int fragmentFileIndex = 0;
 
 			ins = new BufferedStream(fin);
 
@@ -536,7 +536,7 @@ namespace RenbeBex
 				throw new Exception("Embedded MPEG data expected or unknown transfer syntax");
 			}
 
-			FileStream fimg = new System.IO.FileStream(basefile + "." + z + ext, System.IO.FileMode.Create, FileAccess.Write);
+			FileStream fimg = new System.IO.FileStream(basefile + "." + fragmentFileIndex + ext, System.IO.FileMode.Create, FileAccess.Write);
 			img = new BufferedStream(fimg);
 			try {
 				if (parser.ReadTag == Tags.PixelData) {
@@ -551,16 +551,16 @@ namespace RenbeBex
 						if (img.Length != 0) {
 							img.Close();
 							fimg.Close();
-							z++;
-							fimg = new FileStream(basefile + "." + z + ext, FileMode.Create, FileAccess.Write);
+							fragmentFileIndex++;
+							fimg = new FileStream(basefile + "." + fragmentFileIndex + ext, FileMode.Create, FileAccess.Write);
 							img = new BufferedStream(fimg);
 						}
 					}
 					if (img.Length == 0) {
 						img.Close();
 						fimg.Close();
-						File.Delete(basefile + "." + (z) + ext);
-						z--;
+						File.Delete(basefile + "." + fragmentFileIndex + ext);
+						fragmentFileIndex--;
 					}
 					if (parser.ReadTag != Tags.SeqDelimitationItem)
 						throw new FormatException("Unexpected Tag");
@@ -569,9 +569,9 @@ namespace RenbeBex
 				}
 
 				ds.Clear();
-				String[] fileNames = new String[z+1];
+				String[] fileNames = new String[fragmentFileIndex+1];
 
-				for (int i = 0; i <= z; i++) {
+				for (int i = 0; i <= fragmentFileIndex; i++) {
 
 					fileNames[i] = basefile + "." + i + ext;
 				}

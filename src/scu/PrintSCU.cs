@@ -468,8 +468,8 @@ namespace RenbeBex.scu
 				}
 				Command getRQ = dof.NewCommand();
 				getRQ.InitNGetRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.16", "1.2.840.10008.5.1.1.17", new int[]{0x21100010, 0x21100020, 0x21100030, 0x00080070, 0x00081090, 0x00181000, 0x00181020, 0x00181200, 0x00181201});
-				Dimse rq1 = af.NewDimse(pcid, getRQ);
-				FutureRSP future = activeAssoc.Invoke(rq1);
+				Dimse rqdimse = af.NewDimse(pcid, getRQ);
+				FutureRSP future = activeAssoc.Invoke(rqdimse);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
 				if (rspCmd.Status == Status.Success)
@@ -535,8 +535,8 @@ namespace RenbeBex.scu
 				                 	0x21200070, 0x00081150, 0x00081155
 				                 });
 				
-				Dimse rq1 = af.NewDimse(pcid, getRQ);
-				FutureRSP future = activeAssoc.Invoke(rq1);
+				Dimse rqdimse = af.NewDimse(pcid, getRQ);
+				FutureRSP future = activeAssoc.Invoke(rqdimse);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
 				if (rspCmd.Status == Status.Success)
@@ -608,8 +608,8 @@ namespace RenbeBex.scu
 				}
 				actionRQ.InitNActionRQ(assoc.NextMsgID(), "1.2.840.10008.5.1.1.26", "1.2.840.10008.5.1.1.25", eventType);
 				
-				Dimse rq1 = af.NewDimse(pcid, actionRQ, dataset);
-				FutureRSP future = activeAssoc.Invoke(rq1);
+				Dimse rqdimse = af.NewDimse(pcid, actionRQ, dataset);
+				FutureRSP future = activeAssoc.Invoke(rqdimse);
 				Dimse rsp = future.Get();
 				Command rspCmd = rsp.Command;
 				if (rspCmd.Status == Status.Success)

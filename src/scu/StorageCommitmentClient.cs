@@ -40,13 +40,13 @@ namespace RenbeBex.scu
       Socket s;
 
       AAssociateRQ rq = af.NewAAssociateRQ();
-      int pcid1 = rq.NextPCID();
+      int pcid = rq.NextPCID();
 
       //rq: Associate Request
       rq.CalledAET = connection.remoteAET;
       rq.CallingAET = connection.localAET;
       rq.MaxPduLength = 16 * Const.KB;
-      rq.AddPresContext(af.NewPresContext(pcid1,
+      rq.AddPresContext(af.NewPresContext(pcid,
     		UIDs.StorageCommitmentPushModel,
     		new String[] { UIDs.ImplicitVRLittleEndian }));
       // Binding this object routes incoming N-EVENT-REPORT requests on the association to
@@ -58,8 +58,8 @@ namespace RenbeBex.scu
       // Only this status leads to the N-ACTION; any other status from Open is returned as it is.
       if ((status is AcseStatus) && (((AcseStatus)status).ErrorCode == AcseStatus.ACCEPTED_ASSOCIATION))
       {
-        // The context proposed as pcid1 has no accepted transfer syntax when it was refused.
-        if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid1) == null)
+        // The context proposed as pcid has no accepted transfer syntax when it was refused.
+        if (activeAssoc.Association.GetAcceptedTransferSyntaxUID(pcid) == null)
         {
            Logator.Fatal("Association rejected to send Storage-Commitment");
            SCU.Close(ref activeAssoc, ref a, ref s, true);
