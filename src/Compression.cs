@@ -737,28 +737,28 @@ namespace RenbeBex
 
             string imageCompression = UNCOMPRESS;
 
-            FileStream fos = new FileStream(pInputFile, FileMode.Open, FileAccess.Read);
-            System.IO.Stream inp = new BufferedStream(fos);
+            FileStream fis = new FileStream(pInputFile, FileMode.Open, FileAccess.Read);
+            System.IO.Stream inp = new BufferedStream(fis);
 
             DcmParser parser = null;
-            Dataset obj = null;
+            Dataset ds = null;
             try
             {
-            FFormat.LoadHeader(inp, out  obj, out parser);
+            FFormat.LoadHeader(inp, out  ds, out parser);
 
             // The result is decided only when the header parse stopped at Pixel Data. Otherwise
             // UNCOMPRESS is returned.
             if (parser.ReadTag == Tags.PixelData)
             {
 
-                imageCompression = checkImageDataStructure(obj);
+                imageCompression = checkImageDataStructure(ds);
 
             }
             }
             finally
             {
              inp.Close();
-             fos.Close();
+             fis.Close();
             }
             return imageCompression;
         }

@@ -56,12 +56,12 @@ namespace RenbeBex.scp
                 // probably be a DimseCStatus object, but it could even 
                 // be a tcp/ip notification that the connection has died.
 
-                IDicomServiceStatus obj = serviceMonitor.Next();
+                IDicomServiceStatus serviceStatus = serviceMonitor.Next();
 
                 // A null result fails this test and ends in the final else branch.
-                if (obj is DimseCStatus ) 
+                if (serviceStatus is DimseCStatus ) 
                 {
-                    DimseCStatus status = (DimseCStatus)obj;
+                    DimseCStatus status = (DimseCStatus)serviceStatus;
                     Logator.Info(status.ToString());
 
                     ds = status.Ds;
@@ -81,9 +81,9 @@ namespace RenbeBex.scp
                     // Only C-DIMSE notifications are handled; ACSE and TCP/IP
                     // notifications cannot be reported to the SCU.
 
-                    if (obj is AcseStatus) 
+                    if (serviceStatus is AcseStatus) 
                     {
-                        Logator.Info(obj.ToString());
+                        Logator.Info(serviceStatus.ToString());
                         Logator.Error("Not a C-DIMSE message. ACSE notification received instead.");
                         // Throwing aborts the reply, and no status goes back to the requester.
                         throw new InvalidOperationException();
@@ -92,9 +92,9 @@ namespace RenbeBex.scp
                     { 
                         // Checked only in debug builds. In release builds any other object,
                         // including null, just throws.
-                        System.Diagnostics.Debug.Assert( obj is TcpIpStatus );
+                        System.Diagnostics.Debug.Assert( serviceStatus is TcpIpStatus );
 
-                        Logator.Info(obj.ToString());
+                        Logator.Info(serviceStatus.ToString());
                         Logator.Error("Not a C-DIMSE message. TCP/IP notification received instead.");
                         throw new InvalidOperationException();
                     } //not C-dimse
